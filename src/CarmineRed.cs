@@ -111,17 +111,17 @@ namespace NewDescents
         }
 
         /// <summary>
-        /// Looks up the patch info of both patched methods.
+        /// Reports this plug-in's patches on both patched methods.
         /// </summary>
         internal static void LogPatchStatus()
         {
             System.Reflection.MethodInfo update = HarmonyLib.AccessTools.Method(typeof(Body), "HandleVariableUpdates");
             if (update != null)
-                HarmonyLib.Harmony.GetPatchInfo(update);
+                Patches.LogStatus(update);
 
             System.Reflection.MethodInfo regen = HarmonyLib.AccessTools.PropertyGetter(typeof(Body), "bloodRegenSpeed");
             if (regen != null)
-                HarmonyLib.Harmony.GetPatchInfo(regen);
+                Patches.LogStatus(regen);
         }
     }
 

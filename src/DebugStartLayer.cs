@@ -132,12 +132,12 @@ namespace NewDescents
             // In the demo, only the first five layers and the two side depths can be chosen.
             if (LayerRouting.Demo && choice > 7) return;
 
-            // Only choices 6 and 7 carry a biome. All other choices pass None.
+            // Only choices 6 and 7 carry a biome. All other choices pass Vanilla.
             LayerRouting.Biome biome = choice switch
             {
                 7 => LayerRouting.Biome.Viscerae,
                 6 => LayerRouting.Biome.Toxic,
-                _ => LayerRouting.Biome.None,
+                _ => LayerRouting.Biome.Vanilla,
             };
             // Choices 6 and 7 are side depths placed by the routing; the layers after them skip those two entries.
             int target = choice <= 5 ? choice - 1
@@ -418,15 +418,15 @@ namespace NewDescents
             => Resources.Load<GameObject>(id) != null
                || CUCoreLib.Registries.ItemRegistry.TryGetItemInfo(id, out _);
 
-        /// <summary>Queries the patch info of the patched menu start and body awake methods.</summary>
+        /// <summary>Reports the patches on the menu start and body awake methods.</summary>
         internal static void LogPatchStatus()
         {
-            // Only reads the patch info for PreRunScript.Start and Body.Awake. Methods that are
+            // Reports the patches on PreRunScript.Start and Body.Awake. Methods that are
             // not found are skipped.
             foreach ((Type t, string m) in new[] { (typeof(PreRunScript), "Start"), (typeof(Body), "Awake") })
             {
                 MethodInfo? method = AccessTools.Method(t, m);
-                if (method != null) Harmony.GetPatchInfo(method);
+                if (method != null) Patches.LogStatus(method);
             }
         }
 

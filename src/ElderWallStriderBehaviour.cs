@@ -564,13 +564,13 @@ namespace NewDescents
         {
             System.Reflection.MethodInfo attack = AccessTools.Method(typeof(Body), "Attack");
             if (attack != null)
-                Harmony.GetPatchInfo(attack);
+                Patches.LogStatus(attack);
             System.Reflection.MethodInfo shoot = AccessTools.Method(typeof(TurretScript), "Shoot");
             if (shoot != null)
-                Harmony.GetPatchInfo(shoot);
+                Patches.LogStatus(shoot);
             System.Reflection.MethodInfo animalHit = AccessTools.Method(typeof(SpiderHandler), "AnimalHit");
             if (animalHit != null)
-                Harmony.GetPatchInfo(animalHit);
+                Patches.LogStatus(animalHit);
         }
 
         internal void HandleDeath()

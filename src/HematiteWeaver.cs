@@ -33,14 +33,14 @@ namespace NewDescents
         internal const float ContainedDecayScale = 0.0f;
 
         /// <summary>
-        /// Looks up the patch info of the decay patch's target.
+        /// Reports this plug-in's patches on the decay patch's target.
         /// </summary>
         internal static void LogPatchStatus()
         {
             MethodInfo method = AccessTools.Method(typeof(Item), "HandleDecay");
 
             if (method != null)
-                Harmony.GetPatchInfo(method);
+                Patches.LogStatus(method);
         }
     }
 

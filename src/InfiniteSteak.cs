@@ -69,12 +69,12 @@ namespace NewDescents
         }
 
         /// <summary>
-        /// Looks up the patch info of the eating method.
+        /// Reports this plug-in's patches on the eating method.
         /// </summary>
         internal static void LogPatchStatus()
         {
             if (BodyEat.Method != null)
-                HarmonyLib.Harmony.GetPatchInfo(BodyEat.Method);
+                Patches.LogStatus(BodyEat.Method);
         }
     }
 }

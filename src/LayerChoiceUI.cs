@@ -396,10 +396,10 @@ namespace NewDescents {
         }
 
         private static Sprite Art(LayerRouting.Location location) {
-            // Vanilla layers pick their banner by depth. Every biome other than None and Toxic
+            // Vanilla layers pick their banner by depth. Every biome other than Vanilla and Toxic
             // gets the Viscerae banner.
             var asset = location.Biome switch {
-                LayerRouting.Biome.None  => string.Format(VanillaBannerFormat, location.Depth),
+                LayerRouting.Biome.Vanilla  => string.Format(VanillaBannerFormat, location.Depth),
                 LayerRouting.Biome.Toxic => ToxicBanner,
                 _                        => VisceraeBanner,
             };

@@ -73,13 +73,13 @@ internal static class LiquidVisuals
         MethodInfo start = AccessTools.Method(typeof(FluidManager), "Start");
         if (start != null)
         {
-            Harmony.GetPatchInfo(start);
+            Patches.LogStatus(start);
         }
 
         MethodInfo render = AccessTools.Method(typeof(FluidManager), "RenderFluids");
         if (render != null)
         {
-            Harmony.GetPatchInfo(render);
+            Patches.LogStatus(render);
         }
     }
 

@@ -56,12 +56,12 @@ namespace NewDescents
         }
 
         /// <summary>
-        /// Looks up the patch info of both patched methods.
+        /// Reports this plug-in's patches on both patched methods.
         /// </summary>
         internal static void LogPatchStatus()
         {
-            Harmony.GetPatchInfo(AccessTools.Method(typeof(WaterContainerItem), nameof(WaterContainerItem.Drink)));
-            Harmony.GetPatchInfo(AccessTools.Method(typeof(WaterContainerItem), nameof(WaterContainerItem.Inject)));
+            Patches.LogStatus(AccessTools.Method(typeof(WaterContainerItem), nameof(WaterContainerItem.Drink)));
+            Patches.LogStatus(AccessTools.Method(typeof(WaterContainerItem), nameof(WaterContainerItem.Inject)));
         }
     }
 }

@@ -39,7 +39,15 @@ internal class Patches
             "WorldPlaceChip", "WorldPreprocess", "FinishWorldGeneration",
             "RegenerateWorld", "Update"
         };
-        _ = methods.Select(OwnCount).ToArray();
+        Plugin.Logger.LogInfo("World generation patches: " + string.Join(", ", methods.Select(OwnCount)));
+    }
+
+    // Reports how many of this plug-in's patches sit on a target; an unpatched or missing one is a warning.
+    internal static void LogStatus(MethodBase target)
+    {
+        int count = Ours(target);
+        if (count > 0) Plugin.Logger.LogInfo($"{target.DeclaringType?.Name}.{target.Name}: {count} patch(es) applied.");
+        else Plugin.Logger.LogWarning($"{target?.DeclaringType?.Name}.{target?.Name ?? "(missing method)"}: no patch applied.");
     }
 
     private static string OwnCount(string method)
@@ -157,6 +165,7 @@ internal class Patches
                 ToxicCaverns.ApplyEnvironment(__instance);
                 Viscerae.ApplyEnvironment(__instance);
                 LayerDialogue.OnLayerLoaded(__instance);
+                LoadingTips.ShowRandomTip();
                 ToxicCaverns.RefreshSkipLayerAutofill();
                 if (__instance.biomeProfiles != null && __instance.biomeDepth < __instance.biomeProfiles.Length)
                     _ = __instance.biomeProfiles[__instance.biomeDepth];
@@ -797,7 +806,7 @@ internal class Patches
             var update = AccessTools.Method(typeof(Talker), nameof(Talker.Update));
             var original = update != null ? Harmony.GetPatchInfo(update) : null;
             if (original == null) return;
-            _ = original.Postfixes.Count(postfix => postfix.owner == "net.valnora.newdescents");
+            Plugin.Logger.LogInfo($"Talker markup reveal: {original.Postfixes.Count(postfix => postfix.owner == "net.valnora.newdescents")} postfix(es) on Talker.Update.");
         }
 
     }

@@ -40,7 +40,7 @@ namespace NewDescents
             var carmine = new TooltipTheme
             {
                 Id = "carmine",
-                Gradient = new[] { new Color32(150, 10, 30, 255), new Color32(214, 24, 52, 255), new Color32(255, 70, 96, 255), new Color32(255, 168, 182, 255), new Color32(196, 16, 40, 255) },
+                Gradient = new Color[] { new Color32(150, 10, 30, 255), new Color32(214, 24, 52, 255), new Color32(255, 70, 96, 255), new Color32(255, 168, 182, 255), new Color32(196, 16, 40, 255) },
                 BackgroundTint = new Color32(44, 2, 8, 255),
                 GradientSpeed = 0.13f,
                 GradientStep = 0.095f,
@@ -50,7 +50,7 @@ namespace NewDescents
             var ancient = new TooltipTheme
             {
                 Id = "ancient",
-                Gradient = new[] { new Color32(79, 67, 31, 255), new Color32(185, 160, 82, 255), new Color32(255, 231, 160, 255), new Color32(184, 255, 240, 255), new Color32(62, 127, 120, 255) },
+                Gradient = new Color[] { new Color32(79, 67, 31, 255), new Color32(185, 160, 82, 255), new Color32(255, 231, 160, 255), new Color32(184, 255, 240, 255), new Color32(62, 127, 120, 255) },
                 BackgroundTint = new Color32(8, 34, 31, 255),
                 GradientSpeed = 0.07f,
                 GradientStep = 0.075f,
@@ -60,7 +60,7 @@ namespace NewDescents
             var hemostatic = new TooltipTheme
             {
                 Id = "hemostatic",
-                Gradient = new[] { new Color32(255, 34, 42, 255), new Color32(255, 208, 74, 255), Color.white },
+                Gradient = new Color[] { new Color32(255, 34, 42, 255), new Color32(255, 208, 74, 255), Color.white },
                 BackgroundTint = new Color32(40, 6, 10, 255),
                 GradientSpeed = 0.16f,
                 GradientStep = 0.1f,
@@ -76,7 +76,7 @@ namespace NewDescents
             var pulseGlow = new TooltipTheme
             {
                 Id = "pulseglow",
-                Gradient = new[] { new Color32(150, 255, 150, 255), Color.white },
+                Gradient = new Color[] { new Color32(150, 255, 150, 255), Color.white },
                 BackgroundTint = new Color32(10, 34, 18, 255),
                 GradientSpeed = 0.3f,
                 GradientStep = 0f,
@@ -86,7 +86,7 @@ namespace NewDescents
             var pulseBurnt = new TooltipTheme
             {
                 Id = "pulseburnt",
-                Gradient = new[] { new Color32(255, 96, 96, 255), Color.white },
+                Gradient = new Color[] { new Color32(255, 96, 96, 255), Color.white },
                 BackgroundTint = new Color32(40, 6, 8, 255),
                 GradientSpeed = 0.45f,
                 GradientStep = 0f,
@@ -103,7 +103,7 @@ namespace NewDescents
             var bioluminescentGel = new TooltipTheme
             {
                 Id = "bioluminescent",
-                Gradient = new[] { new Color32(120, 255, 150, 255), Color.white },
+                Gradient = new Color[] { new Color32(120, 255, 150, 255), Color.white },
                 BackgroundTint = new Color32(8, 30, 18, 255),
                 GradientSpeed = 0f,
                 GradientStep = 0.09f,
@@ -633,7 +633,7 @@ namespace NewDescents
     // instead of being normalized.
     internal static class CustomStructuresCompatibility
     {
-        private const string CustomStructuresGuid = "com.example.morestructures";
+        private const string CustomStructuresGuid = "com.valnora.morestructures";
 
         internal static void Install(Harmony harmony)
         {

@@ -78,8 +78,8 @@ namespace NewDescents
             if (__result == null || world == null) return;
             var biome = LayerRouting.Is(world, LayerRouting.Biome.Toxic) ? LayerRouting.Biome.Toxic
                 : LayerRouting.Is(world, LayerRouting.Biome.Viscerae) ? LayerRouting.Biome.Viscerae
-                : LayerRouting.Biome.None;
-            if (biome == LayerRouting.Biome.None) return;
+                : LayerRouting.Biome.Vanilla;
+            if (biome == LayerRouting.Biome.Vanilla) return;
             HarmonyLib.Traverse.Create(__result).Field("BiomeIndex").SetValue(ArtKey(biome));
         }
     }

@@ -1098,7 +1098,7 @@ namespace NewDescents
         private static bool HasJungleEntrance(WorldGeneration world)
         {
             // Jungle blending applies only when the previous stop was the jungle at depth 4.
-            return IsLayer(world) && LayerRouting.Previous.Biome == LayerRouting.Biome.Jungle
+            return IsLayer(world) && LayerRouting.Previous.Biome == LayerRouting.Biome.Vanilla
                                   && LayerRouting.Previous.Depth == 4;
         }
 
@@ -1831,7 +1831,7 @@ namespace NewDescents
                         id + "m" + map + "v" + variant,
                         Tile(name, variants[variant], health, drops, toxicity, sleepQuality));
                     if (string.IsNullOrEmpty(internalName) ||
-                        !TileRegistry.TryGetIndex(internalName, ref indices[variant]))
+                        !TileRegistry.TryGetIndex(internalName, out indices[variant]))
                         return Array.Empty<ushort[]>();
                 }
             }

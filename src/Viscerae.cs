@@ -658,9 +658,9 @@ namespace NewDescents
                     if (VisceraeHazards.HasBrokenSkin(body))
                     {
                         VisceraeHazards.AddParasite(body, seconds * 1.2f);
-                        VisceraeHazards.AddDigestion(body, seconds * 1.1f, primary: true);
+                        VisceraeHazards.AddDigestion(body, seconds * 1.1f, contact: true);
                     }
-                    else VisceraeHazards.AddDigestion(body, seconds * 0.35f, primary: true);
+                    else VisceraeHazards.AddDigestion(body, seconds * 0.35f, contact: true);
                 }, (float amount, Body body) =>
                 {
                     LiquidType redBlood;

@@ -458,37 +458,37 @@ namespace NewDescents
             MethodInfo preArrival = AccessTools.Method(typeof(Body), "Attack");
             if (preArrival != null)
             {
-                Harmony.GetPatchInfo(preArrival);
+                Patches.LogStatus(preArrival);
             }
 
             MethodInfo hungerTick = AccessTools.PropertyGetter(typeof(Body), nameof(Body.BaseHungerRate));
             if (hungerTick != null)
             {
-                Harmony.GetPatchInfo(hungerTick);
+                Patches.LogStatus(hungerTick);
             }
             MethodInfo worldTick = AccessTools.Method(typeof(WorldGeneration), "Update");
             if (worldTick != null)
             {
-                Harmony.GetPatchInfo(worldTick);
+                Patches.LogStatus(worldTick);
             }
 
             MethodInfo continueRun = AccessTools.Method(typeof(WorldGeneration), nameof(WorldGeneration.ContinueRun));
             if (continueRun != null)
             {
-                Harmony.GetPatchInfo(continueRun);
+                Patches.LogStatus(continueRun);
             }
 
             MethodInfo saveAndExit = AccessTools.Method(typeof(WorldGeneration), nameof(WorldGeneration.SaveAndExit));
             if (saveAndExit != null)
             {
-                Harmony.GetPatchInfo(saveAndExit);
+                Patches.LogStatus(saveAndExit);
             }
 
             MethodInfo blockDamage = AccessTools.Method(typeof(WorldGeneration), nameof(WorldGeneration.DamageBlock),
                 new[] { typeof(Vector2Int), typeof(float), typeof(bool), typeof(bool), typeof(bool) });
             if (blockDamage != null)
             {
-                Harmony.GetPatchInfo(blockDamage);
+                Patches.LogStatus(blockDamage);
             }
         }
     }

@@ -23,7 +23,7 @@ internal static class VisceraeBileCup
     {
         var join = AccessTools.Method(typeof(Body), "CombineItems");
         if (join != null)
-            Harmony.GetPatchInfo(join);
+            Patches.LogStatus(join);
     }
 }
 

@@ -140,6 +140,7 @@ internal static class VisceraeBubbleShield
             + " plus overlay sprite " + (Viscerae.BubbleOverlaySprite != null ? "loaded" : "MISSING")
             + $" plus its burst in {Viscerae.BubbleBurstFrames?.Length ?? 0} frame(s)"
             + " (a missing overlay is a shield nobody can see).");
+        Plugin.Logger.LogInfo(line.ToString());
     }
 
     // Appends " Type.Method=<prefix count>p;", or MISSING when the method

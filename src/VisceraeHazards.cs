@@ -266,7 +266,7 @@ namespace NewDescents
         {
             System.Reflection.MethodInfo method = AccessTools.Method(typeof(Limb), "GetArmorReduction");
             if (method != null)
-                Harmony.GetPatchInfo(method);
+                Patches.LogStatus(method);
         }
     }
 

@@ -89,6 +89,6 @@ internal static class HemostaticAssimilator
     {
         var getter = AccessTools.PropertyGetter(typeof(Body), nameof(Body.bloodRegenSpeed));
         if (getter != null)
-            Harmony.GetPatchInfo(getter);
+            Patches.LogStatus(getter);
     }
 }

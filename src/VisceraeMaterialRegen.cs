@@ -72,8 +72,9 @@ namespace NewDescents
 
         internal static void LogPatchStatus()
         {
-            PatchInfo info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Item), "HandleDecay"));
+            HarmonyLib.Patches info = Harmony.GetPatchInfo(AccessTools.Method(typeof(Item), "HandleDecay"));
             int postfixes = info?.Postfixes?.Count ?? 0;
+            Plugin.Logger.LogInfo($"Material regrowth: {postfixes} postfix(es) on Item.HandleDecay.");
         }
     }
 }

@@ -20,7 +20,14 @@ namespace NewDescents
             return true;
         }
 
-        internal static void Register() => VisceraeEye.Register();
+        private const float BatsPerChunk = .12f;
+
+        internal static void Register()
+        {
+            VisceraeEye.Register();
+            RegisterFlyer("fublackbat", "Fublack Bat", "A leathery flyer that nests in the folds of the flesh.",
+                Viscerae.BatFrames, 40f, 1f, BatsPerChunk, new[] { VisceraeHazards.Drop("bloodtendril", 0.5f, 0.5f, 1f) });
+        }
 
         private static void RegisterFlyer(string id, string name, string description,
             Sprite[] frames, float health, float scale, float perChunk, ItemDrop[] drops)
@@ -74,6 +81,7 @@ namespace NewDescents
         {
             if (world == null) return;
             VisceraeEye.Populate(world);
+            Spawn(world, "fublackbat", BatsPerChunk, BatsPerChunk * 1.3f);
         }
 
         internal static void Spawn(WorldGeneration world, string id, float minPerChunk, float maxPerChunk)
@@ -192,7 +200,7 @@ namespace NewDescents
         internal static void LogPatchStatus()
         {
             var method = HarmonyLib.AccessTools.Method(typeof(RadiationLine), "Update");
-            if (method != null) HarmonyLib.Harmony.GetPatchInfo(method);
+            if (method != null) Patches.LogStatus(method);
         }
     }
 }

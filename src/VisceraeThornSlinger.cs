@@ -47,8 +47,8 @@ namespace NewDescents
 
         internal static void LogPatchStatus()
         {
-            Harmony.GetPatchInfo(AccessTools.Method(typeof(GunScript), nameof(GunScript.LoadMag)));
-            Harmony.GetPatchInfo(AccessTools.Method(typeof(GunScript), nameof(GunScript.Fire)));
+            Patches.LogStatus(AccessTools.Method(typeof(GunScript), nameof(GunScript.LoadMag)));
+            Patches.LogStatus(AccessTools.Method(typeof(GunScript), nameof(GunScript.Fire)));
         }
 
         [HarmonyPatch(typeof(GunScript), nameof(GunScript.LoadMag))]

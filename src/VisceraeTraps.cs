@@ -1,4 +1,5 @@
 using CUCoreLib.Helpers;
+using CUCoreLib.Networking;
 using UnityEngine;
 
 namespace NewDescents

@@ -958,7 +958,7 @@ internal static class VisceraeWorldgen
         return n;
     }
 
-    private static bool FrozenEntrance => LayerRouting.Previous.Biome == LayerRouting.Biome.Frozen
+    private static bool FrozenEntrance => LayerRouting.Previous.Biome == LayerRouting.Biome.Vanilla
         && LayerRouting.Previous.Depth == LayerRouting.FrozenDepth;
 
     /// <summary>

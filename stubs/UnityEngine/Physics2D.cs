@@ -1,0 +1,141 @@
+// Stand-in for Unity's 2D physics: colliders and bodies hold what is set; queries answer from no colliders, nothing is simulated.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
+    public enum CollisionDetectionMode2D { Discrete = 0, Continuous = 1 }
+    public enum ForceMode2D { Force = 0, Impulse = 1 }
+    [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezePosition = 3, FreezeRotation = 4, FreezeAll = 7 }
+
+    public static class Physics2D
+    {
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
+        public static bool queriesHitTriggers { get; set; } = true;
+        static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
+
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => RaycastAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance) => RaycastAll(origin, direction, distance, DefaultRaycastLayers);
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance, int layerMask) => new RaycastHit2D[0];
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => default;
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => new RaycastHit2D[0];
+        public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) => 0;
+        public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => null;
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
+        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
+        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
+        {
+            if (ignore) ignored.Add((collider1, collider2)); else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
+        }
+        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
+        public static void SyncTransforms() { }
+    }
+
+    public struct RaycastHit2D
+    {
+        public Collider2D collider { get; set; }
+        public Vector2 point { get; set; }
+        public Vector2 normal { get; set; }
+        public float distance { get; set; }
+        public float fraction { get; set; }
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+    }
+
+    public struct ContactPoint2D
+    {
+        public Vector2 point { get; internal set; }
+        public Vector2 normal { get; internal set; }
+        public float separation { get; internal set; }
+        public Collider2D collider { get; internal set; }
+        public Collider2D otherCollider { get; internal set; }
+    }
+
+    public class Collision2D
+    {
+        internal ContactPoint2D[] contacts = new ContactPoint2D[0];
+        public Collider2D collider { get; internal set; }
+        public Collider2D otherCollider { get; internal set; }
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
+        public Vector2 relativeVelocity { get; internal set; }
+        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider != null ? collider.gameObject : null;
+        public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
+        public int contactCount => contacts.Length;
+        public ContactPoint2D GetContact(int index) => contacts[index];
+    }
+
+    public class Collider2D : Behaviour
+    {
+        public bool isTrigger { get; set; }
+        public Vector2 offset { get; set; }
+        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
+        protected virtual Vector3 extents => Vector3.zero;
+        public Bounds bounds => new Bounds(transform.TransformPoint(offset), extents * 2f);
+        public Vector2 ClosestPoint(Vector2 position)
+        {
+            Bounds b = bounds;
+            return new Vector2(Mathf.Clamp(position.x, b.min.x, b.max.x), Mathf.Clamp(position.y, b.min.y, b.max.y));
+        }
+        public bool OverlapPoint(Vector2 point) => ClosestPoint(point) == point;
+    }
+
+    public class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+        protected override Vector3 extents { get { Vector3 s = transform.lossyScale; return new Vector3(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y), 0f) * 0.5f; } }
+    }
+
+    public class CircleCollider2D : Collider2D
+    {
+        public float radius { get; set; } = 0.5f;
+        protected override Vector3 extents { get { Vector3 s = transform.lossyScale; float r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.y)); return new Vector3(r, r, 0f); } }
+    }
+
+    public class Rigidbody2D : Component
+    {
+        public Vector2 velocity { get; set; }
+        public float angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float drag { get; set; }
+        public float angularDrag { get; set; } = 0.05f;
+        public float gravityScale { get; set; } = 1f;
+        public RigidbodyType2D bodyType { get; set; }
+        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+        public bool simulated { get; set; } = true;
+        public RigidbodyConstraints2D constraints { get; set; }
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0;
+            set => constraints = value ? constraints | RigidbodyConstraints2D.FreezeRotation : constraints & ~RigidbodyConstraints2D.FreezeRotation;
+        }
+        public CollisionDetectionMode2D collisionDetectionMode { get; set; }
+        bool sleeping;
+        public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }
+        public float rotation { get => transform.eulerAngles.z; set => transform.rotation = Quaternion.Euler(0f, 0f, value); }
+        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force)
+        {
+            if (bodyType != RigidbodyType2D.Dynamic) return;
+            velocity += force / mass * (mode == ForceMode2D.Impulse ? 1f : Time.fixedDeltaTime);
+            sleeping = false;
+        }
+        public void AddTorque(float torque, ForceMode2D mode = ForceMode2D.Force)
+        {
+            if (bodyType != RigidbodyType2D.Dynamic || freezeRotation) return;
+            angularVelocity += torque / mass * Mathf.Rad2Deg * (mode == ForceMode2D.Impulse ? 1f : Time.fixedDeltaTime);
+            sleeping = false;
+        }
+        public bool IsSleeping() => sleeping;
+        public void Sleep() => sleeping = true;
+        public void WakeUp() => sleeping = false;
+        public void MovePosition(Vector2 position) => this.position = position;
+        public void MoveRotation(float angle) => rotation = angle;
+    }
+}
