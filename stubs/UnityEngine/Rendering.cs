@@ -81,7 +81,7 @@ namespace UnityEngine
     {
         public int id { get; private set; }
         public string name { get; private set; }
-        public int value => Array.FindIndex(layers, l => l.id == id);
+        public int value { get { int me = id; return Array.FindIndex(layers, l => l.id == me); } }
         public static SortingLayer[] layers { get; } = { new SortingLayer { id = 1, name = "Back" }, new SortingLayer { id = 0, name = "Default" } };
         public static int NameToID(string name) { foreach (var l in layers) if (l.name == name) return l.id; return 0; }
         public static string IDToName(int id) { foreach (var l in layers) if (l.id == id) return l.name; return null; }

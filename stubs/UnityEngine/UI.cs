@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
+    [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
         public int sortingOrder { get; set; }
@@ -25,6 +26,7 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    [RequireComponent(typeof(RectTransform))]
     public class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
@@ -87,10 +89,11 @@ namespace UnityEngine.UI
 
     public class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        [System.Serializable] public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
 
+    [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour { }
 
     public class VertexHelper

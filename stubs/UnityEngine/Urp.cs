@@ -17,11 +17,13 @@ namespace UnityEngine.Rendering
         }
     }
 
+    [Serializable]
     public abstract class VolumeParameter
     {
         public bool overrideState { get; set; }
     }
 
+    [Serializable]
     public class VolumeParameter<T> : VolumeParameter
     {
         protected T m_Value;
@@ -29,16 +31,19 @@ namespace UnityEngine.Rendering
         public virtual T value { get => m_Value; set => m_Value = value; }
     }
 
+    [Serializable]
     public class ColorParameter : VolumeParameter<Color>
     {
         public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
     }
 
+    [Serializable]
     public class FloatParameter : VolumeParameter<float>
     {
         public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { }
     }
 
+    [Serializable]
     public class ClampedFloatParameter : FloatParameter
     {
         public float min, max;

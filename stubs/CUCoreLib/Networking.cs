@@ -1,0 +1,115 @@
+// A small replacement of CUCoreLib: its multiplayer API as it answers in single player, and hot reload.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+
+namespace CUCoreLib.Networking
+{
+    public static class MultiplayerApi
+    {
+        const string KrokMpGuid = "CasualtiesMP";
+        static readonly Dictionary<string, Action<JToken>> handlers = new Dictionary<string, Action<JToken>>();
+        static readonly Dictionary<string, Action<JToken>> clientHandlers = new Dictionary<string, Action<JToken>>();
+        static readonly Dictionary<string, (Func<JObject> capture, Action<JObject> apply)> syncModules = new Dictionary<string, (Func<JObject>, Action<JObject>)>();
+
+        // No session runs here: this machine is its own server, host and client.
+        public static bool IsRunning => false;
+        public static bool IsHost => true;
+        public static bool IsServer => true;
+        public static bool IsClient => true;
+
+        public static void RegisterHandler(string channel, Action<JToken> handler) => handlers[channel] = handler;
+        public static void RegisterClientHandler(string key, Action<JToken> handler) => clientHandlers[key] = handler;
+        public static void RegisterSyncModule(string key, Func<JObject> capture, Action<JObject> apply) => syncModules[key] = (capture, apply);
+
+        // To the peers only: with none connected it goes nowhere.
+        public static void Broadcast(string key, JToken payload, bool includeSelf, bool reliable)
+        {
+            if (includeSelf) Receive(key, payload);
+        }
+
+        // To every machine, this one included.
+        public static void BroadcastEverywhere(string channel, JObject payload, bool reliable) => Receive(channel, payload);
+
+        // Delivers a message as a peer's arrival would.
+        public static void Receive(string channel, JToken payload)
+        {
+            if (handlers.TryGetValue(channel, out var h)) h(payload);
+            if (clientHandlers.TryGetValue(channel, out var c)) c(payload);
+        }
+
+        // What a joining peer would get for a sync module, applied to the given module.
+        public static JObject Sync(string key)
+        {
+            if (!syncModules.TryGetValue(key, out var m)) return null;
+            JObject state = m.capture();
+            m.apply(state);
+            return state;
+        }
+
+        // The host applies changes itself: this machine is the host.
+        public static void Apply(Body body, string field, float delta) => Add(body, field, delta);
+        public static void Apply(Limb limb, string field, float delta) => Add(limb, field, delta);
+
+        static void Add(object target, string field, float delta)
+        {
+            FieldInfo f = target == null ? null : AccessTools.Field(target.GetType(), field);
+            if (f != null && f.FieldType == typeof(float)) f.SetValue(target, (float)f.GetValue(target) + delta);
+        }
+
+        public static Type ResolveKrokMpType(string name)
+        {
+            if (!Chainloader.PluginInfos.TryGetValue(KrokMpGuid, out var info) || info.Instance == null) return null;
+            Assembly asm = info.Instance.GetType().Assembly;
+            return asm.GetType(name) ?? asm.GetTypes().FirstOrDefault(t => t.Name == name);
+        }
+
+        public static MemberInfo FindKrokMpMember(Type type, string name) =>
+            type?.GetMember(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).FirstOrDefault();
+    }
+}
+
+namespace CUCoreLib.ContentReload
+{
+    public static class ContentReloadManager
+    {
+        static string current;
+        static readonly HashSet<string> autoRefresh = new HashSet<string>();
+        static readonly Dictionary<string, Dictionary<string, Action>> registered = new Dictionary<string, Dictionary<string, Action>>();
+
+        // Content registered from now on is kept under this GUID, so Reload can run it again.
+        public static void EnableHotReload(string guid)
+        {
+            current = guid;
+            if (!registered.ContainsKey(guid)) registered[guid] = new Dictionary<string, Action>();
+        }
+
+        public static bool ConfigureAutoHotRefresh(string guid, bool enabled, out bool wasEnabled)
+        {
+            wasEnabled = autoRefresh.Contains(guid);
+            if (enabled) autoRefresh.Add(guid);
+            else autoRefresh.Remove(guid);
+            return registered.ContainsKey(guid);
+        }
+
+        internal static void Record(string key, Action register)
+        {
+            if (current != null) registered[current][key] = register;
+        }
+
+        // Registers again everything registered under the GUID; returns how many.
+        public static int Reload(string guid)
+        {
+            if (!registered.TryGetValue(guid, out var entries)) return 0;
+            string previous = current;
+            current = null;
+            try { foreach (Action register in entries.Values.ToList()) register(); }
+            finally { current = previous; }
+            return entries.Count;
+        }
+    }
+}
