@@ -48,12 +48,6 @@ public class MusicManager : MonoBehaviour
         background.loop = true;
     }
 
-    public void PlaySong(AudioClip clip)
-    {
-        song.clip = clip;
-        song.Play();
-    }
-
     public void StopSong() => song.Stop();
 
     public void PlayDrone(int index)

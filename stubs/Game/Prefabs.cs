@@ -7,12 +7,6 @@ using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute { }
-}
-
 internal static class Prefabs
 {
     // id category tags(,) then extras: wear=slot@Limb armor=n cont=n liquid=n[:content] battery gun=type ammo=type use limb rot=n

@@ -40,16 +40,9 @@ public class PreRunScript : MonoBehaviour
 
     void Start() => instance = this;
 
-    public void SelectPreset(int index)
-    {
-        currentPreset = index;
-        runSettings = RunSettings.presets[index];
-    }
-
-    public void SelectCharacter(int character) => characterSelected = character;
-
     public void StartRun()
     {
+        runSettings = RunSettings.presets[Mathf.Clamp(currentPreset, 0, RunSettings.presets.Count - 1)];
         WorldGeneration.runSettings = runSettings;
         SaveSystem.loadedRun = false;
         StartCoroutine(WaitLoad());
@@ -100,11 +93,14 @@ internal static class GameScenes
 {
     static readonly List<GameObject> liquidPrefabs = new List<GameObject>();
     static Shader spriteShader;
+    static TMP_FontAsset font;
 
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init()
     {
         spriteShader = new Shader("Sprites/Default");
+        font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+        font.name = "Retro Gaming SDF";
         var magma = new Shader("Shader Graphs/MagmaShader", "_MagmaTex", "_EmmisTex");
         var liquid = new Shader("Shader Graphs/LiquidShader", "_MainTex");
         foreach (string name in new[] { "water", "sap", "blood", "honey", "magma" })
@@ -124,6 +120,7 @@ internal static class GameScenes
     {
         var label = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         label.transform.SetParent(parent, false);
+        label.font = font;
         label.text = text;
         return label;
     }

@@ -15,16 +15,9 @@ public static class SaveSystem
 {
     public static bool loadedRun;
     public static string savePath;
-    public static SaveInfo lastLoaded;
     static string memory;
 
     public static bool HasSave() => savePath != null ? File.Exists(savePath) : memory != null;
-
-    public static void DeleteSave()
-    {
-        memory = null;
-        if (savePath != null && File.Exists(savePath)) File.Delete(savePath);
-    }
 
     public static void SaveGame()
     {
@@ -63,7 +56,6 @@ public static class SaveSystem
             else if (key == "cheatedSave") info.cheatedSave = bool.Parse(value);
             else if (key == "preset") info.preset = value;
         }
-        lastLoaded = info;
         loadedRun = true;
         ConsoleScript.cheatsUsed = info.cheatedSave;
         PreRunScript.SelectedCharacter = info.character;

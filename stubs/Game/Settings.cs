@@ -54,12 +54,6 @@ public class SettingsMenu : MonoBehaviour
     private List<GameObject> spawnedSettings = new List<GameObject>();
     const float RowHeight = 30f;
 
-    public void Open(Setting.SettingCategory category)
-    {
-        gameObject.SetActive(true);
-        SelectTab(category);
-    }
-
     public void SelectTab(Setting.SettingCategory category)
     {
         currentTab = category;

@@ -108,7 +108,8 @@ public class WorldGeneration : MonoBehaviour
         {
             [1] = ("dirt", 50f, "dirt"), [2] = ("stone", 100f, "stone"), [15] = ("jungledirtvariant", 50f, "dirt"),
             [16] = ("jungledirt", 50f, "dirt"), [19] = ("junglestone", 100f, "stone"), [23] = ("junglesoil", 40f, "dirt"),
-            [24] = ("treetrunk", 80f, "wood"), [25] = ("treeleaves", 20f, "plant"), [35] = ("ilmenite", 200f, "stone"),
+            [24] = ("treetrunk", 80f, "wood"), [25] = ("treeleaves", 20f, "plant"), [26] = ("ice", 120f, "stone"),
+            [27] = ("snow", 30f, "dirt"), [35] = ("ilmenite", 200f, "stone"),
         };
         var list = new List<BlockInfo> { new BlockInfo { id = "air", fullName = "Air", health = 0f } };
         for (int i = 1; i <= 35; i++)
@@ -247,6 +248,8 @@ public class WorldGeneration : MonoBehaviour
     public IEnumerator WorldGenerateTerrain()
     {
         SetLoadingText("gencreatingterrain");
+        // Upper and lower ground of the layer: soil over stone, jungle soil and stone, snow over ice.
+        ushort upper = (ushort)(biomeDepth == 4 ? 23 : biomeDepth == 5 ? 27 : 1), lower = (ushort)(biomeDepth == 4 ? 19 : biomeDepth == 5 ? 26 : 2);
         var caves = new FastNoiseLite(Random.Range(0, int.MaxValue));
         caves.SetFrequency(0.04f);
         caves.SetFractalType(FastNoiseLite.FractalType.FBm);
@@ -255,11 +258,11 @@ public class WorldGeneration : MonoBehaviour
             for (int y = 0; y < height; y++)
             {
                 bool open = y >= height - 8 || (x > 0 && x < width - 1 && caves.GetNoise(x, y) < -0.1f);
-                SetBlockNoUpdate(new Vector2Int(x, y), (ushort)(open ? 0 : y > height * 0.8f ? 1 : 2));
+                SetBlockNoUpdate(new Vector2Int(x, y), open ? (ushort)0 : y > height * 0.8f ? upper : lower);
             }
             if (x % 32 == 31) yield return null;
         }
-        PlaceLiquids(4f * liquidMultiplier, 1, 24);
+        PlaceLiquids(8f * liquidMultiplier, 1, 24);
     }
 
     public IEnumerator WorldCreateBackground()
@@ -343,12 +346,6 @@ public class WorldGeneration : MonoBehaviour
 
     T LayerEntry<T>(T[] array) => array == null || array.Length == 0 ? default : array[Mathf.Clamp(biomeDepth, 0, array.Length - 1)];
 
-    public float GetTemperature(Vector2 pos)
-    {
-        AnimationCurve curve = LayerEntry(temperatureCurves);
-        return curve == null ? 20f : curve.Evaluate(Mathf.InverseLerp(halfHeight, -(float)halfHeight, pos.y));
-    }
-
     public void UpdateAmbientLight()
     {
         float layer = (float)biomeDepth / Mathf.Max(1, amountOfLayers - 1);
@@ -392,7 +389,7 @@ public class WorldGeneration : MonoBehaviour
         worldExists = false;
         GameObject player = body != null ? body.transform.root.gameObject : null;
         foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
-            if (!sceneObjects.Contains(root) && root != player && root.GetComponent<Item>() == null) Destroy(root);
+            if (!sceneObjects.Contains(root) && root != player) Destroy(root);
     }
 
     void RefreshTiles()
@@ -482,11 +479,11 @@ public class WorldGeneration : MonoBehaviour
         if (pod != null) DistributeEntities(pod, amount, amount, 0.5f, 0f, 0f);
     }
 
-    // About amount/10 pools per chunk, each filling up to size open cells from the floor below a random open cell.
+    // About amount/25 pools per chunk, each filling up to size open cells from the floor below a random open cell.
     public void PlaceLiquids(float amount, byte liquid, int size)
     {
         if (FluidManager.main == null || liquid == 0) return;
-        int pools = Mathf.RoundToInt(chunkWidth * chunkHeight * amount / 10f);
+        int pools = Mathf.RoundToInt(chunkWidth * chunkHeight * amount / 25f);
         for (int i = 0; i < pools; i++)
         {
             var start = new Vector2Int(Random.Range(0, (int)width), Random.Range(0, (int)height - 8));

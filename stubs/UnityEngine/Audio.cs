@@ -1,4 +1,4 @@
-// Stand-in for Unity audio: clips hold their samples, a source plays for the clip's length (no sound is made).
+// Stand-in for Unity audio: clips hold their samples; a source's play position runs through the clip at its pitch (no sound is made).
 using System;
 
 namespace UnityEngine
@@ -13,13 +13,12 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offsetSamples) { Array.Copy(data, 0, this.data, offsetSamples * channels, Math.Min(data.Length, this.data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] data, int offsetSamples) { Array.Copy(this.data, offsetSamples * channels, data, 0, Math.Min(data.Length, this.data.Length - offsetSamples * channels)); return true; }
     }
 
     public class AudioSource : Behaviour
     {
         bool playing;
-        float started, stoppedAt;
+        float position, mark, _pitch = 1f;
         public AudioClip clip { get; set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
@@ -28,18 +27,21 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public float dopplerLevel { get; set; } = 1f;
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool mute { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        float Elapsed => Time.time - started;
-        public bool isPlaying => playing && clip != null && (loop || Elapsed < clip.length);
-        public float time
+        // The play position advances with unscaled time at the pitch's rate; a clip that is not looped stops at its end.
+        void Advance()
         {
-            get => !isPlaying ? stoppedAt : loop && clip.length > 0f ? Elapsed % clip.length : Elapsed;
-            set { if (isPlaying) started = Time.time - value; else stoppedAt = value; }
+            if (playing) position += (Time.unscaledTime - mark) * _pitch;
+            mark = Time.unscaledTime;
+            if (!playing || clip == null || position < clip.length) return;
+            if (loop && clip.length > 0f) position %= clip.length; else { playing = false; position = 0f; }
         }
-        public void Play() { playing = true; started = Time.time - stoppedAt; stoppedAt = 0f; }
-        public void Stop() { playing = false; stoppedAt = 0f; }
+        public float pitch { get => _pitch; set { Advance(); _pitch = value; } }
+        public bool isPlaying { get { Advance(); return playing; } }
+        public float time { get { Advance(); return position; } set { Advance(); position = value; } }
+        public void Play() { Advance(); if (playing) position = 0f; playing = clip != null; }
+        public void Stop() { playing = false; position = 0f; }
     }
 }
 

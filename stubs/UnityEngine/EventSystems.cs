@@ -6,7 +6,5 @@ namespace UnityEngine.EventSystems
     public struct RaycastResult
     {
         public GameObject gameObject { get; set; }
-        public float distance;
-        public Vector2 screenPosition;
     }
 }

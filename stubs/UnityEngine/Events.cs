@@ -16,7 +16,6 @@ namespace UnityEngine.Events
         protected List<Delegate> listeners => runtime.GetOrCreateValue(this);
         public int GetPersistentEventCount() => persistent.Count;
         public string GetPersistentMethodName(int index) => persistent[index].Method.Name;
-        public void RemoveAllListeners() => listeners.Clear();
         protected IEnumerable<Delegate> Calls() { foreach (var d in persistent.ToArray()) yield return d; foreach (var d in listeners.ToArray()) yield return d; }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's particle system: particles are a plain list, emitted with the main module's start values; nothing moves them.
+// Stand-in for Unity's particle system: particles are a plain list that SetParticles fills; nothing emits or moves them.
 using System;
 using System.Collections.Generic;
 
@@ -12,7 +12,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 velocity { get; set; }
             public Vector3 startSize3D { get; set; }
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public float rotation { get; set; }
             public Color32 startColor { get; set; }
             public float startLifetime { get; set; }
@@ -25,27 +24,15 @@ namespace UnityEngine
             internal MainModule(ParticleSystem system) => this.system = system;
             public int maxParticles { get => system.maxParticles; set { system.maxParticles = Math.Max(0, value); system.Trim(); } }
             public Vector3 emitterVelocity { get => system.emitterVelocity; set => system.emitterVelocity = value; }
-            public float startLifetime { get => system.startLifetime; set => system.startLifetime = value; }
-            public float startSize { get => system.startSize; set => system.startSize = value; }
-            public Color startColor { get => system.startColor; set => system.startColor = value; }
         }
 
         readonly List<Particle> particles = new List<Particle>();
         int maxParticles = 1000;
         Vector3 emitterVelocity;
-        float startLifetime = 5f, startSize = 1f;
-        Color startColor = Color.white;
         public MainModule main => new MainModule(this);
         public bool isPlaying { get; private set; }
         public int particleCount => particles.Count;
         public void Play() => isPlaying = true;
-        public void Stop() => isPlaying = false;
-        public void Clear() => particles.Clear();
-        public void Emit(int count)
-        {
-            for (int i = 0; i < count && particles.Count < maxParticles; i++)
-                particles.Add(new Particle { position = transform.position, startSize = startSize, startColor = startColor, startLifetime = startLifetime, remainingLifetime = startLifetime });
-        }
         public int GetParticles(Particle[] particles)
         {
             int n = Math.Min(particles.Length, this.particles.Count);

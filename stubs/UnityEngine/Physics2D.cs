@@ -1,20 +1,15 @@
 // Stand-in for Unity's 2D physics: colliders and bodies hold what is set; queries answer from no colliders, nothing is simulated.
-using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public enum RigidbodyType2D { Dynamic = 0, Kinematic = 1, Static = 2 }
     public enum CollisionDetectionMode2D { Discrete = 0, Continuous = 1 }
     public enum ForceMode2D { Force = 0, Impulse = 1 }
-    [Flags] public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezePosition = 3, FreezeRotation = 4, FreezeAll = 7 }
 
     public static class Physics2D
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5;
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
-        public static bool queriesHitTriggers { get; set; } = true;
-        static readonly HashSet<(Collider2D, Collider2D)> ignored = new HashSet<(Collider2D, Collider2D)>();
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => RaycastAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
@@ -29,11 +24,7 @@ namespace UnityEngine
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
-        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true)
-        {
-            if (ignore) ignored.Add((collider1, collider2)); else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
-        }
-        public static bool GetIgnoreCollision(Collider2D collider1, Collider2D collider2) => ignored.Contains((collider1, collider2)) || ignored.Contains((collider2, collider1));
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true) { }
         public static void SyncTransforms() { }
     }
 
@@ -43,9 +34,7 @@ namespace UnityEngine
         public Vector2 point { get; set; }
         public Vector2 normal { get; set; }
         public float distance { get; set; }
-        public float fraction { get; set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
     }
 
@@ -53,21 +42,16 @@ namespace UnityEngine
     {
         public Vector2 point { get; internal set; }
         public Vector2 normal { get; internal set; }
-        public float separation { get; internal set; }
-        public Collider2D collider { get; internal set; }
-        public Collider2D otherCollider { get; internal set; }
     }
 
     public class Collision2D
     {
         internal ContactPoint2D[] contacts = new ContactPoint2D[0];
         public Collider2D collider { get; internal set; }
-        public Collider2D otherCollider { get; internal set; }
-        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
-        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
         public Vector2 relativeVelocity { get; internal set; }
-        public GameObject gameObject => rigidbody != null ? rigidbody.gameObject : collider != null ? collider.gameObject : null;
-        public Transform transform => rigidbody != null ? rigidbody.transform : collider != null ? collider.transform : null;
+        Component Owner => collider == null ? null : collider.attachedRigidbody != null ? collider.attachedRigidbody : collider;
+        public GameObject gameObject => Owner != null ? Owner.gameObject : null;
+        public Transform transform => Owner != null ? Owner.transform : null;
         public int contactCount => contacts.Length;
         public ContactPoint2D GetContact(int index) => contacts[index];
     }
@@ -84,7 +68,6 @@ namespace UnityEngine
             Bounds b = bounds;
             return new Vector2(Mathf.Clamp(position.x, b.min.x, b.max.x), Mathf.Clamp(position.y, b.min.y, b.max.y));
         }
-        public bool OverlapPoint(Vector2 point) => ClosestPoint(point) == point;
     }
 
     public class BoxCollider2D : Collider2D
@@ -108,14 +91,7 @@ namespace UnityEngine
         public float angularDrag { get; set; } = 0.05f;
         public float gravityScale { get; set; } = 1f;
         public RigidbodyType2D bodyType { get; set; }
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
-        public bool simulated { get; set; } = true;
-        public RigidbodyConstraints2D constraints { get; set; }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints2D.FreezeRotation) != 0;
-            set => constraints = value ? constraints | RigidbodyConstraints2D.FreezeRotation : constraints & ~RigidbodyConstraints2D.FreezeRotation;
-        }
+        public bool freezeRotation { get; set; }
         public CollisionDetectionMode2D collisionDetectionMode { get; set; }
         bool sleeping;
         public Vector2 position { get => transform.position; set => transform.position = new Vector3(value.x, value.y, transform.position.z); }

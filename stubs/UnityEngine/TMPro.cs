@@ -26,14 +26,12 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public bool enableAutoSizing { get; set; }
         public bool enableWordWrapping { get; set; } = true;
-        public bool richText { get; set; } = true;
-        public int maxVisibleCharacters { get; set; } = 99999;
 
-        // Each character advances half the font size; a line is 1.2 font sizes high. Width 0 means no wrapping.
+        // Rich-text tags take no room; each character advances half the font size; a line is 1.2 font sizes high. Width 0 means no wrapping.
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             if (string.IsNullOrEmpty(text)) return Vector2.zero;
-            if (richText) text = Regex.Replace(text, "<[^>]*>", "");
+            text = Regex.Replace(text, "<[^>]*>", "");
             float advance = fontSize * 0.5f, widest = 0f;
             int lines = 0;
             foreach (string line in text.Split('\n'))

@@ -5,13 +5,9 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
     {
-        public int sortingOrder { get; set; }
-        public RenderMode renderMode { get; set; }
         public Canvas rootCanvas
         {
             get
@@ -33,9 +29,7 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual void SetVerticesDirty() { }
-        public virtual void SetAllDirty() => SetVerticesDirty();
     }
 
     public class MaskableGraphic : Graphic { }
@@ -47,8 +41,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => _override != null ? _override : sprite; set => _override = value; }
         public Type type { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
         public void SetNativeSize()
         {
             Sprite s = overrideSprite;
@@ -84,7 +76,6 @@ namespace UnityEngine.UI
         public bool interactable { get; set; } = true;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Graphic targetGraphic { get; set; }
     }
 
     public class Button : Selectable
@@ -103,7 +94,6 @@ namespace UnityEngine.UI
         readonly List<Vector4> uvs = new List<Vector4>();
         readonly List<int> indices = new List<int>();
         public int currentVertCount => positions.Count;
-        public int currentIndexCount => indices.Count;
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
@@ -119,7 +109,6 @@ namespace UnityEngine.UI
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
         public override void ModifyMesh(VertexHelper vh) { }
     }
 }

@@ -80,7 +80,6 @@ namespace UnityEngine.Rendering.Universal
         public float shapeLightFalloffSize { get; set; } = 0.5f;
         public bool volumeIntensityEnabled { get; set; }
         public float volumeIntensity { get; set; }
-        public Vector3[] shapePath => m_ShapePath;
         public void SetShapePath(Vector3[] path) => m_ShapePath = (Vector3[])path.Clone();
         // URP builds a mesh from the light's shape; here the shape path stands for it.
         Vector3[] lightMesh => m_ShapePath;

@@ -91,7 +91,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!m_GameObject.activeInHierarchy) { Debug.LogError($"Coroutine couldn't be started because the the game object '{name}' is inactive!"); return null; }
+            if (!m_GameObject.activeInHierarchy) { Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!"); return null; }
             var c = new Coroutine { routine = routine, owner = this };
             Coroutine.s_Running.Add(c); m_Coroutines.Add(c);
             c.Step();
@@ -100,7 +100,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in m_Coroutines.ToArray()) if (c.routine == routine) c.Stop(); }
         public void StopAllCoroutines() { if (m_Coroutines.Count > 0) foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
-
     }
 
     public class YieldInstruction { }
@@ -110,7 +109,7 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal static readonly List<Coroutine> s_Running = new List<Coroutine>();
-        internal IEnumerator routine; internal MonoBehaviour owner; internal string invoke;
+        internal IEnumerator routine; internal MonoBehaviour owner;
         internal bool done; internal int phase, frame; internal Func<bool> wait;
         internal void Stop() { done = true; s_Running.Remove(this); owner.m_Coroutines.Remove(this); }
 

@@ -27,6 +27,10 @@ namespace UnityEngine
                 Call("Update");
                 Coroutine.Run(0);
                 Call("LateUpdate");
+                // Rendering: behaviours on an object with an enabled renderer hear that it is about to be drawn.
+                foreach (var mb in MonoBehaviour.s_All.ToArray())
+                    if (mb.m_OnEnabled && mb.m_Started && !mb.m_Destroyed && mb.GetComponent<Renderer>() is Renderer r && r.enabled)
+                        MonoBehaviour.SendMsg(mb, "OnWillRenderObject");
                 Object.ProcessDestroys();
             }
         }
