@@ -8,6 +8,7 @@ using CUCoreLib.Registries;
 using CUCoreLib.Saving;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace CUCoreLib
 {
@@ -62,12 +63,26 @@ namespace CUCoreLib
         }
     }
 
-    // Added to every registered building: ties the instance to its live definition.
+    // Added to every registered building: ties the instance to its live definition and, for one that needs ground,
+    // has the chunk of the block it stands on check its seating whenever that chunk changes.
     public class CustomBuildingRuntime : MonoBehaviour
     {
         public string Id;
+        UnityEvent chunkUpdated;
+        UnityAction checkSeating;
 
         public CustomBuildingEntityDefinition Definition => BuildingEntityRegistry.TryGetDefinition(Id, out var def) ? def : null;
+
+        private void Start()
+        {
+            WorldGeneration world = WorldGeneration.world;
+            if (!world || world.ChunkUpdated == null || !TryGetComponent(out BuildingEntity entity) || !entity.requireGround) return;
+            Vector2Int chunk = world.BlockToChunkPos(entity.blockPlacedOn);
+            chunkUpdated = world.ChunkUpdated[chunk.x, chunk.y];
+            chunkUpdated?.AddListener(checkSeating = entity.CheckSeating);
+        }
+
+        private void OnDestroy() => chunkUpdated?.RemoveListener(checkSeating);
     }
 
     [HarmonyPatch]
@@ -139,8 +154,9 @@ namespace CUCoreLib
                 Material look = list.Count > source && list[source] && list[source].TryGetComponent(out ParticleSystemRenderer r) ? r.sharedMaterial : null;
                 GameObject prefab = Assets.CreatePrefab("liquid " + id);
                 prefab.AddComponent<ParticleSystem>();
-                prefab.GetComponent<ParticleSystemRenderer>().sharedMaterial =
-                    info.VisualMaterial ? info.VisualMaterial : look ? new Material(look) { color = info.Tint } : null;
+                // A surface tile draws with its own material; otherwise (or without one) it is the existing liquid's look, tinted.
+                prefab.GetComponent<ParticleSystemRenderer>().sharedMaterial = info.VisualMode == LiquidTileVisualMode.SurfaceTile && info.VisualMaterial
+                    ? info.VisualMaterial : look ? new Material(look) { color = info.Tint } : info.VisualMaterial;
                 list.Add(prefab);
             }
         }

@@ -127,21 +127,26 @@ namespace CUCoreLib.Registries
             }
             else if (info.useAction != null) info.useAction(body, item);
             else return false;
-            if (info.destroyAtZeroCondition && item && item.condition <= 0f) UnityEngine.Object.Destroy(item.gameObject);
             return true;
         }
 
+        // Bandages go through the game's bandage minigame when there is one; its angle (0-12) sets the quality.
         static void Bandage(BandageProperties b, Limb limb, Item item)
         {
-            limb.bleedAmount = Mathf.Max(0f, limb.bleedAmount - b.Effectiveness);
-            limb.skinHealAmount += b.SkinHealAmount;
-            limb.bandageSlowAmount += b.BandageSlowAmount;
-            limb.pain -= b.PainReduction;
-            limb.boneHealTimer -= b.BoneHealTimerReduction;
-            limb.dislocationTimer -= b.DislocationTimerReduction;
+            Action<float> apply = angle =>
+            {
+                float q = Mathf.Clamp01(angle / 12f);
+                limb.bandageSlowAmount += b.BandageSlowAmount * b.Effectiveness * q;
+                limb.skinHealAmount += b.SkinHealAmount * q;
+                limb.pain -= b.PainReduction * q;
+                limb.boneHealTimer -= b.BoneHealTimerReduction * q;
+                limb.dislocationTimer -= b.DislocationTimerReduction * q;
+                item.condition -= q;
+            };
             if (b.WrapSpritePath != null)
                 limb.CreateTemporarySprite(Resources.Load<Sprite>(b.WrapSpritePath), 0f, b.WrapSpriteColor, true, 1000f);
-            item.condition -= 1f;
+            if (MinigameBase.main) MinigameBase.main.StartMinigame(new BandageMinigame(apply, b.MinigameColor, limb), item);
+            else apply(12f);
         }
     }
 

@@ -10,7 +10,6 @@ namespace UnityEngine
         public struct Particle
         {
             public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
             public Vector3 startSize3D { get; set; }
             public float rotation { get; set; }
             public Color32 startColor { get; set; }

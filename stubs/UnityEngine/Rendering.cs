@@ -10,32 +10,21 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
         public Material sharedMaterial { get; set; }
-        Material instanced;
+        [System.NonSerialized] Material instanced;
         public Material material
         {
             get { if (sharedMaterial != null && instanced != sharedMaterial) instanced = sharedMaterial = new Material(sharedMaterial); return sharedMaterial; }
             set { sharedMaterial = instanced = value; }
         }
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 
     public class SpriteRenderer : Renderer
     {
         Sprite _sprite;
-        Vector2 _size;
-        public Sprite sprite { get => _sprite; set { _sprite = value; if (value != null) _size = new Vector2(value.bounds.size.x, value.bounds.size.y); } }
+        public Sprite sprite { get => _sprite; set { _sprite = value; if (value != null) size = value.bounds.size; } }
         public Color color { get; set; } = Color.white;
-        public Vector2 size { get => _size; set => _size = value; }
+        public Vector2 size { get; set; }
         public bool flipX { get; set; }
-        public override Bounds bounds
-        {
-            get
-            {
-                if (_sprite == null) return base.bounds;
-                Bounds b = _sprite.bounds; Vector3 s = transform.lossyScale;
-                return new Bounds(transform.TransformPoint(b.center), new Vector3(Mathf.Abs(b.size.x * s.x), Mathf.Abs(b.size.y * s.y), Mathf.Abs(b.size.z * s.z)));
-            }
-        }
     }
 
     public class LineRenderer : Renderer
@@ -77,13 +66,12 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        float? _aspect;
         public static Camera main
         {
             get { foreach (var c in FindObjectsOfType<Camera>()) if (c.isActiveAndEnabled && c.gameObject.tag == "MainCamera") return c; return null; }
         }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float aspect { get => _aspect ?? (float)Screen.width / Screen.height; set => _aspect = value; }
+        public float aspect => (float)Screen.width / Screen.height;
     }
 }
