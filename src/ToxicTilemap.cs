@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
+using CUCoreLib.Helpers;
 using UnityEngine;
 
 namespace NewDescents
@@ -165,38 +165,14 @@ namespace NewDescents
         }
 
         /// <summary>
-        /// Decodes an embedded PNG, found by its full name or else by a name ending in "." and it. Null when it's missing or
-        /// won't decode.
+        /// The embedded PNG, found by the library's loader by its full name or else by a name ending in "." and it; the
+        /// loaded sprite spans the whole texture. Null when it's missing or won't decode.
         /// </summary>
         private static Texture2D Read(string resource)
         {
-            var assembly = typeof(Plugin).Assembly;
-            var names = assembly.GetManifestResourceNames();
-            var name = names.FirstOrDefault(n => string.Equals(n, resource, StringComparison.OrdinalIgnoreCase))
-                       ?? names.FirstOrDefault(n => n.EndsWith("." + resource, StringComparison.OrdinalIgnoreCase));
-            if (name == null)
-                return null;
-
-            byte[] data;
-            using (Stream stream = assembly.GetManifestResourceStream(name))
-            {
-                if (stream == null)
-                    return null;
-
-                using (MemoryStream memory = new MemoryStream())
-                {
-                    stream.CopyTo(memory);
-                    data = memory.ToArray();
-                }
-            }
-
-            Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(texture, data))
-                return null;
-
-            texture.name = resource;
-            texture.filterMode = FilterMode.Point;
-            texture.wrapMode = TextureWrapMode.Clamp;
+            Texture2D texture = AssetLoader.LoadEmbeddedSprite(resource, 8f, typeof(Plugin).Assembly)?.texture;
+            if (texture != null)
+                texture.wrapMode = TextureWrapMode.Clamp;
             return texture;
         }
 
