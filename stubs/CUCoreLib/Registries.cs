@@ -196,7 +196,7 @@ namespace CUCoreLib.Registries
             entity.itemsDropOnDestroy = def.ItemsDropOnDestroy ?? new ItemDrop[0];
             entity.alwaysDrop = def.AlwaysDrop ?? new ItemDrop[0];
             entity.guaranteedDropAmount = def.GuaranteedDropAmount;
-            entity.itemCategoriesToAdd = def.ItemCategoriesToAdd;
+            entity.itemCategoriesToAdd = def.ItemCategoriesToAdd ?? new string[0];
             go.AddComponent<CustomBuildingRuntime>().Id = id;
             foreach (Type t in def.Components ?? Type.EmptyTypes) go.AddComponent(t);
             def.ConfigurePrefab?.Invoke(go);
@@ -402,8 +402,9 @@ namespace CUCoreLib.Registries
                     {
                         char c = rows[y][x];
                         var offset = new Vector2Int(x - width / 2, height - 1 - y - height / 2);
-                        if (c == '0') s.Blocks.Add((offset, 0));
-                        else if (blockMap != null && blockMap.TryGetValue(c, out int block)) s.Blocks.Add((offset, block));
+                        if (c == '*' || c == ' ' || c == '.') continue;
+                        if (c == '0') { s.Blocks.Add((offset, 0)); continue; }
+                        if (blockMap != null && blockMap.TryGetValue(c, out int block)) s.Blocks.Add((offset, block));
                         if (entityMap != null && entityMap.TryGetValue(c, out string entity)) s.Entities.Add((offset, entity));
                         if (liquidMap != null && liquidMap.TryGetValue(c, out int liquid)) s.Liquids.Add((offset, liquid));
                     }
