@@ -424,7 +424,7 @@ static class GringlevineRopeCompatibility
 
     static IEnumerable<CodeInstruction> ResolveRuntimeRope(IEnumerable<CodeInstruction> instructions)
     {
-        MethodInfo load = AccessTools.Method(typeof(Resources), nameof(Resources.Load), new[] { typeof(string) });
+        MethodInfo load = typeof(Resources).GetMethod(nameof(Resources.Load), 0, new[] { typeof(string) });
         MethodInfo instantiate = AccessTools.Method(typeof(UnityEngine.Object), nameof(UnityEngine.Object.Instantiate), new[] { typeof(UnityEngine.Object), typeof(Vector3), typeof(Quaternion) });
         int loads = 0, instantiations = 0;
         foreach (CodeInstruction instruction in instructions)

@@ -661,7 +661,7 @@ internal static class VisceraeWorldgen
     private static void FindThroats(WorldGeneration world, int width, int height)
     {
         // One head per throat: without spacing the next column over is the same throat again.
-        int spared = int.MinValue;
+        int spared = -ThroatSpacing;
 
         for (int x = 2; x < width - 2; x++)
         {

@@ -257,7 +257,7 @@ namespace CUCoreLib.Registries
                         var cell = new Vector2Int(cx + UnityEngine.Random.Range(0, size), cy + UnityEngine.Random.Range(0, size));
                         if (clustered && Mathf.PerlinNoise(seed + cell.x * 0.08f, seed + cell.y * 0.08f) < 0.45f) continue;
                         if (!Surfaces.TrySeat(world, cell, def.Placement, out Vector2Int on, out Vector2 normal)) continue;
-                        if (def.PlaceCheck != null && !def.PlaceCheck(cell)) continue;
+                        if (def.PlaceCheck != null && !def.PlaceCheck(on)) continue;
                         Vector2 pos = world.BlockToWorldPos(cell) - normal * 0.5f + normal * def.SurfaceOffset;
                         if (normal == Vector2.zero) pos = world.BlockToWorldPos(cell);
                         float angle = normal == Vector2.zero ? 0f : Vector2.SignedAngle(Vector2.up, normal);

@@ -15,7 +15,7 @@ internal static class Prefabs
         "foliagebag container - cont=6", "slingbag container - wear=side@UpTorso cont=8", "bigpack container - wear=back@UpTorso cont=30",
         "brokenbag container - wear=back@UpTorso cont=10", "gravbag container - wear=hip@DownTorso cont=12", "materialpouch container - wear=waist@DownTorso cont=5",
         "legpouch container - wear=thigh@ThighF cont=4", "belt clothing - wear=belt@DownTorso cont=4", "traumarig clothing - wear=chest@UpTorso armor=3 cont=6",
-        "makeshifthelmet clothing - wear=head@Head armor=1", "bikehelmet clothing - wear=head@Head armor=2", "riothelmet clothing - wear=head@Head armor=4",
+        "dustmask clothing - wear=face@Head", "makeshifthelmet clothing - wear=head@Head armor=1", "bikehelmet clothing - wear=head@Head armor=2", "riothelmet clothing - wear=head@Head armor=4",
         "tacticalgloves clothing - wear=hands@DownArmF armor=1", "tacticalboots clothing - wear=feet@ShinF armor=1",
         "flimsyknife tool", "machete tool", "titaniummachete tool", "pickaxe tool", "titaniumpickaxe tool", "wrench tool", "titaniummultitool tool",
         "makeshiftdiggingtool tool", "firestarter utility", "minilaserdrill tool - battery", "plasmacutter tool - battery",

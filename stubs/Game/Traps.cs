@@ -57,7 +57,7 @@ public class SpikeStabberScript : MonoBehaviour
 
     public void OnTriggerEnter2D(Collider2D collision)
     {
-        if (collision && collision.GetComponentInParent<Body>()) CheckStab();
+        if (collision && (collision.GetComponentInParent<Body>() || collision.GetComponentInParent<SpiderHandler>())) CheckStab();
     }
 
     // Stabs along its up axis; each limb on the line is hit half the time.

@@ -195,7 +195,7 @@ public class WorldGeneration : MonoBehaviour
 
     IEnumerator GenerateWorld()
     {
-        Func<IEnumerator>[] steps = { WorldPreprocess, WorldGenerateTerrain, WorldCreateBackground, WorldPlaceEntities, WorldPlaceChip, WorldPlacePlayer, FinishWorldGeneration };
+        Func<IEnumerator>[] steps = { WorldPreprocess, WorldGenerateTerrain, WorldCreateBackground, WorldPlacePlayer, WorldPlaceEntities, WorldPlaceChip, FinishWorldGeneration };
         generatingWorld = true;
         for (int i = 0; i < steps.Length; i++)
         {

@@ -1,4 +1,5 @@
-// Stand-in for Unity's 2D physics: colliders and bodies hold what is set; queries answer from no colliders, nothing is simulated.
+// Stand-in for Unity's 2D physics: colliders and bodies hold what is set; queries test collider bounds, nothing is simulated.
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -11,21 +12,61 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public static Vector2 gravity { get; set; } = new Vector2(0f, -9.81f);
 
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => First(RaycastAll(origin, direction, distance, layerMask));
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => RaycastAll(origin, direction, float.PositiveInfinity, DefaultRaycastLayers);
         public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance) => RaycastAll(origin, direction, distance, DefaultRaycastLayers);
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance, int layerMask) => new RaycastHit2D[0];
-        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => 0;
-        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => default;
-        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => new RaycastHit2D[0];
-        public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) => 0;
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction, float distance, int layerMask) => Cast(origin, direction.normalized, distance, layerMask);
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Fill(RaycastAll(origin, direction, distance, layerMask), results);
+        public static RaycastHit2D Linecast(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => First(LinecastAll(start, end, layerMask));
+        public static RaycastHit2D[] LinecastAll(Vector2 start, Vector2 end, int layerMask = DefaultRaycastLayers) => Cast(start, (end - start).normalized, (end - start).magnitude, layerMask);
+        public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) => Fill(LinecastAll(start, end, layerMask), results);
         public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
-        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => null;
-        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => 0;
-        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => new Collider2D[0];
+        public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, 0f, layerMask).FirstOrDefault();
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Colliders(layerMask).Where(c => (c.ClosestPoint(point) - point).sqrMagnitude <= radius * radius).ToArray();
+        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => Fill(OverlapCircleAll(point, radius, layerMask), results);
+        public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Colliders(layerMask).Where(c => { Bounds b = c.bounds; return Mathf.Abs(b.center.x - point.x) <= b.extents.x + size.x * 0.5f && Mathf.Abs(b.center.y - point.y) <= b.extents.y + size.y * 0.5f; }).ToArray();
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true) { }
         public static void SyncTransforms() { }
+
+        // Queries test the axis-aligned bounds of the enabled colliders in the scene on the masked layers.
+        static Collider2D[] Colliders(int mask)
+        {
+            Collider2D.s_All.RemoveAll(c => c.m_Destroyed || c.m_GameObject == null || c.m_GameObject.m_Destroyed);
+            return Collider2D.s_All.Where(c => c.enabled && c.m_GameObject.activeInHierarchy && (mask & (1 << c.m_GameObject.layer)) != 0).ToArray();
+        }
+
+        static RaycastHit2D[] Cast(Vector2 origin, Vector2 dir, float distance, int mask)
+        {
+            var hits = new System.Collections.Generic.List<RaycastHit2D>();
+            foreach (Collider2D c in Colliders(mask))
+            {
+                Bounds b = c.bounds;
+                float near = 0f, far = distance;
+                Vector2 normal = -dir;
+                bool miss = false;
+                for (int axis = 0; axis < 2 && !miss; axis++)
+                {
+                    float o = origin[axis], d = dir[axis], min = b.min[axis], max = b.max[axis];
+                    if (Mathf.Abs(d) < 1e-6f) { miss = o < min || o > max; continue; }
+                    float t1 = (min - o) / d, t2 = (max - o) / d;
+                    if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
+                    if (t1 > near) { near = t1; normal = axis == 0 ? new Vector2(-Mathf.Sign(d), 0f) : new Vector2(0f, -Mathf.Sign(d)); }
+                    far = Mathf.Min(far, t2);
+                    miss = near > far;
+                }
+                if (!miss) hits.Add(new RaycastHit2D { collider = c, point = origin + dir * near, normal = normal, distance = near });
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        static RaycastHit2D First(RaycastHit2D[] hits) => hits.Length > 0 ? hits[0] : default;
+
+        static int Fill<T>(T[] found, T[] results)
+        {
+            int count = Mathf.Min(found.Length, results.Length);
+            System.Array.Copy(found, results, count);
+            return count;
+        }
     }
 
     public struct RaycastHit2D
@@ -58,6 +99,8 @@ namespace UnityEngine
 
     public class Collider2D : Behaviour
     {
+        internal static readonly System.Collections.Generic.List<Collider2D> s_All = new System.Collections.Generic.List<Collider2D>();
+        protected Collider2D() => s_All.Add(this);
         public bool isTrigger { get; set; }
         public Vector2 offset { get; set; }
         public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
