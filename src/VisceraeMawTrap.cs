@@ -225,7 +225,7 @@ namespace NewDescents
                 Recover(false);
                 return;
             }
-            {}//tendril.Cast(this, lastSeen);
+            tendril.Cast(this, lastSeen);
         }
 
         // Called by the tendril when the cast ends

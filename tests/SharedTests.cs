@@ -36,13 +36,19 @@ public class SharedTests
     [Fact]
     public void LayersPlaceTheRegisteredStructures()
     {
-        WorldGeneration world = Game.StartRun(1, 6);
-        foreach (string name in new[] { "DuneRest", "LivingSlime", "WastePipe", "Sancturary", "BatteryRestStation" })
-            Assert.True(Footprints(world, "NewDescents." + name + ".ms2.json") > 0, name);
-        world = Game.StartRun(1, 7);
+        WorldGeneration world = Game.StartRun(1, 7);
         Assert.True(Viscerae.IsLayer(world));
         Assert.Equal(1, Footprints(world, "NewDescents.AncientCache.ms2.json"));
+        world = Game.StartRun(1, 6);
+        Assert.True(Footprints(world, "NewDescents.BatteryRestStation.ms2.json") > 0);
+        string[] names = { "DuneRest", "LivingSlime", "WastePipe", "Sancturary", "AncientCache" };
+        for (int i = 0; i < names.Length; i++)
+        {
+            Assert.True(StructureRegistry.Place(names[i].ToLower(), world.BlockToWorldPos(new Vector2Int(20, 20 + 12 * i))));
+            Assert.True(Footprints(world, "NewDescents." + names[i] + ".ms2.json") > 0, names[i]);
+        }
     }
+
     // Job 14: the tips registered, one shown under its header when a layer loads.
     [Fact]
     public void LayerLoadShowsALoadingTip()

@@ -82,6 +82,7 @@ public class ToxicTests
         Game.Frames(1);
         Assert.Equal(Color.white, pass.GetColor("_DropletColor"));
     }
+    // Rules: ToxicTilemap cuts sheets by strip row and cell, empty when the sheet cannot give them all.
     [Fact]
     public void TilemapCutsSheetRowsAndCells()
     {
@@ -113,6 +114,7 @@ public class ToxicTests
         return Sprite.Create(t, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f), 8f);
     }
 
+    // Rules: ToxicTilemap Trim bounds, Repivot in place, Stack centring, order, blending and null on bad input.
     [Fact]
     public void TilemapTrimsRepivotsAndStacks()
     {

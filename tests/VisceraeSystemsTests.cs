@@ -22,6 +22,11 @@ public class VisceraeSystemsTests
                 if (Viscerae.IsPus(world.GetBlock(new Vector2Int(x, y)))) world.SetBlock(new Vector2Int(x, y), 0);
                 FluidManager.main.SetLiquid(x, y, 0);
             }
+        foreach (BuildingEntity b in UnityEngine.Object.FindObjectsOfType<BuildingEntity>())
+            if (b.GetComponent<VisceraeEyeLatch>() || b.GetComponent<VisceraeFlyer>() || Vector2.Distance(b.transform.position, body.transform.position) < 20f) UnityEngine.Object.Destroy(b.gameObject);
+        foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
+            if (item.transform.parent == null && Vector2.Distance(item.transform.position, body.transform.position) < 20f) UnityEngine.Object.Destroy(item.gameObject);
+        Game.Frames(1);
         body.GetStatus<VisceraeIchorBurnStatus>().Exposure = body.GetStatus<VisceraeDigestionStatus>().Exposure = 0f;
         body.GetStatus<VisceraeParasiteStatus>().Amount = body.GetStatus<VisceraeAssimilationStatus>().Progress = 0f;
         return body;
