@@ -39,10 +39,11 @@ public static class Game
     public static void Set(string id, bool value) => Settings.Get<SettingBool>(id).SetValue(value);
 
     /// <summary>A new run from the menu with the given routing (0 Auto, 1 Insert, 2 Choose), started at the
-    /// debug start layer's choice (0 Off, 6 Toxic Caverns, 7 Viscerae, ...).</summary>
-    public static WorldGeneration StartRun(int routing = 1, int startLayer = 0)
+    /// debug start layer's choice (0 Off, 6 Toxic Caverns, 7 Viscerae, ...); the seed makes its worlds the same every time.</summary>
+    public static WorldGeneration StartRun(int routing = 1, int startLayer = 0, int seed = 1)
     {
         Load();
+        UnityEngine.Random.InitState(seed);
         Set(LayerRouting.SettingId, routing);
         Set(DebugStartLayer.LayerId, startLayer);
         Set(DebugStartLayer.ReplaceMenuStartId, startLayer != 0);
