@@ -23,7 +23,7 @@ public class VisceraeDevicesTests
                 FluidManager.main.SetLiquid(x, y, 0);
             }
         foreach (BuildingEntity b in UnityEngine.Object.FindObjectsOfType<BuildingEntity>())
-            if (b.GetComponent<VisceraeEyeLatch>() || b.GetComponent<VisceraeFlyer>() || Vector2.Distance(b.transform.position, body.transform.position) < 20f) UnityEngine.Object.Destroy(b.gameObject);
+            if (b.GetComponent<VisceraeEyeLatch>() || b.GetComponent<VisceraeFlyer>() || b.GetComponent<VisceraeLaserTrapBehaviour>() || Vector2.Distance(b.transform.position, body.transform.position) < 20f) UnityEngine.Object.Destroy(b.gameObject);
         foreach (Item item in UnityEngine.Object.FindObjectsOfType<Item>())
             if (item.transform.parent == null && Vector2.Distance(item.transform.position, body.transform.position) < 20f) UnityEngine.Object.Destroy(item.gameObject);
         Game.Frames(1);

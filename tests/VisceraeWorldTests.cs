@@ -77,6 +77,8 @@ public class VisceraeWorldTests
         Assert.Contains(Enumerable.Range(0, (int)world.width), x => Enumerable.Range(0, (int)world.height)
             .Any(y => backdrop.HasTile(new Vector3Int(x - (int)world.halfWidth, y - (int)world.halfHeight, 0))));
         Assert.True(Count("bloodvine") > 0 && Count("galltree") > 0 && Count("clawnest") + Count("bilebladder") > 0);
+        Assert.True(Count("lasertrap") > 0 && Count("maw") > 0, "traps placed on the terrain");
+        Assert.All(Object.FindObjectsOfType<BuildingEntity>().Where(b => b.id == "lasertrap"), b => Assert.NotEqual(0, world.GetBlock(b.blockPlacedOn)));
         Assert.Contains(Object.FindObjectsOfType<VisceraeEyeLatch>(), eye => eye.gameObject.activeInHierarchy);
         Assert.Contains(Object.FindObjectsOfType<Item>(), item => item.id == "ancientmatter");
 

@@ -160,6 +160,7 @@ public class WorldGeneration : MonoBehaviour
                 if (ground >= 0) chunk.layer = ground;
                 chunks[x, y] = chunk.AddComponent<Tilemap>();
                 chunk.AddComponent<TilemapRenderer>();
+                chunk.AddComponent<TilemapCollider2D>();
                 ChunkUpdated[x, y] = new UnityEvent();
             }
         var background = new GameObject("Background");

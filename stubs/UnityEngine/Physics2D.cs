@@ -22,41 +22,49 @@ namespace UnityEngine
         public static int LinecastNonAlloc(Vector2 start, Vector2 end, RaycastHit2D[] results, int layerMask = DefaultRaycastLayers) => Fill(LinecastAll(start, end, layerMask), results);
         public static RaycastHit2D BoxCast(Vector2 origin, Vector2 size, float angle, Vector2 direction, float distance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => default;
         public static Collider2D OverlapPoint(Vector2 point, int layerMask = DefaultRaycastLayers) => OverlapCircleAll(point, 0f, layerMask).FirstOrDefault();
-        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Colliders(layerMask).Where(c => (c.ClosestPoint(point) - point).sqrMagnitude <= radius * radius).ToArray();
+        public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = DefaultRaycastLayers) => Colliders(layerMask).Where(c => c.Overlaps(point, radius)).ToArray();
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask = DefaultRaycastLayers) => Fill(OverlapCircleAll(point, radius, layerMask), results);
         public static Collider2D[] OverlapBoxAll(Vector2 point, Vector2 size, float angle, int layerMask = DefaultRaycastLayers) => Colliders(layerMask).Where(c => { Bounds b = c.bounds; return Mathf.Abs(b.center.x - point.x) <= b.extents.x + size.x * 0.5f && Mathf.Abs(b.center.y - point.y) <= b.extents.y + size.y * 0.5f; }).ToArray();
         public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore = true) { }
         public static void SyncTransforms() { }
 
         // Queries test the axis-aligned bounds of the enabled colliders in the scene on the masked layers.
+        static int prunedFrame = -1;
         static Collider2D[] Colliders(int mask)
         {
-            Collider2D.s_All.RemoveAll(c => c.m_Destroyed || c.m_GameObject == null || c.m_GameObject.m_Destroyed);
-            return Collider2D.s_All.Where(c => c.enabled && c.m_GameObject.activeInHierarchy && (mask & (1 << c.m_GameObject.layer)) != 0).ToArray();
+            if (prunedFrame != Time.frameCount)
+            {
+                prunedFrame = Time.frameCount;
+                Collider2D.s_All.RemoveAll(c => c.m_Destroyed || c.m_GameObject == null || c.m_GameObject.m_Destroyed);
+            }
+            return Collider2D.s_All.Where(c => !c.m_Destroyed && c.enabled && (mask & (1 << c.m_GameObject.layer)) != 0 && c.m_GameObject.activeInHierarchy).ToArray();
         }
 
         static RaycastHit2D[] Cast(Vector2 origin, Vector2 dir, float distance, int mask)
         {
             var hits = new System.Collections.Generic.List<RaycastHit2D>();
             foreach (Collider2D c in Colliders(mask))
-            {
-                Bounds b = c.bounds;
-                float near = 0f, far = distance;
-                Vector2 normal = -dir;
-                bool miss = false;
-                for (int axis = 0; axis < 2 && !miss; axis++)
-                {
-                    float o = origin[axis], d = dir[axis], min = b.min[axis], max = b.max[axis];
-                    if (Mathf.Abs(d) < 1e-6f) { miss = o < min || o > max; continue; }
-                    float t1 = (min - o) / d, t2 = (max - o) / d;
-                    if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
-                    if (t1 > near) { near = t1; normal = axis == 0 ? new Vector2(-Mathf.Sign(d), 0f) : new Vector2(0f, -Mathf.Sign(d)); }
-                    far = Mathf.Min(far, t2);
-                    miss = near > far;
-                }
-                if (!miss) hits.Add(new RaycastHit2D { collider = c, point = origin + dir * near, normal = normal, distance = near });
-            }
+                if (c.Hit(origin, dir, distance, out float near, out Vector2 normal))
+                    hits.Add(new RaycastHit2D { collider = c, point = origin + dir * near, normal = normal, distance = near });
             return hits.OrderBy(h => h.distance).ToArray();
+        }
+
+        // Where a ray enters an axis-aligned box, within distance: its distance there and the face's normal.
+        internal static bool HitBox(Bounds b, Vector2 origin, Vector2 dir, float distance, out float near, out float far, out Vector2 normal)
+        {
+            near = 0f; far = distance;
+            normal = -dir;
+            for (int axis = 0; axis < 2; axis++)
+            {
+                float o = origin[axis], d = dir[axis], min = b.min[axis], max = b.max[axis];
+                if (Mathf.Abs(d) < 1e-6f) { if (o < min || o > max) return false; continue; }
+                float t1 = (min - o) / d, t2 = (max - o) / d;
+                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
+                if (t1 > near) { near = t1; normal = axis == 0 ? new Vector2(-Mathf.Sign(d), 0f) : new Vector2(0f, -Mathf.Sign(d)); }
+                far = Mathf.Min(far, t2);
+                if (near > far) return false;
+            }
+            return true;
         }
 
         static RaycastHit2D First(RaycastHit2D[] hits) => hits.Length > 0 ? hits[0] : default;
@@ -111,6 +119,10 @@ namespace UnityEngine
             Bounds b = bounds;
             return new Vector2(Mathf.Clamp(position.x, b.min.x, b.max.x), Mathf.Clamp(position.y, b.min.y, b.max.y));
         }
+        // The shape tests behind the queries: a collider is its bounds unless it says otherwise.
+        internal virtual bool Hit(Vector2 origin, Vector2 dir, float distance, out float near, out Vector2 normal) =>
+            Physics2D.HitBox(bounds, origin, dir, distance, out near, out _, out normal);
+        internal virtual bool Overlaps(Vector2 point, float radius) => (ClosestPoint(point) - point).sqrMagnitude <= radius * radius;
     }
 
     public class BoxCollider2D : Collider2D
