@@ -517,7 +517,5 @@ namespace CUCoreLib.Registries
 
         public static void RegisterGlobalProvider(string key, ICustomSaveProvider provider) => Providers[key] = provider;
 
-        // Data of the world the save was made in, restored only into that world (see SaveCoordinator.ApplyWorldProviders).
-        public static void RegisterWorldProvider(string key, ICustomSaveProvider provider) => WorldProviders[key] = provider;
     }
 }
