@@ -516,6 +516,8 @@ namespace CUCoreLib.Registries
         internal static readonly Dictionary<string, ICustomSaveProvider> WorldProviders = new Dictionary<string, ICustomSaveProvider>();
 
         public static void RegisterGlobalProvider(string key, ICustomSaveProvider provider) => Providers[key] = provider;
+        // Data of the world the save was made in, restored only into that world (see SaveCoordinator.ApplyWorldProviders).
+        public static void RegisterWorldProvider(string key, ICustomSaveProvider provider) => WorldProviders[key] = provider;
 
     }
 }
