@@ -399,7 +399,7 @@ namespace NewDescents {
             // Vanilla layers pick their banner by depth. Every biome other than Vanilla and Toxic
             // gets the Viscerae banner.
             var asset = location.Biome switch {
-                LayerRouting.Biome.Vanilla  => string.Format(VanillaBannerFormat, location.Depth),
+                LayerRouting.Biome.Vanilla => string.Format(VanillaBannerFormat, location.Depth),
                 LayerRouting.Biome.Toxic => ToxicBanner,
                 _                        => VisceraeBanner,
             };

@@ -71,8 +71,6 @@ namespace CUCoreLib
         UnityEvent chunkUpdated;
         UnityAction checkSeating;
 
-        public CustomBuildingEntityDefinition Definition => BuildingEntityRegistry.TryGetDefinition(Id, out var def) ? def : null;
-
         private void Start()
         {
             WorldGeneration world = WorldGeneration.world;

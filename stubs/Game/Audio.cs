@@ -50,15 +50,6 @@ public class MusicManager : MonoBehaviour
 
     public void StopSong() => song.Stop();
 
-    public void PlayDrone(int index)
-    {
-        if (index < 0 || index >= drones.Length || droneClips[index] == null) return;
-        if (drones[index] == null) drones[index] = gameObject.AddComponent<AudioSource>();
-        drones[index].clip = droneClips[index];
-        drones[index].loop = true;
-        drones[index].Play();
-    }
-
     public void StopDrone(int index)
     {
         if (index >= 0 && index < drones.Length && drones[index] != null) drones[index].Stop();

@@ -19,15 +19,12 @@ public class FastNoiseLite
 
     public FastNoiseLite(int seed = 1337) { this.seed = seed; }
 
-    public void SetSeed(int value) => seed = value;
     public void SetFrequency(float value) => frequency = value;
     public void SetNoiseType(NoiseType value) => noiseType = value;
     public void SetFractalType(FractalType value) => fractalType = value;
     public void SetFractalOctaves(int value) => octaves = Math.Max(1, value);
     public void SetFractalGain(float value) => gain = value;
-    public void SetFractalLacunarity(float value) => lacunarity = value;
     public void SetFractalWeightedStrength(float value) => weightedStrength = value;
-    public void SetFractalPingPongStrength(float value) => pingPongStrength = value;
     public void SetCellularDistanceFunction(CellularDistanceFunction value) => distance = value;
     public void SetDomainWarpType(DomainWarpType value) => warpType = value;
     public void SetDomainWarpAmp(float value) => warpAmp = value;

@@ -37,7 +37,6 @@ namespace UnityEngine.Tilemaps
         public TileBase GetTile(Vector3Int position) => tiles.TryGetValue(position, out TileBase t) && t != null ? t : null;
         public bool HasTile(Vector3Int position) => GetTile(position) != null;
         public void SetTransformMatrix(Vector3Int position, Matrix4x4 transform) { if (tiles.ContainsKey(position)) matrices[position] = transform; }
-        public Matrix4x4 GetTransformMatrix(Vector3Int position) => matrices.TryGetValue(position, out Matrix4x4 m) ? m : Matrix4x4.identity;
         public void ClearAllTiles() { version++; tiles.Clear(); matrices.Clear(); }
     }
 

@@ -91,7 +91,6 @@ namespace UnityEngine.UI
         readonly List<Color32> colors = new List<Color32>();
         readonly List<Vector4> uvs = new List<Vector4>();
         readonly List<int> indices = new List<int>();
-        public int currentVertCount => positions.Count;
         public void Clear() { positions.Clear(); colors.Clear(); uvs.Clear(); indices.Clear(); }
         public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { positions.Add(position); colors.Add(color); uvs.Add(uv0); }
         public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }

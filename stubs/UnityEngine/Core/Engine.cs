@@ -1,7 +1,6 @@
 // Stand-in for Unity's player loop (EngineLoop, the only non-Unity member), Time, Debug, Input, LayerMask.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 namespace UnityEngine
 {
@@ -46,7 +45,6 @@ namespace UnityEngine
         internal static float s_Time, s_Delta, s_UnscaledTime, s_UnscaledDelta;
         internal static int s_FrameCount;
         internal static bool s_InFixed;
-        static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         public static float time => s_InFixed ? fixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => s_UnscaledTime;
@@ -56,7 +54,6 @@ namespace UnityEngine
         internal static float fixedTime;
         internal const float maximumDeltaTime = 1f / 3f;
         public static int frameCount => s_FrameCount;
-        public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
     }
 
     public static class Debug
