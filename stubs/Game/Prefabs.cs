@@ -65,11 +65,12 @@ internal static class Prefabs
 
         foreach (string id in new[] { "spikestabber", "sidestabber", "sidestabberflip" }) Building(id, 50f, false, typeof(SpikeStabberScript));
         Building("beartrap", 30f, false, typeof(BearTrap)).GetComponent<BoxCollider2D>().isTrigger = true;
+        Building("caveticks", 20f, false, typeof(CaveTickSpawner)).GetComponent<BoxCollider2D>().isTrigger = true;
         Building("coil", 50f, false, typeof(CoilScript));
         Building("turret", 60f, false, typeof(TurretScript));
         Building("sawblade", 80f, false, typeof(SawbladeScript));
         Building("skullcrusher", 100f, false, typeof(Rigidbody2D), typeof(DamagingCrate));
-        foreach (string id in new[] { "gunmine", "jumppad", "grabberplant", "wallbiter", "corpse", "animalcorpse", "foodbox", "hydreed", "wallflower",
+        foreach (string id in new[] { "lifepod", "gunmine", "jumppad", "grabberplant", "wallbiter", "corpse", "animalcorpse", "foodbox", "hydreed", "wallflower",
             "stoneplant", "ceilingrye", "geotree", "browncap", "leadbush", "pop", "bananaplant", "geyser", "heatfern", "frigiant", "spaceheater", "icestalagmite" })
             Building(id, 20f, false);
         foreach (string id in new[] { "glowplant", "glowshroom" })
