@@ -615,6 +615,11 @@ namespace NewDescents
                 drones = (AudioClip[])world.backgroundDrones.Clone();
                 profiles = (UnityEngine.Rendering.VolumeProfile[])world.biomeProfiles.Clone();
                 loadingImages = layerImages == null ? null : (Sprite[])layerImages.Clone();
+                // The grain array is static and outlives a world: the slots a custom layer wrote
+                // go back to vanilla before the new snapshot is taken.
+                if (noise != null && profileNoise != null)
+                    foreach (int edition in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
+                        noise[edition] = profileNoise[edition];
                 profileNoise = noise == null ? null : (float[])noise.Clone();
                 if (noise == null) Plugin.Logger.LogError("WorldGeneration.biomeProfileNoise is gone; a custom layer keeps the film grain of the vanilla layer it replaced.");
             }

@@ -64,7 +64,7 @@ namespace NewDescents
         private static void OnAssimilation(JToken payload)
         {
             // A missing or null amount becomes 0 and is ignored.
-            float amount = payload?["amount"]?.Value<float>() ?? 0f;
+            float amount = payload?["amount"]?.Value<float?>() ?? 0f;
             if (amount <= 0f) return;
             VisceraeAssimilation.ApplySharedProgress(amount / PlayerCount());
         }

@@ -24,32 +24,49 @@ namespace NewDescents
             status.Amount = Mathf.Max(0f, status.Amount - amount * (ReductionPer100Ml / 100f));
         }
 
+        /// <summary>
+        /// Only the first stack entry decides the liquid. It is read before the call, because a
+        /// dose that empties the container removes that entry.
+        /// </summary>
+        private static string FirstLiquid(WaterContainerItem container)
+        {
+            if (container?.stack == null || container.stack.Count == 0)
+            {
+                return null;
+            }
+            return container.stack[0].liquidId;
+        }
+
+        [HarmonyPatch(typeof(WaterContainerItem), nameof(WaterContainerItem.Drink))]
+        [HarmonyPrefix]
+        private static void DrinkPrefix(WaterContainerItem __instance, out string __state)
+        {
+            __state = FirstLiquid(__instance);
+        }
+
         [HarmonyPatch(typeof(WaterContainerItem), nameof(WaterContainerItem.Drink))]
         [HarmonyPostfix]
-        private static void DrinkPostfix(WaterContainerItem __instance, Body body, float amount)
+        private static void DrinkPostfix(Body body, float amount, string __state)
         {
-            if (__instance?.stack == null || body == null || __instance.stack.Count == 0)
-            {
-                return;
-            }
-            // Only the first stack entry decides the liquid.
-            if (__instance.stack[0].liquidId == "antibiotics")
+            if (__state == "antibiotics")
             {
                 ReduceParasites(body, amount);
             }
         }
 
         [HarmonyPatch(typeof(WaterContainerItem), nameof(WaterContainerItem.Inject))]
-        [HarmonyPostfix]
-        private static void InjectPostfix(WaterContainerItem __instance, Limb limb, float amount)
+        [HarmonyPrefix]
+        private static void InjectPrefix(WaterContainerItem __instance, out string __state)
         {
-            if (__instance?.stack == null || limb?.body == null || __instance.stack.Count == 0)
-            {
-                return;
-            }
-            string liquid = __instance.stack[0].liquidId;
+            __state = FirstLiquid(__instance);
+        }
+
+        [HarmonyPatch(typeof(WaterContainerItem), nameof(WaterContainerItem.Inject))]
+        [HarmonyPostfix]
+        private static void InjectPostfix(Limb limb, float amount, string __state)
+        {
             // These two liquids count only when injected, and antibiotics only when drunk.
-            if (liquid == "ceftriaxone" || liquid == "antiserum")
+            if (limb?.body != null && (__state == "ceftriaxone" || __state == "antiserum"))
             {
                 ReduceParasites(limb.body, amount);
             }

@@ -208,6 +208,10 @@ internal static class VisceraeWorldgen
 
     private static void LogCensus()
     {
+        Plugin.Logger.LogInfo($"Viscerae census: {Count<VisceraeEyeLatch>()} atropus eye(s), {Count<VisceraeFlyer>()} fublackbat(s), "
+            + $"{Count<VisceraeClawTrapBehaviour>()} claw nest(s), {Count<VisceraeBileBladderBehaviour>()} bile bladder(s), "
+            + $"{Count<VisceraeMawBehaviour>()} mawflower(s), {Count<VisceraeEyestalkBehaviour>()} eyestalk(s), "
+            + $"{Count<VisceraeLaserTrapBehaviour>()} laser trap(s), {Count<VisceraeMawTrap>()} maw(s).");
     }
 
     private static int Count<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectsOfType<T>().Length;

@@ -77,6 +77,10 @@ public class RoutingTests
         Assert.Same(world.biomeProfiles[6], world.biomeProfiles[5]);
         Assert.Equal(grain[6], grain[5]);
         Assert.NotNull(images[5]);
+        // The grain outlives a run left on Toxic Caverns: the next run still sees the vanilla value.
+        Game.StartRun(routing: 1, startLayer: 6);
+        Game.StartRun(routing: 1, startLayer: 5);
+        Assert.Equal(0.25f, grain[4]);
     }
 
     // Job 7: save and exit before a custom stop keeps the route; loading the run brings the custom layer.
@@ -112,6 +116,8 @@ public class RoutingTests
         var meter = Game.Player.GetStatus<VisceraeAssimilationStatus>();
         float before = meter.Progress;
         MultiplayerApi.Receive(MultiplayerCompat.AssimilationChannel, new JObject { ["amount"] = 3f });
+        Assert.Equal(before + 3f, meter.Progress, 3);
+        MultiplayerApi.Receive(MultiplayerCompat.AssimilationChannel, new JObject { ["amount"] = JValue.CreateNull() });
         Assert.Equal(before + 3f, meter.Progress, 3);
     }
 

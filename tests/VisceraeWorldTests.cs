@@ -46,8 +46,10 @@ public class VisceraeWorldTests
     [Fact] // Job 31: Viscerae terrain and content generated at its stop, then the player placed
     public void VisceraeLayerIsGeneratedWithItsContent()
     {
-        WorldGeneration world = Game.StartRun(1, 7);
+        WorldGeneration world = null;
+        string log = Game.Capture(() => world = Game.StartRun(1, 7));
         Assert.Equal("Viscerae", world.biomeTitles[world.biomeDepth]);
+        Assert.Matches(@"Viscerae census: [1-9]\d* atropus eye\(s\), .* [1-9]\d* laser trap\(s\), [1-9]\d* maw\(s\)\.", log);
         var blocks = new System.Collections.Generic.Dictionary<string, int>();
         for (int x = 0; x < world.width; x++)
             for (int y = 0; y < world.height; y++)
