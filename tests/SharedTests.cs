@@ -40,13 +40,8 @@ public class SharedTests
         Assert.True(Viscerae.IsLayer(world));
         Assert.Equal(1, Footprints(world, "NewDescents.AncientCache.ms2.json"));
         world = Game.StartRun(1, 6);
-        Assert.True(Footprints(world, "NewDescents.BatteryRestStation.ms2.json") > 0);
-        string[] names = { "DuneRest", "LivingSlime", "WastePipe", "Sancturary", "AncientCache" };
-        for (int i = 0; i < names.Length; i++)
-        {
-            Assert.True(StructureRegistry.Place(names[i].ToLower(), world.BlockToWorldPos(new Vector2Int(20, 20 + 12 * i))));
-            Assert.True(Footprints(world, "NewDescents." + names[i] + ".ms2.json") > 0, names[i]);
-        }
+        foreach (string name in new[] { "DuneRest", "LivingSlime", "WastePipe", "Sancturary", "BatteryRestStation" })
+            Assert.True(Footprints(world, "NewDescents." + name + ".ms2.json") > 0, name);
     }
 
     // Job 14: the tips registered, one shown under its header when a layer loads.
@@ -184,6 +179,8 @@ public class SharedTests
 }
 }
 
+// Stand-in for the QoL plug-in, present for the compatibility test: the members the plug-in reaches by
+// name, plain, with its layer-art table kept so the test can read what was registered.
 namespace QoL_Unknown
 {
     [BepInEx.BepInPlugin("org.bepinex.plugins.qol_unknown", "QoL", "1.0.0")]
@@ -198,6 +195,7 @@ namespace QoL_Unknown
     public static class MultiplayerSaveBundle { public static Metadata BuildBaseMetadata() => new Metadata(); }
 }
 
+// Stand-in for the Custom_Structures plug-in: the spawn-count normalisers the plug-in patches, answering five slots.
 namespace Custom_Structures
 {
     [BepInEx.BepInPlugin("com.valnora.morestructures", "Custom_Structures", "1.0.0")]
@@ -206,6 +204,7 @@ namespace Custom_Structures
     public static class CommunityStructureMetadataParser { public static int[] NormalizeSpawnCounts(int[] counts) => new int[5]; }
 }
 
+// Stand-in for the KrokMP multiplayer plug-in: the rope tracker whose client-side rope the plug-in patches.
 namespace KrokoshaCasualtiesMP
 {
     [BepInEx.BepInPlugin("CasualtiesMP", "KrokMP", "1.0.0")]
@@ -216,6 +215,7 @@ namespace KrokoshaCasualtiesMP
     }
 }
 
+// Stand-in for the WMITF plug-in: the attribution call the plug-in makes, recorded by building id.
 namespace Wmitf
 {
     [BepInEx.BepInPlugin("com.valnora.whatmodisthisfrom", "WMITF", "1.0.1")]

@@ -11,7 +11,7 @@ namespace NewDescents.Tests;
 
 public class StartTests
 {
-    // Job 1: Awake fills every registry and reaches its last lines; Start runs quietly; LateUpdate culls vine lights.
+    // Job 1: Awake reaches its last lines with the locales and structures registered (the content tests check the rest); Start runs quietly; LateUpdate culls vine lights.
     [Fact]
     public void AwakeReachesItsLastLines()
     {
@@ -19,19 +19,9 @@ public class StartTests
         Assert.Contains("Ad astra per aspera.", Game.StartLog);
         Assert.Contains("Here be dragons~", Game.StartLog);
         Assert.DoesNotContain("Warning", Game.StartLog);
-        Assert.True(ItemRegistry.TryGetItemInfo("pulsecore", out _) && ItemRegistry.TryGetItemInfo("polishedplate", out _));
-        Assert.True(BuildingEntityRegistry.IsRegistered("gringlevine") && BuildingEntityRegistry.IsRegistered("bilebladder"));
-        Assert.True(TileRegistry.TryGetIndex("toxicstonem0v0", out _) && TileRegistry.TryGetIndex("rottedfleshm0v0", out _));
-        foreach (string liquid in new[] { "toxicacid", "homeopathicantivenom", "bilefluid", "venousblood" })
-            Assert.True(global::Liquids.Registry.ContainsKey(liquid), liquid);
-        Assert.True(LiquidTileRegistry.TryGetWorldByte("toxicacid", out _) && LiquidTileRegistry.TryGetWorldByte("bilefluid", out _));
-        Assert.Contains(Recipes.recipes, r => r.result?.id == "polishedplate");
-        Assert.Contains(Recipes.recipes, r => r.result?.id == "biochem");
         Assert.Equal("Toxic Caverns", LocaleRegistry.Get("customlayertitle6", null));
         Assert.NotNull(LocaleRegistry.Get("didyouknow_header", null));
         Assert.NotNull(LocaleRegistry.Get("layerrouteselected", null));
-        foreach (string id in new[] { LayerRouting.SettingId, EffectsQuality.SettingId, VisceraeHeartbeat.SettingId, DebugStartLayer.LayerId, DebugStartLayer.CharacterId })
-            Assert.NotNull(Settings.Get<Setting>(id));
         foreach (string id in new[] { "dunerest", "livingslime", "wastepipe", "sancturary", "batteryreststation", "ancientcache" })
             Assert.True(StructureRegistry.TrySetSpawnCounts(id, new int[5]), id);
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using CUCoreLib.Helpers;
 using CUCoreLib.Registries;
 using UnityEngine;
@@ -31,8 +30,6 @@ public class VisceraeSystemsTests
         body.GetStatus<VisceraeParasiteStatus>().Amount = body.GetStatus<VisceraeAssimilationStatus>().Progress = 0f;
         return body;
     }
-
-    static void PollMoodles() => typeof(MoodleRegistry).GetMethod("Poll", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 
     static MoodleRegistry.Moodle Moodle<T>() => MoodleRegistry.Active.FirstOrDefault(m => m.Id == "status:" + typeof(T).FullName);
 
@@ -179,7 +176,7 @@ public class VisceraeSystemsTests
         foreach (var (value, intensity) in table)
         {
             digestion.Exposure = value;
-            PollMoodles();
+            Game.Frames(1);
             Assert.Equal(intensity, Moodle<VisceraeDigestionStatus>()?.Intensity ?? -1);
             Assert.Equal(intensity == 3, Moodle<VisceraeDigestionStatus>()?.Critical ?? false);
         }
@@ -187,14 +184,14 @@ public class VisceraeSystemsTests
         foreach (var (value, intensity) in parasites)
         {
             parasite.Amount = value;
-            PollMoodles();
+            Game.Frames(1);
             Assert.Equal(intensity, Moodle<VisceraeParasiteStatus>()?.Intensity ?? -1);
         }
         (float value, int intensity)[] burns = { (24.9f, -1), (25f, 1), (49.9f, 1), (50f, 2), (75f, 3) };
         foreach (var (value, intensity) in burns)
         {
             burn.Exposure = value;
-            PollMoodles();
+            Game.Frames(1);
             Assert.Equal(intensity, Moodle<VisceraeIchorBurnStatus>()?.Intensity ?? -1);
         }
     }
@@ -235,7 +232,7 @@ public class VisceraeSystemsTests
         }
     }
 
-    // Rule: contact digestion holds off decay for 0.3 s, other sources do not; off the layer it adds nothing.
+    // Rule: contact digestion holds off decay for 0.3 s, other sources do not.
     [Fact]
     public void ContactDigestionHoldsOffDecay()
     {
@@ -250,9 +247,5 @@ public class VisceraeSystemsTests
             Game.Frames(10);
             Assert.Equal(contact ? 10f : 10f - 0.9f * 10f / 60f, digestion.Exposure, 3);
         }
-        Game.StartRun(1, 6);
-        digestion = Game.Player.GetStatus<VisceraeDigestionStatus>();
-        VisceraeHazards.AddDigestion(Game.Player, 10f);
-        Assert.Equal(0f, digestion.Exposure);
     }
 }

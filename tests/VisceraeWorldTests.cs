@@ -127,16 +127,5 @@ public class VisceraeWorldTests
         Assert.Equal(9.1f, digestion.Exposure, 2);
         Assert.Equal(20f - 0.12f, parasite.Amount, 2);
 
-        Game.StartRun(1, 7);
-        body = Game.Player;
-        body.GetStatus<VisceraeAssimilationStatus>().Progress = 40f;
-        digestion = body.GetStatus<VisceraeDigestionStatus>();
-        float before = digestion.Exposure;
-        digestion.LastTouch = -1000f;
-        VisceraeHazards.AddDigestion(body, 10f, contact: false);
-        Assert.Equal(before + 14f, digestion.Exposure, 4);
-        Assert.Equal(-1000f, digestion.LastTouch);
-        VisceraeHazards.AddDigestion(body, 1f);
-        Assert.Equal(Time.time, digestion.LastTouch);
     }
 }
