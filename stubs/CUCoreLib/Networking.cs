@@ -77,39 +77,17 @@ namespace CUCoreLib.ContentReload
 {
     public static class ContentReloadManager
     {
-        static string current;
-        static readonly HashSet<string> autoRefresh = new HashSet<string>();
-        static readonly Dictionary<string, Dictionary<string, Action>> registered = new Dictionary<string, Dictionary<string, Action>>();
+        static readonly HashSet<string> hotReload = new HashSet<string>(), autoRefresh = new HashSet<string>();
 
-        // Content registered from now on is kept under this GUID, so Reload can run it again.
-        public static void EnableHotReload(string guid)
-        {
-            current = guid;
-            if (!registered.ContainsKey(guid)) registered[guid] = new Dictionary<string, Action>();
-        }
+        public static void EnableHotReload(string guid) => hotReload.Add(guid);
 
+        // Returns whether the mod is registered for hot reload.
         public static bool ConfigureAutoHotRefresh(string guid, bool enabled, out bool wasEnabled)
         {
             wasEnabled = autoRefresh.Contains(guid);
             if (enabled) autoRefresh.Add(guid);
             else autoRefresh.Remove(guid);
-            return registered.ContainsKey(guid);
-        }
-
-        internal static void Record(string key, Action register)
-        {
-            if (current != null) registered[current][key] = register;
-        }
-
-        // Registers again everything registered under the GUID; returns how many.
-        public static int Reload(string guid)
-        {
-            if (!registered.TryGetValue(guid, out var entries)) return 0;
-            string previous = current;
-            current = null;
-            try { foreach (Action register in entries.Values.ToList()) register(); }
-            finally { current = previous; }
-            return entries.Count;
+            return hotReload.Contains(guid);
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using CUCoreLib.ContentReload;
 using CUCoreLib.Data;
 using CUCoreLib.Helpers;
 using CUCoreLib.Placement;
@@ -100,7 +99,6 @@ namespace CUCoreLib.Registries
                 if (!ItemLootPool.pool.TryGetValue(pool, out var ids)) ItemLootPool.pool[pool] = ids = new List<string>();
                 if (!ids.Contains(id)) ids.Add(id);
             }
-            ContentReloadManager.Record("item:" + id, () => Register(id, info, icon));
         }
 
         public static bool TryGetItemInfo(string id, out CustomItemInfo info) => Items.TryGetValue(id ?? "", out info);
@@ -202,7 +200,6 @@ namespace CUCoreLib.Registries
             def.ConfigurePrefab?.Invoke(go);
             LocaleRegistry.Register("building", id, def.Name);
             LocaleRegistry.Register("building", id + "dsc", def.Description);
-            ContentReloadManager.Record("building:" + id, () => Register(id, def));
         }
 
         public static bool TryGetDefinition(string id, out CustomBuildingEntityDefinition def) => Definitions.TryGetValue(id ?? "", out def);
@@ -275,7 +272,6 @@ namespace CUCoreLib.Registries
         {
             if (recipe == null || Recipes.recipes.Contains(recipe)) return;
             Recipes.recipes.Add(recipe);
-            ContentReloadManager.Record("recipe:" + RuntimeHelpers.GetHashCode(recipe), () => Register(recipe));
         }
     }
 
@@ -325,7 +321,6 @@ namespace CUCoreLib.Registries
                 unobtainable = info.unobtainable, healthUsable = info.healthUsable, injectable = info.injectable,
                 injectionSickness = info.injectionSickness, onDrink = info.onDrink, onHealthUse = info.onHealthUse, onInject = info.onInject,
             };
-            ContentReloadManager.Record("liquid:" + id, () => Register(id, info));
         }
     }
 
@@ -338,7 +333,6 @@ namespace CUCoreLib.Registries
             int i = Tiles.FindIndex(t => t.id == id);
             if (i >= 0) Tiles[i] = (id, info);
             else Tiles.Add((id, info));
-            ContentReloadManager.Record("liquidtile:" + id, () => Register(id, info));
         }
 
         // Custom liquids take the bytes after the game's own liquids, in registration order.
@@ -452,7 +446,6 @@ namespace CUCoreLib.Registries
         {
             providers.RemoveAll(p => p.type == typeof(T));
             providers.Add((typeof(T), (body, status) => provider(body, (T)status)));
-            ContentReloadManager.Record("moodle:" + typeof(T).FullName, () => RegisterBody(provider));
         }
 
         // Polls the status providers for the local player's body.
@@ -491,7 +484,6 @@ namespace CUCoreLib.Registries
             Settings.Add(setting);
             Options[def.Id] = def;
             Fire(setting);
-            ContentReloadManager.Record("option:" + def.Id, () => Register(def));
         }
 
         static void Fire(Setting setting)

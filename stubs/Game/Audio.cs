@@ -36,7 +36,6 @@ public static class Sound
 public class MusicManager : MonoBehaviour
 {
     public static MusicManager main;
-    public AudioClip[] droneClips = new AudioClip[20];
     private AudioSource song, background;
     private readonly AudioSource[] drones = new AudioSource[20];
 

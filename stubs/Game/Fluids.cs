@@ -91,10 +91,7 @@ public class FluidManager : MonoBehaviour
                 cells[liquid - 1].Add(new ParticleSystem.Particle
                 {
                     position = world.BlockToWorldPos(new Vector2Int(x, y)),
-                    startSize3D = Vector3.one,
-                    startColor = Color.white,
-                    startLifetime = 1f,
-                    remainingLifetime = 1f
+                    startSize3D = Vector3.one
                 });
             }
         for (int i = 0; i < cells.Length; i++)

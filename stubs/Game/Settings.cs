@@ -50,13 +50,11 @@ public static class Settings
 public class SettingsMenu : MonoBehaviour
 {
     public RectTransform content;
-    public Setting.SettingCategory currentTab;
     private List<GameObject> spawnedSettings = new List<GameObject>();
     const float RowHeight = 30f;
 
     public void SelectTab(Setting.SettingCategory category)
     {
-        currentTab = category;
         foreach (GameObject row in spawnedSettings) Destroy(row);
         spawnedSettings.Clear();
         foreach (Setting setting in Settings.GetAllSettings())

@@ -12,9 +12,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public Vector3 startSize3D { get; set; }
             public float rotation { get; set; }
-            public Color32 startColor { get; set; }
-            public float startLifetime { get; set; }
-            public float remainingLifetime { get; set; }
         }
 
         public struct MainModule

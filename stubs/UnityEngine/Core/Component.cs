@@ -15,7 +15,6 @@ namespace UnityEngine
         internal override string GetName() => m_GameObject.name;
         internal override void SetName(string v) => m_GameObject.name = v;
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string t) => m_GameObject.tag == t;
         internal virtual void SyncState(bool live) { }
         internal virtual void DestroyComponent() { m_GameObject.m_Components.Remove(this); MarkDestroyed(); }
 
@@ -97,8 +96,6 @@ namespace UnityEngine
             c.Step();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in m_Coroutines.ToArray()) if (c.routine == routine) c.Stop(); }
         public void StopAllCoroutines() { if (m_Coroutines.Count > 0) foreach (var c in m_Coroutines.ToArray()) c.Stop(); }
     }
 

@@ -11,7 +11,7 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++)
             {
                 Time.s_FrameCount++;
-                Time.s_UnscaledDelta = deltaTime; Time.s_UnscaledTime += deltaTime;
+                Time.s_UnscaledTime += deltaTime;
                 Time.s_Delta = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale; Time.s_Time += Time.s_Delta;
                 SceneManagement.SceneManager.LoadPending();
                 foreach (var mb in MonoBehaviour.s_All.ToArray())
@@ -42,13 +42,12 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float s_Time, s_Delta, s_UnscaledTime, s_UnscaledDelta;
+        internal static float s_Time, s_Delta, s_UnscaledTime;
         internal static int s_FrameCount;
         internal static bool s_InFixed;
         public static float time => s_InFixed ? fixedTime : s_Time;
         public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
         public static float unscaledTime => s_UnscaledTime;
-        public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         internal static float fixedTime;

@@ -26,7 +26,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_Active;
         public bool activeInHierarchy => m_Active && !m_Dying && !m_Destroyed && (transform.parent == null ? !m_PrefabRoot : transform.parent.gameObject.activeInHierarchy);
         internal bool IsPrefab => transform.root.gameObject.m_PrefabRoot;
