@@ -144,14 +144,15 @@ public class VisceraeDevicesTests
         body.UseItem(drill);
         Assert.True(eye.health < health);
         Assert.NotNull(UnityEngine.Object.FindObjectOfType<CarmineLaserBeam>());
-        Assert.Equal((111f - 0.31746f) / 222f, drill.condition, 4);
+        Assert.Equal(1f, tank.stack.Single(l => l.liquidId == "alienblood").amount, 3);
+        Assert.Equal(112f / 222f, drill.condition, 4);
         Limb arm = body.limbs[3];
         arm.bleedAmount = 5f;
         body.UseItemOnLimb(drill, arm);
         Game.Frames(2);
         Assert.True(arm.blockedBleeding);
         Assert.Equal(82f, arm.skinHealth, 1);
-        Assert.Equal((111f - 0.31746f - 75f) / 222f, drill.condition, 4);
+        Assert.Equal((112f - 75f * 113f / 112f) / 222f, drill.condition, 4);
         UITooltip tip = UnityEngine.Object.FindObjectsOfType<UITooltip>().Single(t => t.name == "Limb Condition Mark");
         Assert.Contains("Cauterized", tip.description);
     }

@@ -162,6 +162,7 @@ namespace CUCoreLib.Registries
             GameObject go = prefabs[id] = Assets.CreatePrefab(id);
             go.transform.localScale = def.Scale;
             if (def.Layer.HasValue) go.layer = def.Layer.Value;
+            else if (def.Animal) go.layer = LayerMask.NameToLayer("Body");
             var renderer = go.AddComponent<SpriteRenderer>();
             renderer.sprite = def.Sprite;
             renderer.sortingOrder = def.SortingOrder;

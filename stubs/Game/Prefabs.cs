@@ -144,6 +144,7 @@ internal static class Prefabs
     private static GameObject Building(string id, float health, bool animal, params Type[] components)
     {
         GameObject go = Prefab(id, typeof(SpriteRenderer), typeof(BoxCollider2D));
+        if (animal) go.layer = LayerMask.NameToLayer("Body");
         foreach (Type t in components) go.AddComponent(t);
         BuildingEntity building = go.AddComponent<BuildingEntity>();
         building.id = id;
