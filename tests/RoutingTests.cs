@@ -34,6 +34,26 @@ public class RoutingTests
         Assert.False(Has(world, "toxicstone") || Has(world, "rottedflesh"));
     }
 
+    // Job 4: in the game's demo edition the custom layers take depths 5 and 6 outright.
+    [Fact]
+    public void DemoEditionPutsTheCustomLayersAtFiveAndSix()
+    {
+        Game.Load();
+        InfestedPlanet.BuildInfo.demo = true;
+        try
+        {
+            var world = Game.StartRun(routing: 1, startLayer: 5);
+            foreach (var (depth, title, ground) in new[] { (5, "Toxic Caverns", "toxicstone"), (6, "Viscerae", "rottedflesh") })
+            {
+                world = Game.Descend();
+                Assert.Equal(depth, world.biomeDepth);
+                Assert.Equal(title, world.biomeTitles[depth]);
+                Assert.True(Has(world, ground), title);
+            }
+        }
+        finally { InfestedPlanet.BuildInfo.demo = false; }
+    }
+
     // Job 5: in Choose mode the save panel offers two banners and a Chosen line; a click picks the next stop.
     [Fact]
     public void ChoicePanelPicksTheNextStop()
