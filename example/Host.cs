@@ -1,8 +1,11 @@
-// The host's part, and no more: BepInEx's chainloader loading the plug-ins, and the game
-// starting a run from its menu and descending layer by layer, with frames of the engine between.
+// The host's part, and no more: BepInEx's chainloader loading the plug-ins, the game starting a run
+// from its menu and descending layer by layer, with frames of the engine between, and a multiplayer session.
 using System;
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
+using CUCoreLib.Networking;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
@@ -29,6 +32,10 @@ public static class Host
     }
 
     public static void Frames(int count) => EngineLoop.RunFrames(count, FrameTime);
+
+    /// <summary>As the multiplayer mod: a session as host or as client, or (null) single player again. No other machine
+    /// is reached: what the plug-ins send lands in the returned outbox.</summary>
+    public static List<(string Key, JToken Payload)> Session(bool? asHost) => MultiplayerApi.Session(asHost);
 
     /// <summary>As the game: the main menu, then its start button, then frames until the first layer stands.</summary>
     public static WorldGeneration StartRun()

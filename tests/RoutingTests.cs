@@ -118,21 +118,38 @@ public class RoutingTests
         Assert.Equal("Frozen chasm", world.biomeTitles[5]);
     }
 
-    // Job 8: as host, the route sync module carries the route, peers' routes are ignored, shared assimilation lands.
+    // Job 8: in a session as host, a gain is shared with every machine (this one too), descending sends the route and
+    // peers' routes are ignored; as client, the host's route is applied and the body's hazard changes go to the host.
     [Fact]
     public void MultiplayerHostSharesRouteAndAssimilation()
     {
-        var world = Game.StartRun(routing: 1, startLayer: 6);
-        JObject route = MultiplayerApi.Sync("newdescents.route");
-        Assert.Equal((4, 1, 1), ((int)route["depth"], (int)route["biome"], (int)route["policy"]));
-        MultiplayerApi.Receive("newdescents.route", new JObject { ["schema"] = 1, ["depth"] = 5, ["biome"] = 2, ["policy"] = 2 });
-        Game.Frames(1);
-        Assert.Equal(4, world.biomeDepth);
-        Assert.Equal(1, (int)MultiplayerApi.Sync("newdescents.route")["biome"]);
-        var meter = Game.Player.GetStatus<VisceraeAssimilationStatus>();
-        float before = meter.Progress;
-        MultiplayerApi.Receive(MultiplayerCompat.AssimilationChannel, new JObject { ["amount"] = 3f });
-        Assert.Equal(before + 3f, meter.Progress, 3);
+        var outbox = Host.Session(asHost: true);
+        try
+        {
+            Game.StartRun(routing: 1, startLayer: 7);
+            var meter = Game.Player.GetStatus<VisceraeAssimilationStatus>();
+            float before = meter.Progress;
+            int sent = outbox.Count;
+            Game.Frames(40);
+            float shared = outbox.Skip(sent).Where(m => m.Key == MultiplayerCompat.AssimilationChannel).Sum(m => (float)m.Payload["amount"]);
+            Assert.True(shared > 0f);
+            Assert.Equal(before + shared, meter.Progress, 3);
+            var world = Game.Descend();
+            JToken route = outbox.Single(m => m.Key == "newdescents.route").Payload;
+            Assert.Equal((6, 0, 1), ((int)route["depth"], (int)route["biome"], (int)route["policy"]));
+            MultiplayerApi.Receive("newdescents.route", new JObject { ["schema"] = 1, ["depth"] = 5, ["biome"] = 2, ["policy"] = 2 });
+            Assert.Equal(6, world.biomeDepth);
+            outbox = Host.Session(asHost: false);
+            MultiplayerApi.Receive("newdescents.route", new JObject { ["schema"] = 1, ["depth"] = 5, ["biome"] = 2, ["policy"] = 1 });
+            Assert.Equal((5, "Viscerae"), (world.biomeDepth, world.biomeTitles[5]));
+            Game.Player.GetStatus<VisceraeParasiteStatus>().Amount = 20f;
+            Limb arm = Game.Player.limbs[3];
+            arm.bleedAmount = 5f;
+            Game.Frames(20);
+            Assert.Contains(outbox, m => m.Key == "apply" && (string)m.Payload["field"] == "hunger" && (float)m.Payload["delta"] < 0f);
+            Assert.Contains(outbox, m => m.Key == "apply" && (string)m.Payload["target"] == arm.name && (float)m.Payload["delta"] > 0f);
+        }
+        finally { Host.Session(null); }
     }
 
     // Job 9: skiplayer lists the route's stops and jumps by stop index, custom stops included.
