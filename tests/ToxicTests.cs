@@ -34,6 +34,12 @@ public class ToxicTests
         body.UseItem(meal);
         Assert.Equal(sickness + 5f, body.sicknessAmount, 3);
         Assert.Equal(0.5f, meal.condition, 3);
+        Limb arm = body.limbs[3];
+        body.UseItemOnLimb(Utils.Create("wrapvinebandage", body.transform.position).GetComponent<Item>(), arm);
+        Input.s_Held.Add(KeyCode.Mouse0);
+        Game.Frames(1);
+        Input.s_Held.Remove(KeyCode.Mouse0);
+        Assert.True(arm.skinHealAmount > 60f);
     }
 
     // Job 21: terrain and entities generated when the route's stop is Toxic, then the player placed.

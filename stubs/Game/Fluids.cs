@@ -114,6 +114,7 @@ public class LiquidType
     public OnHealthUse onHealthUse, onInject;
 }
 
+[System.Serializable]
 public class LiquidStack
 {
     public string liquidId;

@@ -13,6 +13,7 @@ namespace UnityEngine
                 Time.s_FrameCount++;
                 Time.s_UnscaledDelta = deltaTime; Time.s_UnscaledTime += deltaTime;
                 Time.s_Delta = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale; Time.s_Time += Time.s_Delta;
+                Input.NextFrame();
                 SceneManagement.SceneManager.LoadPending();
                 foreach (var mb in MonoBehaviour.s_All.ToArray())
                     if (mb.m_OnEnabled && !mb.m_Started && !mb.m_Destroyed) { mb.m_Started = true; MonoBehaviour.SendMsg(mb, "Start"); }
@@ -68,11 +69,17 @@ namespace UnityEngine
 
     public static class Input
     {
-        // Keys held down; nothing presses them unless a host does.
+        // Keys held down; nothing presses them unless a host does. A key goes down on the frame it is first held.
         internal static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_Last = new HashSet<KeyCode>(), s_Down = new HashSet<KeyCode>();
+        internal static void NextFrame()
+        {
+            s_Down.Clear(); s_Down.UnionWith(s_Held); s_Down.ExceptWith(s_Last);
+            s_Last.Clear(); s_Last.UnionWith(s_Held);
+        }
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetMouseButton(int button) => s_Held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonDown(int button) => s_Down.Contains(KeyCode.Mouse0 + button);
     }
 
     [Serializable]
