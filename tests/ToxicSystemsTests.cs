@@ -50,6 +50,10 @@ public class ToxicSystemsTests
         float before = poison.Exposure;
         body.UseItem(fruit);
         Assert.Equal(before + 0.5f, poison.Exposure, 3);
+        body.ReleaseItem(body.GetItem(body.handSlot));
+        body.PickUpItem(fruit, body.handSlot, true);
+        body.UseItemInHand();
+        Assert.Equal(before + 1f, poison.Exposure, 3);
 
         poison.Exposure = 50f;
         body.UseItem(Spawn("toxicpoultice", spot));

@@ -40,6 +40,11 @@ public class ToxicTests
         Game.Frames(1);
         Input.s_Held.Remove(KeyCode.Mouse0);
         Assert.True(arm.skinHealAmount > 60f);
+        Item bottle = Utils.Create("waterbottle", body.transform.position).GetComponent<Item>();
+        bottle.GetComponent<WaterContainerItem>().stack[0].liquidId = "homeopathicantivenom";
+        body.venomTotal = 20f;
+        body.UseItemOnLimb(bottle, arm);
+        Assert.Equal(4f, body.venomTotal, 3);
     }
 
     // Job 21: terrain and entities generated when the route's stop is Toxic, then the player placed.

@@ -91,6 +91,10 @@ namespace CUCoreLib
         static bool UseItem(Body __instance, Item item) =>
             !(item && item.Stats != null && item.Stats.usable && __instance.alive && ItemRegistry.Use(__instance, item, null));
 
+        [HarmonyPatch(typeof(Body), nameof(Body.UseItemInHand)), HarmonyPrefix, HarmonyPriority(Priority.Last)]
+        static bool UseItemInHand(Body __instance) =>
+            !__instance.conscious || !(__instance.GetItem(__instance.handSlot) is Item item) || item.Stats?.usableWithLMB != true || UseItem(__instance, item);
+
         [HarmonyPatch(typeof(Body), nameof(Body.UseItemOnLimb)), HarmonyPrefix, HarmonyPriority(Priority.Last)]
         static bool UseItemOnLimb(Item item, Limb limb) =>
             !(item && limb && item.Stats != null && item.Stats.usableOnLimb && ItemRegistry.Use(limb.body, item, limb));

@@ -234,21 +234,29 @@ public partial class Body : MonoBehaviour
     public void UseItem(Item item)
     {
         if (!item || item.Stats == null || !item.Stats.usable || !alive) return;
-        if (item.TryGetComponent(out WaterContainerItem water) && water.CurrentTotal > 0f) water.Drink(this, Mathf.Min(water.CurrentTotal, 50f));
+        DrinkFrom(item);
     }
 
+    // The held item's click use, a path of its own beside UseItem.
     public void UseItemInHand()
     {
         if (!conscious || !HoldingItem(handSlot)) return;
         Item item = GetItem(handSlot);
-        if (item.Stats != null && item.Stats.usableWithLMB) UseItem(item);
+        if (item.Stats != null && item.Stats.usable && item.Stats.usableWithLMB) DrinkFrom(item);
     }
 
-    // Uses an item on a limb: injects from a liquid container; the item's own effect is its limb-use hook.
+    private void DrinkFrom(Item item)
+    {
+        if (item.TryGetComponent(out WaterContainerItem water) && water.CurrentTotal > 0f) water.Drink(this, Mathf.Min(water.CurrentTotal, 50f));
+    }
+
+    // Uses an item on a limb: a limb-usable liquid container injects, any other pours its health-usable liquids on the wound;
+    // the item's own effect is its limb-use hook.
     public void UseItemOnLimb(Item item, Limb limb)
     {
-        if (!item || !limb || item.Stats == null || !item.Stats.usableOnLimb) return;
-        if (item.TryGetComponent(out WaterContainerItem water) && water.CurrentTotal > 0f) water.Inject(limb, Mathf.Min(water.CurrentTotal, 10f));
+        if (!item || !limb || item.Stats == null || !item.TryGetComponent(out WaterContainerItem water) || water.CurrentTotal <= 0f) return;
+        if (item.Stats.usableOnLimb) water.Inject(limb, Mathf.Min(water.CurrentTotal, 10f));
+        else water.HealthUse(limb, Mathf.Min(water.CurrentTotal, 50f));
     }
 
     // Pours the first liquid container into the second.

@@ -156,9 +156,10 @@ public class WaterContainerItem : MonoBehaviour
         if (TryGetComponent(out Item item)) item.condition = Capacity > 0f ? CurrentTotal / Capacity : 0f;
     }
 
-    // Each liquid gives its share of the amount to its drink effect.
+    // Each liquid gives its share of the amount to its drink, injection or wound effect.
     public void Drink(Body body, float amount) => Use(amount, (type, ml) => type.onDrink?.Invoke(ml, body));
     public void Inject(Limb limb, float amount) => Use(amount, (type, ml) => type.onInject?.Invoke(ml, limb));
+    public void HealthUse(Limb limb, float amount) => Use(amount, (type, ml) => { if (type.healthUsable) type.onHealthUse?.Invoke(ml, limb); });
 
     private void Use(float amount, Action<LiquidType, float> effect)
     {
