@@ -92,6 +92,10 @@ public class ToxicTests
         Game.Player.GetStatus<ToxicPoisonStatus>().Exposure = 0f;
         Game.Frames(1);
         Assert.Equal(Color.white, pass.GetColor("_DropletColor"));
+        Game.Descend();
+        Assert.Empty(Object.FindObjectsOfType<ToxicParallax>());
+        Assert.Null(GameObject.Find("Toxic Caverns Background Tiles"));
+        Assert.False(RenderSettings.fog);
     }
     // Rules: ToxicTilemap cuts sheets by strip row and cell, empty when the sheet cannot give them all.
     [Fact]

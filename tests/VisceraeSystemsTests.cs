@@ -41,9 +41,8 @@ public class VisceraeSystemsTests
     public void EnvironmentDressesTheLayer()
     {
         InViscerae();
-        var line = new GameObject("Radiation Line").AddComponent<RadiationLine>();
-        var vanilla = new GameObject("Line Sprite").AddComponent<SpriteRenderer>();
-        vanilla.transform.SetParent(line.transform, false);
+        RadiationLine line = UnityEngine.Object.FindObjectOfType<RadiationLine>();
+        SpriteRenderer vanilla = line.GetComponent<SpriteRenderer>();
         line.active = true;
         Transform squish = UnityEngine.Object.FindObjectOfType<VisceraePulseSquish>().transform;
         var scales = new System.Collections.Generic.HashSet<Vector3>();

@@ -182,6 +182,7 @@ internal static class GameScenes
         world.loadingText = loading;
         world.defaultMat = new Material(spriteShader);
         world.savePanel = SavePanel(canvas.transform, world);
+        new GameObject("Radiation Line", typeof(SpriteRenderer)).AddComponent<RadiationLine>();
         Body body = Body.CreatePlayer(Vector3.zero);
         playerCamera.body = body;
         world.body = body;

@@ -100,6 +100,7 @@ public class WorldGeneration : MonoBehaviour
     public TMP_Text loadingText;
     public bool generatingWorld, worldExists;
     private float lightTimer;
+    // The scene's roots and the world grid's own children: what Clear keeps.
     private readonly HashSet<GameObject> sceneObjects = new HashSet<GameObject>();
 
     static List<BlockInfo> VanillaBlocks()
@@ -168,6 +169,7 @@ public class WorldGeneration : MonoBehaviour
         backgroundTilemap = background.AddComponent<Tilemap>();
         backgroundTilemap.color = new Color(0.4f, 0.4f, 0.4f);
         background.AddComponent<TilemapRenderer>().sortingOrder = -10;
+        foreach (Transform own in worldGrid.transform) sceneObjects.Add(own.gameObject);
     }
 
     void Start()
@@ -391,6 +393,8 @@ public class WorldGeneration : MonoBehaviour
         GameObject player = body != null ? body.transform.root.gameObject : null;
         foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
             if (!sceneObjects.Contains(root) && root != player) Destroy(root);
+        foreach (Transform child in worldGrid.transform)
+            if (!sceneObjects.Contains(child.gameObject)) Destroy(child.gameObject);
     }
 
     void RefreshTiles()
