@@ -99,8 +99,11 @@ public class SharedTests
             Assert.NotEqual(untinted, plate.color);
             Game.Frames(30);
             Assert.NotEqual(first, dark.tooltipNameObj.text);
+            dark.distortionAmount = 0.5f;
+            Game.Frames(2);
+            Assert.StartsWith("<color=#", dark.tooltipNameObj.text);
         }
-        finally { Input.s_Held.Remove(KeyCode.Mouse0); PlayerCamera.main.dragItem = null; }
+        finally { Input.s_Held.Remove(KeyCode.Mouse0); PlayerCamera.main.dragItem = null; dark.distortionAmount = 0f; }
     }
 
     // Job 17: markup tags appear whole while a talker types its line out.

@@ -1,6 +1,7 @@
 // Stands in for the game's UI: tooltips, wound view, inventory buttons, labels, the bandage minigame and speech.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;
@@ -32,12 +33,13 @@ public class GlobalDark : MonoBehaviour
 
     public bool IsDarkening() => darkening;
 
-    // Swaps a share of the letters (by distortionAmount) for random ones.
+    // Swaps a share of the letters (by distortionAmount) for others, the same ones for the same text and amount.
     public string DistortStr(string s)
     {
         var sb = new StringBuilder(s);
+        var random = new System.Random(s.Aggregate(distortionAmount.GetHashCode(), (hash, c) => hash * 31 + c));
         for (int i = 0; i < sb.Length; i++)
-            if (char.IsLetter(sb[i]) && UnityEngine.Random.value < distortionAmount) sb[i] = (char)('a' + UnityEngine.Random.Range(0, 26));
+            if (char.IsLetter(sb[i]) && random.NextDouble() < distortionAmount) sb[i] = (char)('a' + random.Next(26));
         return sb.ToString();
     }
 
