@@ -34,6 +34,17 @@ public class ToxicTests
         body.UseItem(meal);
         Assert.Equal(sickness + 5f, body.sicknessAmount, 3);
         Assert.Equal(0.5f, meal.condition, 3);
+        Limb arm = body.limbs[3];
+        body.UseItemOnLimb(Utils.Create("wrapvinebandage", body.transform.position).GetComponent<Item>(), arm);
+        Input.s_Held.Add(KeyCode.Mouse0);
+        Game.Frames(1);
+        Input.s_Held.Remove(KeyCode.Mouse0);
+        Assert.True(arm.skinHealAmount > 60f);
+        Item bottle = Utils.Create("waterbottle", body.transform.position).GetComponent<Item>();
+        bottle.GetComponent<WaterContainerItem>().stack[0].liquidId = "homeopathicantivenom";
+        body.venomTotal = 20f;
+        body.UseItemOnLimb(bottle, arm);
+        Assert.Equal(4f, body.venomTotal, 3);
     }
 
     // Job 21: terrain and entities generated when the route's stop is Toxic, then the player placed.
@@ -81,6 +92,10 @@ public class ToxicTests
         Game.Player.GetStatus<ToxicPoisonStatus>().Exposure = 0f;
         Game.Frames(1);
         Assert.Equal(Color.white, pass.GetColor("_DropletColor"));
+        Game.Descend();
+        Assert.Empty(Object.FindObjectsOfType<ToxicParallax>());
+        Assert.Null(GameObject.Find("Toxic Caverns Background Tiles"));
+        Assert.False(RenderSettings.fog);
     }
     // Rules: ToxicTilemap cuts sheets by strip row and cell, empty when the sheet cannot give them all.
     [Fact]

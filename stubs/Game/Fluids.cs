@@ -111,6 +111,7 @@ public class LiquidType
     public OnHealthUse onHealthUse, onInject;
 }
 
+[System.Serializable]
 public class LiquidStack
 {
     public string liquidId;
