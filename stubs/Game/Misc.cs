@@ -1,5 +1,5 @@
-// Stand-in for the game's localisation tables, buildings (placed entities with health and drops), climbables and
-// cave-tick spawners.
+// Stand-in for the game's localisation tables, buildings (placed entities with health and drops), climbables,
+// cave-tick spawners and its build info (the edition: demo or the full game).
 using System.Collections.Generic;
 using UnityEngine;
 
