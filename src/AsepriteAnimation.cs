@@ -90,6 +90,11 @@ namespace NewDescents
                     Plugin.Logger?.LogError(
                         $"AsepriteAnimation: frame {order[i]} of '{resource}' is empty."
                     );
+                    // The frames baked before this one are released with it.
+                    for (var baked = 0; baked < i; baked++)
+                    {
+                        UnityEngine.Object.Destroy(sprites[baked].texture);
+                    }
                     return null;
                 }
 

@@ -129,8 +129,9 @@ namespace NewDescents
             int choice = SelectedLayer();
             if (choice <= 0 || SaveSystem.loadedRun) return;
             if (!runStartedFromDebug) return;
-            // In the demo, only the first five layers and the two side depths can be chosen.
-            if (LayerRouting.Demo && choice > 7) return;
+            // In the demo, only the first five layers and the two side depths can be chosen. A
+            // skipped layer start gets no starter kit either.
+            if (LayerRouting.Demo && choice > 7) { kitGivenFor = world; return; }
 
             // Only choices 6 and 7 carry a biome. All other choices pass Vanilla.
             LayerRouting.Biome biome = choice switch
@@ -145,14 +146,14 @@ namespace NewDescents
                 : choice - 3;
             // A target past the generated layers starts the run normally instead. For example,
             // choice 14 needs at least 12 layers.
-            if (target >= world.amountOfLayers) return;
+            if (target >= world.amountOfLayers) { kitGivenFor = world; return; }
 
             LayerRouting.DebugStart(world, target, biome);
         }
 
         /// <summary>
-        /// Remembers the world that already got a kit, so repeated calls for one world give it
-        /// once.
+        /// Remembers the world that already got a kit, or whose layer start was skipped, so
+        /// repeated calls for one world give it once and a normal start gives none.
         /// </summary>
         private static WorldGeneration? kitGivenFor;
         private static int kitItemCount;

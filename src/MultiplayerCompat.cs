@@ -79,7 +79,8 @@ namespace NewDescents
 
         internal static void ReportLimbDelta(Limb limb, string field, float delta)
         {
-            if (!ReportsToHost || limb == null || delta == 0f) return;
+            // Only the limbs of a joined client's own body are queued, as in ReportBodyDelta.
+            if (!ReportsToHost || limb == null || limb.body != LocalBody || delta == 0f) return;
             // Limbs are keyed by their position in the owning body's limbs array. On flush that
             // position is looked up again on the local body.
             int index = limb.body != null && limb.body.limbs != null

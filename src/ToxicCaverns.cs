@@ -933,7 +933,7 @@ namespace NewDescents
                 {
                     new RecipeItem(0f) { specific = true, specificId = "toxicspore" },
                     new RecipeItem(0f) { specific = true, specificId = "algaegreen" },
-                    new RecipeItem(50f) { specificId = "biochem", isLiquid = true }
+                    new RecipeItem(50f) { specific = true, specificId = "biochem", isLiquid = true }
                 }
             });
             RecipeRegistry.Register(new Recipe

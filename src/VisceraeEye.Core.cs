@@ -187,8 +187,8 @@ namespace NewDescents
 
         private static bool TryResolveNetBody()
         {
-            // Lookup is repeated on each rebuild until the instance list field is found.
-            if (netBodyInstances != null)
+            // Lookup is repeated on each rebuild until all four members are found.
+            if (netBodyInstances != null && netBodyBody != null && netBodyIsPlayer != null && netBodyIsLocal != null)
             {
                 return true;
             }

@@ -74,11 +74,11 @@ namespace NewDescents
                 return true;
             }
 
-            // The six-unit ray runs along the spike's up axis. Each limb hit is kept only on a 50%
-            // roll, and one shielded body among them cancels the whole stab.
+            // The six-unit ray runs along the spike's up axis. Any limb on it may be stabbed, so
+            // one shielded body among them cancels the whole stab.
             foreach (var hit in Physics2D.RaycastAll(__instance.transform.position, __instance.transform.up, 6f))
             {
-                if (hit.transform == null || hit.transform == __instance.transform || !hit.transform.TryGetComponent<Limb>(out var limb) || Random.Range(0f, 1f) >= 0.5f)
+                if (hit.transform == null || hit.transform == __instance.transform || !hit.transform.TryGetComponent<Limb>(out var limb))
                 {
                     continue;
                 }

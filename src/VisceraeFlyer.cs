@@ -28,7 +28,7 @@ namespace NewDescents
             if (name.ToLowerInvariant().Contains("fublackbat"))
             {
                 isBat = true;
-                Configure(Viscerae.BatFrames, 13, 6.5f, SearchRange, .4f, 0, 9);
+                Configure(Viscerae.BatFrames, 13, 6.5f, 15, .4f, 0, 9);
                 return;
             }
             enabled = false;

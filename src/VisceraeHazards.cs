@@ -350,7 +350,8 @@ namespace NewDescents
         {
             // Resolution is cached after the first success, and later calls reuse the stored
             // members.
-            if (netBodyInstances != null)
+            if (netBodyInstances != null && netBodyBody != null &&
+                netBodyIsPlayer != null && netBodyIsLocal != null)
                 return true;
             System.Type netBodyType = MultiplayerApi.ResolveKrokMpType("NetBody");
             if (netBodyType == null)

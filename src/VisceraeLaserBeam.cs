@@ -19,23 +19,24 @@ namespace NewDescents
                 {
                     return fade;
                 }
-                Texture2D texture = new Texture2D(48, 1, TextureFormat.RGBA32, false)
+                Texture2D texture = new Texture2D(48, 48, TextureFormat.RGBA32, false)
                 {
                     filterMode = FilterMode.Bilinear,
                     wrapMode = TextureWrapMode.Clamp,
                     hideFlags = HideFlags.DontSave,
                 };
-                // Alpha falls from 1 at x=0 to 0 at x=47, so a quad stretched along a beam fades
-                // out towards its far end.
+                // Alpha falls from 1 at x=0 to 0 at x=47 in every row, so a quad stretched along a
+                // beam fades out towards its far end.
                 for (int x = 0; x < 48; x++)
                 {
-                    texture.SetPixel(x, 0, new Color(1f, 1f, 1f, 1f - x / 47f));
+                    for (int y = 0; y < 48; y++)
+                        texture.SetPixel(x, y, new Color(1f, 1f, 1f, 1f - x / 47f));
                 }
                 texture.Apply();
                 // The pivot sits on the left edge at mid-height, so a quad grows forward from its
-                // position. At 48 pixels per unit the sprite is one world unit long, so
-                // localScale.x is the drawn length.
-                fade = Sprite.Create(texture, new Rect(0f, 0f, 48f, 1f), new Vector2(0f, 0.5f), 48f);
+                // position. At 48 pixels per unit the sprite is one world unit long and high, so
+                // localScale.x is the drawn length and localScale.y the thickness, as with the pixel.
+                fade = Sprite.Create(texture, new Rect(0f, 0f, 48f, 48f), new Vector2(0f, 0.5f), 48f);
                 return fade;
             }
         }

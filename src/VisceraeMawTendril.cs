@@ -101,12 +101,12 @@ namespace NewDescents
             if (touched.GetComponent<BuildingEntity>() != null) { Return(); return; }
             var world = WorldGeneration.world;
             // Terrain holds the tip for one second. The block half a unit behind the surface
-            // (against the normal) takes 50 damage.
+            // (against the normal) takes 50 damage; the surface is half a unit ahead of the tip.
             mode = Mode.InRock; until = Time.time + 1f;
             Sound.Play("hookhit", transform.position, false, true);
             Instantiate(Resources.Load<GameObject>("DustSmall"), transform.position, Quaternion.identity);
             if (world != null) world.DamageBlock(world.WorldToBlockPos(
-                (Vector2)transform.position - normal * .5f), 50, true, false, false);
+                (Vector2)transform.position + direction * .5f - normal * .5f), 50, true, false, false);
         }
         private void Bite(Limb limb, Body victim)
         {

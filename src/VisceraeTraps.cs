@@ -189,6 +189,8 @@ namespace NewDescents
             Sound.Play("gore", transform.position, false, true, null);
             // The splash is centred 1 unit below the sac, not at the 1.4 used for the trigger.
             Collider2D[] bodies = Physics2D.OverlapCircleAll((Vector2)transform.position + Vector2.down, SplashRadius, BodyLayer);
+            // Each limb caught is bitten; the extra parasites go to each body once.
+            var dosed = new System.Collections.Generic.HashSet<Body>();
             foreach (Collider2D collider in bodies)
             {
                 Limb limb = Body.LimbFromObject(collider.gameObject, collider.transform.position);
@@ -197,7 +199,10 @@ namespace NewDescents
                     continue;
                 }
                 VisceraeHazards.Bite(limb, 16f, 10f, 6f, 4f);
-                VisceraeHazards.AddParasite(limb.body, 5f);
+                if (dosed.Add(limb.body))
+                {
+                    VisceraeHazards.AddParasite(limb.body, 5f);
+                }
             }
             if (building != null)
             {
@@ -219,10 +224,13 @@ namespace NewDescents
                 return;
             }
             Collider2D[] caught = Physics2D.OverlapCircleAll(transform.position, SplashRadius, BodyLayer);
+            // The burn is the whole body's, so each body is splashed once however many of its
+            // colliders are caught.
+            var splashed = new System.Collections.Generic.HashSet<Body>();
             foreach (Collider2D collider in caught)
             {
                 Limb limb = Body.LimbFromObject(collider.gameObject, collider.transform.position);
-                if (limb == null)
+                if (limb == null || !splashed.Add(limb.body))
                 {
                     continue;
                 }

@@ -172,6 +172,13 @@ public class SharedTests
             Assert.False(rope.GetComponent<Climbable>().autoSet);
             Assert.Contains(ElderWallStriderBehaviour.PartBuildingIds.First(), Wmitf.Plugin.Owners.Keys);
             Assert.All(Wmitf.Plugin.Owners.Values, owner => Assert.Equal(Plugin.ModGUID, owner));
+            // KrokMP's NetBody here lacks its body member: each rebuild of the remote players finds none.
+            for (int rebuild = 0; rebuild < 3; rebuild++)
+            {
+                Assert.Same(Game.Player, VisceraeEye.NearestBody(Game.Player.transform.position));
+                Assert.Empty(VisceraeMultiplayerHelpers.GetRemotePlayers());
+                Game.Frames(61);
+            }
         }
         finally
         {
@@ -207,11 +214,18 @@ namespace Custom_Structures
     public static class CommunityStructureMetadataParser { public static int[] NormalizeSpawnCounts(int[] counts) => new int[5]; }
 }
 
-// Stand-in for the KrokMP multiplayer plug-in: the rope tracker whose client-side rope the plug-in patches.
+// Stand-in for the KrokMP multiplayer plug-in: the rope tracker whose client-side rope the plug-in patches, and a
+// networked body list whose one entry is a remote player, with no body member.
 namespace KrokoshaCasualtiesMP
 {
     [BepInEx.BepInPlugin("CasualtiesMP", "KrokMP", "1.0.0")]
     public class Plugin : BepInEx.BaseUnityPlugin { }
+    public class NetBody
+    {
+        public static List<NetBody> all_instances = new() { new NetBody() };
+        public bool is_player => true;
+        public bool is_local => false;
+    }
     public class Krokosha_BuildingEntity_Rope_TrackerComponent
     {
         public Object Client_ThereIsARope(string id, Vector3 at) => Object.Instantiate(Resources.Load(id), at, Quaternion.identity);

@@ -52,6 +52,10 @@ public class VisceraeDevicesTests
         Assert.InRange(firing, 160, 200);
         Assert.Contains(body.limbs, l => l.skinHealth < 50f);
         Assert.True(Sparks() > 0);
+        // The halo and the faded core are drawn as thick as the solid core or thicker.
+        var beam = UnityEngine.Object.FindObjectsOfType<SpriteRenderer>().Where(r => r.name == "Viscerae Laser Beam").ToArray();
+        Assert.Contains(beam, r => r.sprite != VisceraeThornSlinger.Pixel);
+        Assert.All(beam, r => Assert.True(r.sprite.bounds.size.y * r.transform.localScale.y >= 0.25f));
         UnityEngine.Object.Destroy(trap);
         Game.Set(EffectsQuality.SettingId, 2);
         Vector2Int rock = world.WorldToBlockPos(at + new Vector3(12f, 0f));
@@ -92,6 +96,12 @@ public class VisceraeDevicesTests
         Assert.Equal(42f, body.rb.velocity.magnitude, 2);
         Assert.True(body.GetStatus<VisceraeBubbleStatus>().Until > Time.time + 4f);
         Assert.InRange(body.GetStatus<VisceraeAssimilationStatus>().Progress, 30.5f, 30.6f);
+        // The ride's shield: a spike stabber aimed at the head never stabs it.
+        var stabber = Utils.Create("spikestabber", body.transform.position + new Vector3(-3f, 1.5f), -90f).GetComponent<SpikeStabberScript>();
+        float head = body.limbs[0].skinHealth;
+        for (int i = 0; i < 20; i++) { stabber.cooldown = 0f; stabber.CheckStab(); }
+        Assert.Equal(head, body.limbs[0].skinHealth);
+        UnityEngine.Object.Destroy(stabber.gameObject);
         UnityEngine.Object.Destroy(ride);
         VisceraeGumtreeBehaviour tree = UnityEngine.Object.FindObjectOfType<VisceraeGumtreeBehaviour>();
         Vector2 crown = VisceraeGumtree.CrownOf(tree.GetComponent<BuildingEntity>());

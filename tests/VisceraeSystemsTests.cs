@@ -149,12 +149,25 @@ public class VisceraeSystemsTests
             if (id == "fublackbat")
             {
                 Assert.True(monster.GetComponent<Rigidbody2D>().velocity.x < -1f);
+                float pain = body.limbs[3].pain;
                 monster.SendMessage("OnTriggerEnter2D", body.limbs[3].GetComponent<Collider2D>());
+                // A bat bites for 15, scaled 1.3 by the meter at 30.
+                Assert.Equal(15f * 1.3f, body.limbs[3].pain - pain, 2);
             }
             Assert.True(Wounds(body) > 1f, id);
             UnityEngine.Object.Destroy(monster);
             Game.Frames(1);
         }
+        // A tendril cast straight down into rock damages the first solid block under the surface.
+        WorldGeneration world = WorldGeneration.world;
+        Vector2 from = at + new Vector3(3f, 0f);
+        Vector2Int rock = world.WorldToBlockPos(from);
+        while (world.GetBlock(rock) == 0) rock.y--;
+        GameObject maw = BuildingEntityRegistry.Spawn("maw", at + new Vector3(0f, 40f));
+        BuildingEntityRegistry.Spawn(VisceraeMaw.TendrilId, from).GetComponent<VisceraeMawTendril>().Cast(maw.GetComponent<VisceraeMawTrap>(), from + Vector2.down * 10f);
+        Game.Frames(30);
+        Assert.True(world.GetBlock(rock) == 0 || world.blockDamages.Any(d => d.pos == rock));
+        UnityEngine.Object.Destroy(maw);
         var meter = body.GetStatus<VisceraeAssimilationStatus>();
         meter.Progress = 0f;
         BuildingEntity stalk = BuildingEntityRegistry.Spawn("eyestalk", at + new Vector3(5f, 0f)).GetComponent<BuildingEntity>();
