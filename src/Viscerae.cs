@@ -480,8 +480,8 @@ namespace NewDescents
                 useAction = InfiniteSteak.Use,
             }, Load(ItemDirectory + "infinitesteak.png"));
 
-            string carmineMPId = "carminematerialpouch";
-            CUCoreLib.Registries.ItemRegistry.Register(carmineMPId, new CUCoreLib.Data.CustomItemInfo()
+            string carmineMaterialPouchId = "carminematerialpouch";
+            CUCoreLib.Registries.ItemRegistry.Register(carmineMaterialPouchId, new CUCoreLib.Data.CustomItemInfo()
             {
                 fullName = "Carmine Material Pouch",
                 description = "A materials pouch made from a fleshy growth. Can hold more than it used to, but lasts considerably less.",
@@ -886,8 +886,8 @@ namespace NewDescents
             Sprite sprite = BloodstoneFrames != null && BloodstoneFrames.Length > 0 ? BloodstoneFrames[0] : null;
             if (sprite == null) return;
 
-            string bloodstId = "bloodstoneplant";
-            CUCoreLib.Registries.BuildingEntityRegistry.Register(bloodstId, new CUCoreLib.Data.CustomBuildingEntityDefinition
+            string bloodstonePlantId = "bloodstoneplant";
+            CUCoreLib.Registries.BuildingEntityRegistry.Register(bloodstonePlantId, new CUCoreLib.Data.CustomBuildingEntityDefinition
             {
                 Name = "Bloodstone Plant",
                 Description = "Bile and pus have seemingly coalesced into the ends of tendrils, hard as a rock.",
@@ -1024,8 +1024,8 @@ namespace NewDescents
             Sprite sprite = ClawSprite;
             if (sprite == null) return;
 
-            string claw_nestId = "clawnest";
-            CUCoreLib.Registries.BuildingEntityRegistry.Register(claw_nestId, new CUCoreLib.Data.CustomBuildingEntityDefinition
+            string clawNestId = "clawnest";
+            CUCoreLib.Registries.BuildingEntityRegistry.Register(clawNestId, new CUCoreLib.Data.CustomBuildingEntityDefinition
             {
                 Name = "Claw Nest",
                 Description = "A gathering of rot and decay. While it normally feeds on the fleshy terrain, it won't hesitate to feed on your flesh either.",
@@ -1054,8 +1054,8 @@ namespace NewDescents
             Sprite sprite = BloodvineBase != null && BloodvineBase.Length > 0 ? BloodvineBase[0] : null;
             if (sprite == null) return;
 
-            string visceraVineId = "bloodvine";
-            CUCoreLib.Registries.BuildingEntityRegistry.Register(visceraVineId, new CUCoreLib.Data.CustomBuildingEntityDefinition
+            string bloodvineId = "bloodvine";
+            CUCoreLib.Registries.BuildingEntityRegistry.Register(bloodvineId, new CUCoreLib.Data.CustomBuildingEntityDefinition
             {
                 Name = "Blood Vine",
                 Description = "A collection of arteries, coiled together in a crude imitation of flora.",
