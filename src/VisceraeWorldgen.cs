@@ -343,11 +343,11 @@ internal static class VisceraeWorldgen
                 int ax = pa % width, ay = pa / width;
                 for (int bb = 0; bb < AnchorBuckets; bb++)
                 {
-                    int pvv = anchors[b][bb];
-                    if (pvv < 0) continue;
-                    int dx = ax - pvv % width, dy = ay - pvv / width;
+                    int pb = anchors[b][bb];
+                    if (pb < 0) continue;
+                    int dx = ax - pb % width, dy = ay - pb / width;
                     long d = (long)dx * dx + (long)dy * dy;
-                    if (d < best) { best = d; sa = pa; sb = pvv; }
+                    if (d < best) { best = d; sa = pa; sb = pb; }
                 }
             }
 
@@ -375,7 +375,7 @@ internal static class VisceraeWorldgen
 
         var reached = new bool[cavernCount];
         reached[0] = true;
-        var skipped = new List<int>();
+        var treeLinks = new List<int>();
         // Greedy spanning tree: each round takes the lightest link with one end reached and the
         // other not. Every pair of caverns got a link above, so a candidate always exists while
         // caverns remain unreached.
@@ -386,19 +386,19 @@ internal static class VisceraeWorldgen
             for (int p = 0; p < m; p++)
                 if (reached[na[p]] != reached[nb[p]] && eDist[p] < best) { best = eDist[p]; pick = p; }
             if (pick < 0) break;
-            skipped.Add(pick);
+            treeLinks.Add(pick);
             reached[na[pick]] = true; reached[nb[pick]] = true;
         }
 
         var onTree = new bool[m];
-        foreach (int p in skipped) onTree[p] = true;
+        foreach (int p in treeLinks) onTree[p] = true;
         var order = new int[m];
         for (int p = 0; p < m; p++) order[p] = p;
         Array.Sort(order, (p, q) => eDist[p].CompareTo(eDist[q]));
 
         // This is the same list as the tree links, so tree links are carved first and the loops
         // follow. Salt k therefore differs for every tunnel, which gives each one its own bend.
-        var joined = skipped;
+        var joined = treeLinks;
         int extra = 0;
         foreach (int p in order)
         {
