@@ -665,7 +665,7 @@ internal static class VisceraeWorldgen
     private static void FindThroats(WorldGeneration world, int width, int height)
     {
         // One head per throat: without spacing the next column over is the same throat again.
-        int spared = -ThroatSpacing;
+        int lastThroatX = -ThroatSpacing;
 
         for (int x = 2; x < width - 2; x++)
         {
@@ -680,7 +680,7 @@ internal static class VisceraeWorldgen
 
                 // Solid above the head means the air run has a ceiling. The rim is the lowest air
                 // cell of the run, so head - rim is the run height minus one.
-                if (Solid(world, x, head + 1) && x - spared >= ThroatSpacing)
+                if (Solid(world, x, head + 1) && x - lastThroatX >= ThroatSpacing)
                 {
                     int rim = head;
                     while (rim > 2 && !Solid(world, x, rim - 1)) rim--;
@@ -699,7 +699,7 @@ internal static class VisceraeWorldgen
                             Viscerae.ChasmTops.Add(new Vector2Int(x, head));
                             Viscerae.ChasmDepths.Add(head - rim);
                             Viscerae.ChasmWidths.Add(AirSpan(world, x, head, width, out _, out _));
-                            spared = x;
+                            lastThroatX = x;
                         }
                     }
                 }
