@@ -922,9 +922,7 @@ internal static class VisceraeWorldgen
             // Needs 2 units of open space in front of the surface, starting a quarter unit off it.
             if (Physics2D.Raycast(hit.point + across * 0.25f, across, 2f, ground)) continue;
 
-            var spawnAt = hit.point;
-
-            var instance = Object.Instantiate(prefab, spawnAt, Quaternion.identity);
+            var instance = Object.Instantiate(prefab, hit.point, Quaternion.identity);
             var entity = instance.GetComponent<BuildingEntity>();
             if (entity != null)
             {
