@@ -65,7 +65,7 @@ internal static class VisceraeGumtree
                 RequireGround = true,
                 SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
                 SurfaceOffset = Viscerae.SurfaceOffset(tree, BuildingPlacementType.OnCeilingOrGround),
-                SortingOrder = 5,
+                SortingOrder = TreeSortingOrder,
                 RandomFlip = true,
                 Components = [
                     typeof(VisceraePulseSquish),
@@ -99,7 +99,7 @@ internal static class VisceraeGumtree
                 GenerationStyle = BuildingGenerationStyle.OnSurfaceEdge,
                 SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
                 SurfaceOffset = 0.5f,
-                SortingOrder = 10,
+                SortingOrder = BubbleSortingOrder,
                 RandomFlip = false,
                 Components = [typeof(VisceraeBubbleBehaviour), typeof(VisceraePulseSquish)],
                 ConfigurePrefab = instance => {
