@@ -151,7 +151,7 @@ internal static class VisceraeGumtree
                     continue;
 
                 // Aims at the air cell above the lip, 1.5 cells above the lip cell's centre.
-                Vector2 spawnPos = (Vector2)world.BlockToWorldPos(floor) + Vector2.up * ProbeHeight;
+                Vector2 spawnPos = world.BlockToWorldPos(floor) + Vector2.up * ProbeHeight;
                 var tree = BuildingEntityRegistry.PlaceOnSurface(TreeId, spawnPos);
                 // A failed placement is not recorded, so it never blocks nearby lips.
                 if (!tree)
@@ -165,7 +165,7 @@ internal static class VisceraeGumtree
                 // Uses the same formula as CrownOf, so the tree's Adopt finds this bubble. With
                 // heightUnits 3, the crown is 0.5 + 3 - 2.125 = 1.375 units above the lip cell's
                 // centre.
-                Vector2 crown = (Vector2)world.BlockToWorldPos(floor) + Vector2.up * ((0.5f + heightUnits) - BubbleDrop);
+                Vector2 crown = world.BlockToWorldPos(floor) + Vector2.up * ((0.5f + heightUnits) - BubbleDrop);
                 if (BuildingEntityRegistry.Spawn(BubbleId, crown) != null)
                     occupied++;
             }
@@ -180,7 +180,7 @@ internal static class VisceraeGumtree
             return Vector2.zero;
         // blockPlacedOn gives back the lip cell that Place used, so this matches the spawn point
         // there.
-        return (Vector2)world.BlockToWorldPos(tree.blockPlacedOn) + Vector2.up * ((0.5f + heightUnits) - BubbleDrop);
+        return world.BlockToWorldPos(tree.blockPlacedOn) + Vector2.up * ((0.5f + heightUnits) - BubbleDrop);
     }
 
     /// <summary>

@@ -513,7 +513,7 @@ namespace NewDescents
             WorldGeneration world = WorldGeneration.world;
             if (world == null || body == null)
                 return false;
-            Vector2Int cell = world.WorldToBlockPos((Vector2)body.transform.position);
+            Vector2Int cell = world.WorldToBlockPos(body.transform.position);
             Vector2Int feet = world.WorldToBlockPos((Vector2)body.transform.position + Vector2.down * 0.6f);
             // Pus counts in the body's cell, the cells to its left and right, or under the feet.
             return Viscerae.IsPus(world.GetBlock(cell)) || Viscerae.IsPus(world.GetBlock(cell + Vector2Int.left)) ||

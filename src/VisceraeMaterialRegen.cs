@@ -57,7 +57,7 @@ namespace NewDescents
                 {
                     return;
                 }
-                if (Vector2.Distance((Vector2)__instance.transform.position, (Vector2)player.transform.position) > GroundProximityRange)
+                if (Vector2.Distance(__instance.transform.position, player.transform.position) > GroundProximityRange)
                 {
                     return;
                 }

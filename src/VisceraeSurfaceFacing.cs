@@ -10,7 +10,7 @@ namespace NewDescents
             WorldGeneration world = WorldGeneration.world;
             BuildingEntity placed = GetComponent<BuildingEntity>();
             if (world == null || placed == null) return;
-            Vector2 away = (Vector2)world.BlockToWorldPos(placed.blockPlacedOn) -
+            Vector2 away = world.BlockToWorldPos(placed.blockPlacedOn) -
                 (Vector2)transform.position;
             // The offset is snapped to its dominant axis, with ties going to x. An offset of (-.2,
             // -.9) becomes (0, -1).
