@@ -204,7 +204,7 @@ namespace NewDescents
         {
             if (volumetricShapeLights.HasValue) return volumetricShapeLights.Value;
 
-            bool insideFull = false;
+            bool available = false;
             // Reads private URP fields. A missing field or any exception leaves the answer false.
             try
             {
@@ -222,13 +222,13 @@ namespace NewDescents
                     if (!(entry is Renderer2DData renderer2D)) continue;
                     // The second null test is needed because `is` cannot see a destroyed Unity
                     // object.
-                    if (volume?.GetValue(renderer2D) is Shader shader && shader != null) { insideFull = true; break; }
+                    if (volume?.GetValue(renderer2D) is Shader shader && shader != null) { available = true; break; }
                 }
             }
             catch (Exception) { }
 
-            volumetricShapeLights = insideFull;
-            return insideFull;
+            volumetricShapeLights = available;
+            return available;
         }
 
         // -- motes ------------------------------------------------------------------------------
