@@ -38,7 +38,7 @@ internal static class VisceraeAmbience
         if (world?.worldGrid == null || root != null) return;
         root = new GameObject(RootName);
         root.transform.SetParent(world.worldGrid.transform, false);
-        root.AddComponent<VisceraeAmbience.Song>();
+        root.AddComponent<Song>();
     }
 
     internal static void Remove()
