@@ -82,8 +82,8 @@ internal static class VisceraeInsanity
 
         if (panel != null) Object.Destroy(panel.gameObject);
 
-        var rect = canvas.transform as RectTransform;
-        if (rect == null) return false;
+        var canvasRect = canvas.transform as RectTransform;
+        if (canvasRect == null) return false;
 
         var go = new GameObject(PanelName, typeof(Image));
         go.transform.SetParent(canvas.transform, false);
@@ -95,13 +95,13 @@ internal static class VisceraeInsanity
         shownStrength = -1f;
         panel.sprite = Viscerae.InsanitySprite;
 
-        var r = panel.rectTransform;
-        r.anchorMin = new Vector2(0.5f, 0.5f);
-        r.anchorMax = new Vector2(0.5f, 0.5f);
-        r.pivot = new Vector2(0.5f, 0.5f);
+        var panelRect = panel.rectTransform;
+        panelRect.anchorMin = new Vector2(0.5f, 0.5f);
+        panelRect.anchorMax = new Vector2(0.5f, 0.5f);
+        panelRect.pivot = new Vector2(0.5f, 0.5f);
         // A square on the larger side covers the whole canvas without stretching the sprite.
-        var size = Mathf.Max(rect.rect.width, rect.rect.height);
-        r.sizeDelta = new Vector2(size, size);
+        var size = Mathf.Max(canvasRect.rect.width, canvasRect.rect.height);
+        panelRect.sizeDelta = new Vector2(size, size);
 
         // The panel never takes clicks.
         panel.raycastTarget = false;
