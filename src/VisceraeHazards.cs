@@ -421,7 +421,7 @@ namespace NewDescents
                     delta * 0.9f);
             // Burn fades 1/6 per second, so a full 100 takes 600 s.
             burn.Exposure = Mathf.MoveTowards(burn.Exposure, 0f, delta * VisceraeHazards.BurnFadeRate);
-            VisceraeIchorGlow.Apply(__instance, burn.Exposure / 100f);
+            VisceraeIchorGlow.Apply(__instance, burn.Exposure / VisceraeHazards.BurnCap);
 
             if (TouchingPus(__instance))
                 VisceraeHazards.AddIchorBurn(__instance, delta * 1.2f);
@@ -453,7 +453,7 @@ namespace NewDescents
             // At burn 100 this adds the full 0.167/s, and at 50 it adds half.
             if (burn.Exposure > 28f)
                 VisceraeHazards.AddDigestion(__instance,
-                    delta * 0.167f * (burn.Exposure / 100f),
+                    delta * 0.167f * (burn.Exposure / VisceraeHazards.BurnCap),
                     contact: false);
 
             Infest(__instance, parasite.Amount, delta);
@@ -624,7 +624,7 @@ namespace NewDescents
             if (__instance == null || __instance.body == null)
                 return;
             // Exposure is capped at 100, so this fraction stays within 0–1.
-            float burn = __instance.body.GetStatus<VisceraeIchorBurnStatus>().Exposure / 100f;
+            float burn = __instance.body.GetStatus<VisceraeIchorBurnStatus>().Exposure / VisceraeHazards.BurnCap;
             if (burn <= 0f)
                 return;
             float armor = 0f;
