@@ -401,8 +401,8 @@ namespace NewDescents
                 return;
             }
 
-            bool layer = Viscerae.IsLayer(WorldGeneration.world);
-            if (layer)
+            bool onLayer = Viscerae.IsLayer(WorldGeneration.world);
+            if (onLayer)
             {
                 // The meter idles while the body sleeps.
                 if (!__instance.sleeping)
@@ -458,7 +458,7 @@ namespace NewDescents
 
             Infest(__instance, parasite.Amount, delta);
             // Off the layer, digestion exposure still decays but deals no damage.
-            ApplyDamage(__instance, layer ? digestion.Exposure : 0f, assimilation.Progress, burn.Exposure, delta);
+            ApplyDamage(__instance, onLayer ? digestion.Exposure : 0f, assimilation.Progress, burn.Exposure, delta);
         }
 
         private static void Infest(Body body, float parasite, float delta)
