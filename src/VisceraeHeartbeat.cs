@@ -195,7 +195,7 @@ namespace NewDescents
         /// <summary>
         /// Starting at -1 forces the first render to write a scale.
         /// </summary>
-        private float writtenBeat = -1f;
+        private float writtenSwell = -1f;
 
         /// <summary>Applied just before the corpse renders, and only written when it moves.</summary>
         private void OnWillRenderObject()
@@ -205,17 +205,17 @@ namespace NewDescents
             {
                 Capture();
             }
-            float beat = VisceraeHeartbeat.Envelope * Swell;
-            if (beat == writtenBeat)
+            float swell = VisceraeHeartbeat.Envelope * Swell;
+            if (swell == writtenSwell)
             {
                 return;
             }
-            writtenBeat = beat;
+            writtenSwell = swell;
             // Only the short axis swells. A tall rest of (1, 2) at full envelope becomes (1.05,
             // 2).
             transform.localScale = tall
-                ? new Vector3(rest.x * (1f + beat), rest.y, rest.z)
-                : new Vector3(rest.x, rest.y * (1f + beat), rest.z);
+                ? new Vector3(rest.x * (1f + swell), rest.y, rest.z)
+                : new Vector3(rest.x, rest.y * (1f + swell), rest.z);
         }
 
         private void Capture()
