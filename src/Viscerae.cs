@@ -1397,7 +1397,7 @@ namespace NewDescents
         internal static void ApplyEnvironment(WorldGeneration world)
         {
             // Restores the snapshot when this layer is left or a different world arrives. It must
-            // run before the snapshot at 1295 so that a world switch first hands the old world
+            // run before the snapshot below so that a world switch first hands the old world
             // back its own ambient light, fog and rain, and only then records the new one.
             if (tintedWorld != null && (tintedWorld != world || !IsLayer(world)))
             {
@@ -1417,13 +1417,13 @@ namespace NewDescents
             if (tintedWorld != world)
             {
                 tintedWorld = world;
-                // A missing ambient light or fog sprite is recorded as white. The restore at 1288
-                // and 1289 skips that object anyway.
+                // A missing ambient light or fog sprite is recorded as white. The restore above
+                // skips that object anyway.
                 previousAmbientColor = world.ambientLight != null ? world.ambientLight.color : Color.white;
                 previousFogColor = world.fogSprite != null ? world.fogSprite.color : Color.white;
                 previousFogAmount = world.fogAmount;
             }
-            // Set again on every call, not only when the world changes. The restore at 1291 is the
+            // Set again on every call, not only when the world changes. The restore above is the
             // only place in this class that clears it.
             world.forceRain = true;
             VisceraeVisuals.Ensure(world);
