@@ -777,7 +777,7 @@ namespace NewDescents
             // SpawnAmount and SpawnLayers are 0, so the registry never places acid by itself.
             // Pools come from GenerateLiquids and the waste pipes. MaxFloodFill matches the 48
             // passed to PlaceLiquids.
-            CustomLiquidTileInfo toxicAlaadTile = new CustomLiquidTileInfo
+            CustomLiquidTileInfo toxicAcidTile = new CustomLiquidTileInfo
             {
                 SpawnAmount = 0f,
                 LiquidId = "toxicacid",
@@ -786,10 +786,10 @@ namespace NewDescents
                 MaxFloodFill = 48,
                 SicknessPerSecond = 0f
             };
-            LiquidTileRegistry.Register("toxicacid", toxicAlaadTile);
+            LiquidTileRegistry.Register("toxicacid", toxicAcidTile);
             LiquidVisuals.UseMagmaArt(
                 "toxicacid",
-                toxicAlaadTile,
+                toxicAcidTile,
                 "images.Viscerae.fx.toxicacidtexture.png");
         }
 
