@@ -2979,19 +2979,19 @@ namespace NewDescents
                     int nearbySolid = CountSolid(foreground, width, height, x, y, 4);
                     if (nearbySolid == 0) continue;
 
-                    float nearFractionReserved = adjacentSolid > 0
+                    float fillChance = adjacentSolid > 0
                         ? 1f
                         : Mathf.Clamp01(nearbySolid / 18f);
                     // StableNoise depends only on the cell, so the same world layout always
                     // produces the same background.
-                    if (StableNoise(x, y) > nearFractionReserved) continue;
+                    if (StableNoise(x, y) > fillChance) continue;
 
                     // The tile family comes from the cell to the right, clamped at the last
                     // column. A cell beside soil gets soil-tinted background, beside glow gets
                     // glow, and anything else gets stone.
-                    ushort lowerHalfTile = foreground[Mathf.Min(x + 1, width - 1) + y * width];
-                    TileBase[] tiles = ContainsTile(toxicSoilTiles, lowerHalfTile) ? soilTiles :
-                        ContainsTile(toxicGlowTiles, lowerHalfTile) ? glowTiles : stoneTiles;
+                    ushort rightTile = foreground[Mathf.Min(x + 1, width - 1) + y * width];
+                    TileBase[] tiles = ContainsTile(toxicSoilTiles, rightTile) ? soilTiles :
+                        ContainsTile(toxicGlowTiles, rightTile) ? glowTiles : stoneTiles;
                     // Tilemap cells are centred on the world, so block (x, y) maps to cell (x −
                     // halfWidth, y − halfHeight). SpawnWallflowers uses the same mapping to find
                     // these tiles.
@@ -3002,9 +3002,9 @@ namespace NewDescents
                     // Here y + 1 is the cell above (Vector2Int.up is the ceiling check elsewhere).
                     // A solid cell there hangs a stalactite downward, and a solid cell below grows
                     // a stalagmite upward.
-                    ushort lowerTile = foreground[x + Mathf.Min(y + 1, height - 1) * width];
+                    ushort aboveTile = foreground[x + Mathf.Min(y + 1, height - 1) * width];
                     if (adjacentSolid == 0) continue;
-                    bool stalactite = lowerTile != 0;
+                    bool stalactite = aboveTile != 0;
                     bool stalagmite = !stalactite && foreground[x + Mathf.Max(y - 1, 0) * width] != 0;
                     if (!stalactite && !stalagmite) continue;
                     int direction = stalactite ? -1 : 1;
