@@ -1389,14 +1389,14 @@ namespace NewDescents
                     0.28f * trapRarity
                 );
 
-            WorldGeneration.PlaceCheckDelegate hazardCanisterPlacementCheck = (Vector2Int position) =>
+            WorldGeneration.PlaceCheckDelegate corpsePlacementCheck = (Vector2Int position) =>
                 world.GetBlock(position) > 0 &&
                 world.GetBlock(position + Vector2Int.left) > 0 &&
                 world.GetBlock(position + Vector2Int.right) > 0;
             if (corpse != null)
-                world.DistributeEntities(corpse, 1.15f * world.lootRarityMultiplier, 1.3f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, hazardCanisterPlacementCheck, false);
+                world.DistributeEntities(corpse, 1.15f * world.lootRarityMultiplier, 1.3f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, corpsePlacementCheck, false);
             if (animalCorpse != null)
-                world.DistributeEntities(animalCorpse, 0.8f * world.lootRarityMultiplier, 0.95f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, hazardCanisterPlacementCheck, false);
+                world.DistributeEntities(animalCorpse, 0.8f * world.lootRarityMultiplier, 0.95f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, corpsePlacementCheck, false);
 
             DistributeTrap(world, "overgrowntick", 0.08f, 0.09f, 4.8f);
             DistributeTrap(world, "caveticks", 0.175f, 0.167f, 4.8f);
@@ -1461,8 +1461,8 @@ namespace NewDescents
                     prefab,
                     hit.point,
                     Quaternion.Euler(0f, 0f, 180f - side * 90f));
-                var build = instance.GetComponent<Collider2D>();
-                if (build != null) build.isTrigger = true;
+                var collider = instance.GetComponent<Collider2D>();
+                if (collider != null) collider.isTrigger = true;
                 BuildingEntity building = instance.GetComponent<BuildingEntity>();
                 if (building != null)
                 {
@@ -1618,7 +1618,7 @@ namespace NewDescents
 
             // Without a player body, the exclusion centre falls back to just below the top of the
             // world.
-            Vector2 clickPosition = PlayerCamera.main != null && PlayerCamera.main.body != null
+            Vector2 exclusionCentre = PlayerCamera.main != null && PlayerCamera.main.body != null
                 ? (Vector2)PlayerCamera.main.body.transform.position
                 : new Vector2(0f, world.halfHeight - 3f);
             int spawned = global::UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length;
@@ -1632,7 +1632,7 @@ namespace NewDescents
                     UnityEngine.Random.Range(-(int)world.halfHeight + 80, (int)world.halfHeight - 100));
                 // Striders must be at least 150 units from that centre and 24 units from each
                 // other.
-                if (Vector2.Distance(position, clickPosition) < StriderSpawnExclusion) continue;
+                if (Vector2.Distance(position, exclusionCentre) < StriderSpawnExclusion) continue;
                 bool tooClose = false;
                 for (int i = 0; i < placedPositions.Count; i++)
                 {
@@ -1978,8 +1978,8 @@ namespace NewDescents
         {
             if (contactSeconds < 0.5f) return 0.1f;
             if (contactSeconds < 5f) return 1f;
-            float tenXTime = Mathf.Clamp01((contactSeconds - 5f) / (30f - 5f));
-            return Mathf.Lerp(1f, 0.1f, tenXTime);
+            float t = Mathf.Clamp01((contactSeconds - 5f) / (30f - 5f));
+            return Mathf.Lerp(1f, 0.1f, t);
         }
 
         private static void GenerateLiquids(WorldGeneration world)
@@ -2732,8 +2732,8 @@ namespace NewDescents
                 RandomFlip = true,
                 ConfigurePrefab = instance =>
                 {
-                    var sprite = instance.GetComponent<SpriteRenderer>();
-                    if (sprite != null) sprite.color = new Color(0.2f, 1f, 0.25f, 1f);
+                    var renderer = instance.GetComponent<SpriteRenderer>();
+                    if (renderer != null) renderer.color = new Color(0.2f, 1f, 0.25f, 1f);
 
                     var climbable = instance.GetComponent<Climbable>();
                     if (climbable != null) climbable.autoSet = true;
