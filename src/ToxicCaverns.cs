@@ -808,17 +808,17 @@ namespace NewDescents
                 "Green Slime Grass",
                 greenSlimeGrassSprites,
                 17f,
-                6,
+                LayerNumber,
                 "toxicspore",
-                -0.3f);
+                ToxicGrassCulling.BladeOffset);
             ToxicGrassCulling.RegisterVariants(
                 "toxicgrass",
                 "Toxic Grass",
                 toxicGrassSprites,
                 17f,
-                6,
+                LayerNumber,
                 "toxicspore",
-                -0.3f);
+                ToxicGrassCulling.BladeOffset);
         }
 
         internal static void RegisterRecipes()
