@@ -158,11 +158,11 @@ internal static class ToxicGrassCulling
         if (!LayerRouting.IsCustom(targetWorld) ||
             targetWorld.worldGrid == null || Types.Count == 0) return;
         world = targetWorld;
-        int type = LayerRouting.Current.Biome == LayerRouting.Biome.Toxic ? 6 : 7;
-        var obj = new GameObject("New Descents Grass");
-        obj.transform.SetParent(world.worldGrid.transform, false);
-        tilemap = obj.AddComponent<Tilemap>();
-        TilemapRenderer renderer = obj.AddComponent<TilemapRenderer>();
+        int layer = LayerRouting.Current.Biome == LayerRouting.Biome.Toxic ? ToxicCaverns.LayerNumber : Viscerae.LayerNumber;
+        var grassRoot = new GameObject("New Descents Grass");
+        grassRoot.transform.SetParent(world.worldGrid.transform, false);
+        tilemap = grassRoot.AddComponent<Tilemap>();
+        TilemapRenderer renderer = grassRoot.AddComponent<TilemapRenderer>();
         renderer.mode = TilemapRenderer.Mode.Chunk;
         renderer.sortingOrder = -1;
         GameObject glowplant = Resources.Load<GameObject>("glowplant");
@@ -171,7 +171,7 @@ internal static class ToxicGrassCulling
         int width = (int)world.width, height = (int)world.height;
         foreach (GrassType grass in new List<GrassType>(Types.Values))
         {
-            if (grass.Layer != type) continue;
+            if (grass.Layer != layer) continue;
             // With several matching types, the last one's drop item serves all grass.
             lootItem = grass.DropItem;
             // Example: 8 by 6 chunks at density 2 gives 96 tufts. Attempts are capped at 8 times
