@@ -1282,7 +1282,7 @@ namespace NewDescents
                     Vector2 worldPosition = world.BlockToWorldPos(blockPosition);
                     // A failed placement is not retried, so each structure gets at most `times`
                     // copies and may get fewer.
-                    if (CUCoreLib.Registries.StructureRegistry.Place(id, worldPosition))
+                    if (StructureRegistry.Place(id, worldPosition))
                     {
                         if (id == "wastepipe")
                             PaintWastePipeAcid(world, blockPosition);
@@ -1321,16 +1321,16 @@ namespace NewDescents
                 string json = AssetLoader.LoadEmbeddedText(resourcePath, typeof(ToxicCaverns).Assembly);
                 if (string.IsNullOrWhiteSpace(json)) return Array.Empty<Vector2Int>();
 
-                var root = Newtonsoft.Json.Linq.JObject.Parse(json);
+                var root = JObject.Parse(json);
                 int width = root.Value<int?>("width") ?? 0;
                 int height = root.Value<int?>("height") ?? 0;
-                var layers = root["layers"] as Newtonsoft.Json.Linq.JArray;
-                Newtonsoft.Json.Linq.JObject foreground = null;
+                var layers = root["layers"] as JArray;
+                JObject foreground = null;
                 if (layers != null)
                 {
                     for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
                     {
-                        var layer = layers[layerIndex] as Newtonsoft.Json.Linq.JObject;
+                        var layer = layers[layerIndex] as JObject;
                         if (layer != null && string.Equals((string)layer["id"], "fg", StringComparison.OrdinalIgnoreCase))
                         {
                             foreground = layer;
@@ -1338,7 +1338,7 @@ namespace NewDescents
                         }
                     }
                 }
-                var rows = foreground?["rows"] as Newtonsoft.Json.Linq.JArray;
+                var rows = foreground?["rows"] as JArray;
                 if (width <= 0 || height <= 0 || rows == null) return Array.Empty<Vector2Int>();
 
                 var offsets = new List<Vector2Int>();
@@ -1613,7 +1613,7 @@ namespace NewDescents
             if (world == null || !BuildingEntityRegistry.IsRegistered("elderwallstrider")) return;
             // Existing striders count toward the limit of two, so reloading the layer does not add
             // more.
-            if (global::UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length >= StriderSpawnCount)
+            if (UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length >= StriderSpawnCount)
                 return;
 
             // Without a player body, the exclusion centre falls back to just below the top of the
@@ -1621,7 +1621,7 @@ namespace NewDescents
             Vector2 exclusionCentre = PlayerCamera.main != null && PlayerCamera.main.body != null
                 ? (Vector2)PlayerCamera.main.body.transform.position
                 : new Vector2(0f, world.halfHeight - 3f);
-            int spawned = global::UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length;
+            int spawned = UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length;
             var placedPositions = new List<Vector2>();
             const float minStriderDistance = 24f;
             const int maxAttempts = 360;
@@ -2795,7 +2795,7 @@ namespace NewDescents
                 Animal = true,
                 IgnoreBodyOptimize = true,
                 AddRigidbody2D = true,
-                RigidbodyBodyType = UnityEngine.RigidbodyType2D.Dynamic,
+                RigidbodyBodyType = RigidbodyType2D.Dynamic,
                 RigidbodyGravityScale = 0f,
                 Placement = BuildingPlacementType.Ground,
                 GenerationStyle = BuildingGenerationStyle.Simplex,
@@ -2918,7 +2918,7 @@ namespace NewDescents
 
         private static void CreateBackground(WorldGeneration world)
         {
-            Camera camera = UnityEngine.Camera.main ?? UnityEngine.Object.FindObjectOfType<UnityEngine.Camera>();
+            Camera camera = Camera.main ?? UnityEngine.Object.FindObjectOfType<Camera>();
             if (world == null || world.worldGrid == null || camera == null) return;
 
             var parent = new GameObject("Toxic Caverns Parallax");
