@@ -74,30 +74,30 @@ internal static class ToxicPoisonUpdatePatch
         if (!__instance) return;
         Body localBody = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (__instance != localBody) return;
-        ToxicPoisonStatus ticks = __instance.GetStatus<ToxicPoisonStatus>();
+        ToxicPoisonStatus poison = __instance.GetStatus<ToxicPoisonStatus>();
         BugRepellentStatus repellent = __instance.GetStatus<BugRepellentStatus>();
         float delta = Mathf.Max(0f, Time.deltaTime);
         // On brain death, exposure and recent contact are cleared.
         if (__instance.brainHealth <= 0f)
         {
-            ticks.Exposure = 0f;
-            ticks.LastToxicWasteTouchTime = -1000f;
+            poison.Exposure = 0f;
+            poison.LastToxicWasteTouchTime = -1000f;
         }
         repellent.Remaining = Mathf.MoveTowards(repellent.Remaining, 0f, delta);
         // Exposure holds while toxic waste was touched within the last 0.25 s. Otherwise it falls
         // by 1/9 per second, so 100 takes 900 s to clear.
-        bool clinging = Time.time - ticks.LastToxicWasteTouchTime <= 0.25f;
+        bool clinging = Time.time - poison.LastToxicWasteTouchTime <= 0.25f;
         if (!clinging)
-            ticks.Exposure = Mathf.MoveTowards(ticks.Exposure, 0f, delta * (2f / 18f));
+            poison.Exposure = Mathf.MoveTowards(poison.Exposure, 0f, delta * (2f / 18f));
 
-        ApplyPoisonEffects(__instance, ticks.Exposure, delta);
+        ApplyPoisonEffects(__instance, poison.Exposure, delta);
 
-        if (__instance.brainHealth > 0f && ticks.Exposure > 0f)
+        if (__instance.brainHealth > 0f && poison.Exposure > 0f)
         {
             // Levels: below 33 is 1, from 33 is 2, from 66 is 3, and from 90 is 4. Level 4 passes
             // 3 as the first argument and true for the flag.
-            int level = ticks.Exposure >= 90f ? 4
-                : ticks.Exposure >= 66f ? 3 : ticks.Exposure >= 33f ? 2 : 1;
+            int level = poison.Exposure >= 90f ? 4
+                : poison.Exposure >= 66f ? 3 : poison.Exposure >= 33f ? 2 : 1;
             Sprite sprite = ToxicCaverns.GetPoisonMoodleSprite(level);
             if (sprite != null)
                 MoodleRegistry.AddMoodle(
