@@ -113,7 +113,7 @@ internal static class ToxicPoisonUpdatePatch
                 5, ToxicCaverns.GetTickRepelMoodleSprite(),
                 Locale.GetMoodle("bugrepellent"),
                 Locale.GetMoodle("bugrepellentdsc"), false, false,
-                true, "newdescents.bugrepellent", PoisonEffectScale);
+                true, "newdescents.bugrepellent", 0.75f);
 
         Sprite gelSprite = ToxicCaverns.GetBioluminescentGelMoodleSprite();
         if (ToxicCaverns.IsBioluminescentGelActive(__instance) && gelSprite != null)
@@ -121,7 +121,7 @@ internal static class ToxicPoisonUpdatePatch
                 6, gelSprite,
                 Locale.GetMoodle("bioluminescentgel"),
                 Locale.GetMoodle("bioluminescentgeldsc"), false, false,
-                true, "newdescents.bioluminescentgel", PoisonEffectScale);
+                true, "newdescents.bioluminescentgel", 0.75f);
     }
 
     private static void ApplyPoisonEffects(Body body, float exposure, float delta)
@@ -166,9 +166,9 @@ internal static class ToxicPoisonUpdatePatch
             if (limb == null || limb.dismembered) continue;
             // Example: severity 60 wears any muscle above 70 at 0.5 per second; skin is only hit
             // above exposure 90.
-            if (exposure > 90f && limb.skinHealth > InternalBleedEnd - severity * 0.5f)
+            if (exposure > 90f && limb.skinHealth > 100f - severity * 0.5f)
                 limb.skinHealth -= delta * 0.5f;
-            if (limb.muscleHealth > InternalBleedEnd - severity * 0.5f)
+            if (limb.muscleHealth > 100f - severity * 0.5f)
                 limb.muscleHealth -= delta * 0.5f;
             if (limb.pain < severity * 0.3f)
                 limb.pain += delta * 5f;
