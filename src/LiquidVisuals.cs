@@ -160,15 +160,15 @@ internal static class LiquidVisuals
 
     /// Looks up the liquid's world byte again; one that has not resolved yet is retried later.
     static void Rebind(Look look) {
-        look.HasByte = LiquidTileRegistry.TryGetWorldByte(look.LiquidId, out byte world);
+        look.HasByte = LiquidTileRegistry.TryGetWorldByte(look.LiquidId, out byte worldByte);
         // Byte 0 is treated as unresolved even when the lookup succeeds, since it maps to no
         // system.
-        if (world == 0)
+        if (worldByte == 0)
         {
             look.HasByte = false;
         }
 
-        look.WorldByte = world;
+        look.WorldByte = worldByte;
     }
 
     /// Every particle is drawn one cell wide, no taller than one cell, and unrotated.
