@@ -252,8 +252,8 @@ namespace NewDescents
                 }
                 // Cel opacity 128 on a 255 layer gives about 0.5. BlendOver then multiplies each
                 // texel's own alpha by it.
-                var stacking = (cel.Opacity / 255f) * (layer.Opacity / 255f);
-                if (stacking <= 0f)
+                var opacity = (cel.Opacity / 255f) * (layer.Opacity / 255f);
+                if (opacity <= 0f)
                 {
                     continue;
                 }
@@ -276,7 +276,7 @@ namespace NewDescents
                         BlendOver(
                             ref pixels[row * width + column],
                             cel.Pixels[y * cel.Width + x],
-                            stacking
+                            opacity
                         );
                     }
                 }
@@ -321,11 +321,11 @@ namespace NewDescents
         }
 
         // How a cel's own texels land on what is already below it: source-over.
-        private static void BlendOver(ref Color32 destination, Color32 source, float stacking)
+        private static void BlendOver(ref Color32 destination, Color32 source, float opacity)
         {
             // Both sides use straight alpha. The blended colour is divided by the output alpha so
             // it stays straight.
-            var sourceAlpha = (source.a / 255f) * stacking;
+            var sourceAlpha = (source.a / 255f) * opacity;
             if (sourceAlpha <= 0f)
             {
                 return;
