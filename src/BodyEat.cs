@@ -27,9 +27,9 @@ namespace NewDescents
             }
             // Which argument list is built depends only on the parameter count of the method
             // picked once, when the class is first used.
-            var parameters = Method.GetParameters().Length;
+            var parameterCount = Method.GetParameters().Length;
             // The food type is passed only where the game's method takes it.
-            object[] args = parameters >= 3
+            object[] args = parameterCount >= 3
                 ? new object[] { hungerAmount, weightGain, foodType }
                 : new object[] { hungerAmount, weightGain };
             // An exception thrown inside Eat reaches the caller wrapped in a
