@@ -55,16 +55,16 @@ namespace NewDescents
             bool repeat = status.LastWasSteak;
 
             // The body's own eating comes first; the steak's sickness, mood and bite follow it.
-            BodyEat.Invoke(body, InfiniteSteak.HungerAmount, InfiniteSteak.WeightGain, Food.Standard);
+            BodyEat.Invoke(body, HungerAmount, WeightGain, Food.Standard);
 
-            body.sicknessAmount += repeat ? InfiniteSteak.SicknessRepeat : InfiniteSteak.SicknessFirst;
+            body.sicknessAmount += repeat ? SicknessRepeat : SicknessFirst;
 
             status.LastWasSteak = true;
 
-            body.happiness += InfiniteSteak.MoodGain;
+            body.happiness += MoodGain;
 
             // and the bite itself comes off the steak
-            item.condition -= InfiniteSteak.ConditionPerBite;
+            item.condition -= ConditionPerBite;
             Sound.Play("eatFlesh", body.transform.position, false, true, null, 1f, 1f, false, false);
         }
 
