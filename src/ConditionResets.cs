@@ -11,7 +11,7 @@ namespace NewDescents
         internal const float LastStandKeep = 0.3f;
 
         // Fraction of assimilation progress kept on a last stand.
-        internal const float LastStandDialKeep = 0.75f;
+        internal const float LastStandAssimilationKeep = 0.75f;
 
         /// <summary>
         /// Clears the five statuses' lingering conditions when the body is healed.
@@ -54,7 +54,7 @@ namespace NewDescents
             body.GetStatus<VisceraeParasiteStatus>().Amount *= LastStandKeep;
             body.GetStatus<VisceraeIchorBurnStatus>().Exposure *= LastStandKeep;
             // Assimilation is cut less than the other statuses: a progress of 0.8 becomes 0.6.
-            body.GetStatus<VisceraeAssimilationStatus>().Progress *= LastStandDialKeep;
+            body.GetStatus<VisceraeAssimilationStatus>().Progress *= LastStandAssimilationKeep;
         }
     }
 }
