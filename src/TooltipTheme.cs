@@ -18,7 +18,7 @@ namespace NewDescents
         internal float GradientStep = 0.085f;
         internal float ShineSpeed = 0.22f;
 
-        internal UnityEngine.Color Sample(float t)
+        internal Color Sample(float t)
         {
             if (Gradient == null || Gradient.Length == 0) return Color.white;
             // A single colour is returned unchanged for every t.
@@ -37,6 +37,6 @@ namespace NewDescents
         internal float ShineDirection = 1f;
         internal float PulseSpeed = 1.1f;
 
-        internal UnityEngine.Color BackgroundTint = new Color(0.05f, 0.05f, 0.06f, 1f);
+        internal Color BackgroundTint = new Color(0.05f, 0.05f, 0.06f, 1f);
     }
 }
