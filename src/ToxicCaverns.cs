@@ -777,7 +777,7 @@ namespace NewDescents
             // SpawnAmount and SpawnLayers are 0, so the registry never places acid by itself.
             // Pools come from GenerateLiquids and the waste pipes. MaxFloodFill matches the 48
             // passed to PlaceLiquids.
-            CustomLiquidTileInfo toxicAlaadTile = new CustomLiquidTileInfo
+            CustomLiquidTileInfo toxicAcidTile = new CustomLiquidTileInfo
             {
                 SpawnAmount = 0f,
                 LiquidId = "toxicacid",
@@ -786,10 +786,10 @@ namespace NewDescents
                 MaxFloodFill = 48,
                 SicknessPerSecond = 0f
             };
-            LiquidTileRegistry.Register("toxicacid", toxicAlaadTile);
+            LiquidTileRegistry.Register("toxicacid", toxicAcidTile);
             LiquidVisuals.UseMagmaArt(
                 "toxicacid",
-                toxicAlaadTile,
+                toxicAcidTile,
                 "images.Viscerae.fx.toxicacidtexture.png");
         }
 
@@ -808,17 +808,17 @@ namespace NewDescents
                 "Green Slime Grass",
                 greenSlimeGrassSprites,
                 17f,
-                6,
+                LayerNumber,
                 "toxicspore",
-                -0.3f);
+                ToxicGrassCulling.BladeOffset);
             ToxicGrassCulling.RegisterVariants(
                 "toxicgrass",
                 "Toxic Grass",
                 toxicGrassSprites,
                 17f,
-                6,
+                LayerNumber,
                 "toxicspore",
-                -0.3f);
+                ToxicGrassCulling.BladeOffset);
         }
 
         internal static void RegisterRecipes()
@@ -1282,7 +1282,7 @@ namespace NewDescents
                     Vector2 worldPosition = world.BlockToWorldPos(blockPosition);
                     // A failed placement is not retried, so each structure gets at most `times`
                     // copies and may get fewer.
-                    if (CUCoreLib.Registries.StructureRegistry.Place(id, worldPosition))
+                    if (StructureRegistry.Place(id, worldPosition))
                     {
                         if (id == "wastepipe")
                             PaintWastePipeAcid(world, blockPosition);
@@ -1321,16 +1321,16 @@ namespace NewDescents
                 string json = AssetLoader.LoadEmbeddedText(resourcePath, typeof(ToxicCaverns).Assembly);
                 if (string.IsNullOrWhiteSpace(json)) return Array.Empty<Vector2Int>();
 
-                var root = Newtonsoft.Json.Linq.JObject.Parse(json);
+                var root = JObject.Parse(json);
                 int width = root.Value<int?>("width") ?? 0;
                 int height = root.Value<int?>("height") ?? 0;
-                var layers = root["layers"] as Newtonsoft.Json.Linq.JArray;
-                Newtonsoft.Json.Linq.JObject foreground = null;
+                var layers = root["layers"] as JArray;
+                JObject foreground = null;
                 if (layers != null)
                 {
                     for (int layerIndex = 0; layerIndex < layers.Count; layerIndex++)
                     {
-                        var layer = layers[layerIndex] as Newtonsoft.Json.Linq.JObject;
+                        var layer = layers[layerIndex] as JObject;
                         if (layer != null && string.Equals((string)layer["id"], "fg", StringComparison.OrdinalIgnoreCase))
                         {
                             foreground = layer;
@@ -1338,7 +1338,7 @@ namespace NewDescents
                         }
                     }
                 }
-                var rows = foreground?["rows"] as Newtonsoft.Json.Linq.JArray;
+                var rows = foreground?["rows"] as JArray;
                 if (width <= 0 || height <= 0 || rows == null) return Array.Empty<Vector2Int>();
 
                 var offsets = new List<Vector2Int>();
@@ -1389,14 +1389,14 @@ namespace NewDescents
                     0.28f * trapRarity
                 );
 
-            WorldGeneration.PlaceCheckDelegate hazardCanisterPlacementCheck = (Vector2Int position) =>
+            WorldGeneration.PlaceCheckDelegate corpsePlacementCheck = (Vector2Int position) =>
                 world.GetBlock(position) > 0 &&
                 world.GetBlock(position + Vector2Int.left) > 0 &&
                 world.GetBlock(position + Vector2Int.right) > 0;
             if (corpse != null)
-                world.DistributeEntities(corpse, 1.15f * world.lootRarityMultiplier, 1.3f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, hazardCanisterPlacementCheck, false);
+                world.DistributeEntities(corpse, 1.15f * world.lootRarityMultiplier, 1.3f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, corpsePlacementCheck, false);
             if (animalCorpse != null)
-                world.DistributeEntities(animalCorpse, 0.8f * world.lootRarityMultiplier, 0.95f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, hazardCanisterPlacementCheck, false);
+                world.DistributeEntities(animalCorpse, 0.8f * world.lootRarityMultiplier, 0.95f * world.lootRarityMultiplier, 0f, 0f, 0.2f, false, false, corpsePlacementCheck, false);
 
             DistributeTrap(world, "overgrowntick", 0.08f, 0.09f, 4.8f);
             DistributeTrap(world, "caveticks", 0.175f, 0.167f, 4.8f);
@@ -1461,8 +1461,8 @@ namespace NewDescents
                     prefab,
                     hit.point,
                     Quaternion.Euler(0f, 0f, 180f - side * 90f));
-                var build = instance.GetComponent<Collider2D>();
-                if (build != null) build.isTrigger = true;
+                var collider = instance.GetComponent<Collider2D>();
+                if (collider != null) collider.isTrigger = true;
                 BuildingEntity building = instance.GetComponent<BuildingEntity>();
                 if (building != null)
                 {
@@ -1613,15 +1613,15 @@ namespace NewDescents
             if (world == null || !BuildingEntityRegistry.IsRegistered("elderwallstrider")) return;
             // Existing striders count toward the limit of two, so reloading the layer does not add
             // more.
-            if (global::UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length >= StriderSpawnCount)
+            if (UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length >= StriderSpawnCount)
                 return;
 
             // Without a player body, the exclusion centre falls back to just below the top of the
             // world.
-            Vector2 clickPosition = PlayerCamera.main != null && PlayerCamera.main.body != null
+            Vector2 exclusionCentre = PlayerCamera.main != null && PlayerCamera.main.body != null
                 ? (Vector2)PlayerCamera.main.body.transform.position
                 : new Vector2(0f, world.halfHeight - 3f);
-            int spawned = global::UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length;
+            int spawned = UnityEngine.Object.FindObjectsOfType<ElderWallStriderBehaviour>().Length;
             var placedPositions = new List<Vector2>();
             const float minStriderDistance = 24f;
             const int maxAttempts = 360;
@@ -1632,7 +1632,7 @@ namespace NewDescents
                     UnityEngine.Random.Range(-(int)world.halfHeight + 80, (int)world.halfHeight - 100));
                 // Striders must be at least 150 units from that centre and 24 units from each
                 // other.
-                if (Vector2.Distance(position, clickPosition) < StriderSpawnExclusion) continue;
+                if (Vector2.Distance(position, exclusionCentre) < StriderSpawnExclusion) continue;
                 bool tooClose = false;
                 for (int i = 0; i < placedPositions.Count; i++)
                 {
@@ -1978,8 +1978,8 @@ namespace NewDescents
         {
             if (contactSeconds < 0.5f) return 0.1f;
             if (contactSeconds < 5f) return 1f;
-            float tenXTime = Mathf.Clamp01((contactSeconds - 5f) / (30f - 5f));
-            return Mathf.Lerp(1f, 0.1f, tenXTime);
+            float t = Mathf.Clamp01((contactSeconds - 5f) / (30f - 5f));
+            return Mathf.Lerp(1f, 0.1f, t);
         }
 
         private static void GenerateLiquids(WorldGeneration world)
@@ -2732,8 +2732,8 @@ namespace NewDescents
                 RandomFlip = true,
                 ConfigurePrefab = instance =>
                 {
-                    var sprite = instance.GetComponent<SpriteRenderer>();
-                    if (sprite != null) sprite.color = new Color(0.2f, 1f, 0.25f, 1f);
+                    var renderer = instance.GetComponent<SpriteRenderer>();
+                    if (renderer != null) renderer.color = new Color(0.2f, 1f, 0.25f, 1f);
 
                     var climbable = instance.GetComponent<Climbable>();
                     if (climbable != null) climbable.autoSet = true;
@@ -2795,7 +2795,7 @@ namespace NewDescents
                 Animal = true,
                 IgnoreBodyOptimize = true,
                 AddRigidbody2D = true,
-                RigidbodyBodyType = UnityEngine.RigidbodyType2D.Dynamic,
+                RigidbodyBodyType = RigidbodyType2D.Dynamic,
                 RigidbodyGravityScale = 0f,
                 Placement = BuildingPlacementType.Ground,
                 GenerationStyle = BuildingGenerationStyle.Simplex,
@@ -2918,7 +2918,7 @@ namespace NewDescents
 
         private static void CreateBackground(WorldGeneration world)
         {
-            Camera camera = UnityEngine.Camera.main ?? UnityEngine.Object.FindObjectOfType<UnityEngine.Camera>();
+            Camera camera = Camera.main ?? UnityEngine.Object.FindObjectOfType<Camera>();
             if (world == null || world.worldGrid == null || camera == null) return;
 
             var parent = new GameObject("Toxic Caverns Parallax");
@@ -2979,19 +2979,19 @@ namespace NewDescents
                     int nearbySolid = CountSolid(foreground, width, height, x, y, 4);
                     if (nearbySolid == 0) continue;
 
-                    float nearFractionReserved = adjacentSolid > 0
+                    float fillChance = adjacentSolid > 0
                         ? 1f
                         : Mathf.Clamp01(nearbySolid / 18f);
                     // StableNoise depends only on the cell, so the same world layout always
                     // produces the same background.
-                    if (StableNoise(x, y) > nearFractionReserved) continue;
+                    if (StableNoise(x, y) > fillChance) continue;
 
                     // The tile family comes from the cell to the right, clamped at the last
                     // column. A cell beside soil gets soil-tinted background, beside glow gets
                     // glow, and anything else gets stone.
-                    ushort lowerHalfTile = foreground[Mathf.Min(x + 1, width - 1) + y * width];
-                    TileBase[] tiles = ContainsTile(toxicSoilTiles, lowerHalfTile) ? soilTiles :
-                        ContainsTile(toxicGlowTiles, lowerHalfTile) ? glowTiles : stoneTiles;
+                    ushort rightTile = foreground[Mathf.Min(x + 1, width - 1) + y * width];
+                    TileBase[] tiles = ContainsTile(toxicSoilTiles, rightTile) ? soilTiles :
+                        ContainsTile(toxicGlowTiles, rightTile) ? glowTiles : stoneTiles;
                     // Tilemap cells are centred on the world, so block (x, y) maps to cell (x −
                     // halfWidth, y − halfHeight). SpawnWallflowers uses the same mapping to find
                     // these tiles.
@@ -3002,9 +3002,9 @@ namespace NewDescents
                     // Here y + 1 is the cell above (Vector2Int.up is the ceiling check elsewhere).
                     // A solid cell there hangs a stalactite downward, and a solid cell below grows
                     // a stalagmite upward.
-                    ushort lowerTile = foreground[x + Mathf.Min(y + 1, height - 1) * width];
+                    ushort aboveTile = foreground[x + Mathf.Min(y + 1, height - 1) * width];
                     if (adjacentSolid == 0) continue;
-                    bool stalactite = lowerTile != 0;
+                    bool stalactite = aboveTile != 0;
                     bool stalagmite = !stalactite && foreground[x + Mathf.Max(y - 1, 0) * width] != 0;
                     if (!stalactite && !stalagmite) continue;
                     int direction = stalactite ? -1 : 1;

@@ -74,30 +74,30 @@ internal static class ToxicPoisonUpdatePatch
         if (!__instance) return;
         Body localBody = PlayerCamera.main != null ? PlayerCamera.main.body : null;
         if (__instance != localBody) return;
-        ToxicPoisonStatus ticks = __instance.GetStatus<ToxicPoisonStatus>();
+        ToxicPoisonStatus poison = __instance.GetStatus<ToxicPoisonStatus>();
         BugRepellentStatus repellent = __instance.GetStatus<BugRepellentStatus>();
         float delta = Mathf.Max(0f, Time.deltaTime);
         // On brain death, exposure and recent contact are cleared.
         if (__instance.brainHealth <= 0f)
         {
-            ticks.Exposure = 0f;
-            ticks.LastToxicWasteTouchTime = -1000f;
+            poison.Exposure = 0f;
+            poison.LastToxicWasteTouchTime = -1000f;
         }
         repellent.Remaining = Mathf.MoveTowards(repellent.Remaining, 0f, delta);
         // Exposure holds while toxic waste was touched within the last 0.25 s. Otherwise it falls
         // by 1/9 per second, so 100 takes 900 s to clear.
-        bool clinging = Time.time - ticks.LastToxicWasteTouchTime <= 0.25f;
+        bool clinging = Time.time - poison.LastToxicWasteTouchTime <= 0.25f;
         if (!clinging)
-            ticks.Exposure = Mathf.MoveTowards(ticks.Exposure, 0f, delta * (2f / 18f));
+            poison.Exposure = Mathf.MoveTowards(poison.Exposure, 0f, delta * (2f / 18f));
 
-        ApplyPoisonEffects(__instance, ticks.Exposure, delta);
+        ApplyPoisonEffects(__instance, poison.Exposure, delta);
 
-        if (__instance.brainHealth > 0f && ticks.Exposure > 0f)
+        if (__instance.brainHealth > 0f && poison.Exposure > 0f)
         {
             // Levels: below 33 is 1, from 33 is 2, from 66 is 3, and from 90 is 4. Level 4 passes
             // 3 as the first argument and true for the flag.
-            int level = ticks.Exposure >= 90f ? 4
-                : ticks.Exposure >= 66f ? 3 : ticks.Exposure >= 33f ? 2 : 1;
+            int level = poison.Exposure >= 90f ? 4
+                : poison.Exposure >= 66f ? 3 : poison.Exposure >= 33f ? 2 : 1;
             Sprite sprite = ToxicCaverns.GetPoisonMoodleSprite(level);
             if (sprite != null)
                 MoodleRegistry.AddMoodle(
@@ -113,7 +113,7 @@ internal static class ToxicPoisonUpdatePatch
                 5, ToxicCaverns.GetTickRepelMoodleSprite(),
                 Locale.GetMoodle("bugrepellent"),
                 Locale.GetMoodle("bugrepellentdsc"), false, false,
-                true, "newdescents.bugrepellent", PoisonEffectScale);
+                true, "newdescents.bugrepellent", 0.75f);
 
         Sprite gelSprite = ToxicCaverns.GetBioluminescentGelMoodleSprite();
         if (ToxicCaverns.IsBioluminescentGelActive(__instance) && gelSprite != null)
@@ -121,7 +121,7 @@ internal static class ToxicPoisonUpdatePatch
                 6, gelSprite,
                 Locale.GetMoodle("bioluminescentgel"),
                 Locale.GetMoodle("bioluminescentgeldsc"), false, false,
-                true, "newdescents.bioluminescentgel", PoisonEffectScale);
+                true, "newdescents.bioluminescentgel", 0.75f);
     }
 
     private static void ApplyPoisonEffects(Body body, float exposure, float delta)
@@ -166,9 +166,9 @@ internal static class ToxicPoisonUpdatePatch
             if (limb == null || limb.dismembered) continue;
             // Example: severity 60 wears any muscle above 70 at 0.5 per second; skin is only hit
             // above exposure 90.
-            if (exposure > 90f && limb.skinHealth > InternalBleedEnd - severity * 0.5f)
+            if (exposure > 90f && limb.skinHealth > 100f - severity * 0.5f)
                 limb.skinHealth -= delta * 0.5f;
-            if (limb.muscleHealth > InternalBleedEnd - severity * 0.5f)
+            if (limb.muscleHealth > 100f - severity * 0.5f)
                 limb.muscleHealth -= delta * 0.5f;
             if (limb.pain < severity * 0.3f)
                 limb.pain += delta * 5f;
