@@ -65,7 +65,7 @@ namespace NewDescents
             VisceraeMonsters.Spawn(world, "atropuseye", 0.28f, 0.45f);
         }
 
-        // --- nearest player body (solo is PlayerCamera; MatchPlus server also treats remote bodies) ----
+        // --- nearest player body (solo is PlayerCamera; KrokMP server also treats remote bodies) ----
 
         private static float remoteBodyRefreshTime;
         private static System.Reflection.FieldInfo netBodyInstances;
