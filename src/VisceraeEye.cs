@@ -25,7 +25,7 @@ namespace NewDescents
             var meat = new[] { VisceraeHazards.Drop("bloodtendril", 0.7f, 0.5f, 1f), VisceraeHazards.Drop("bloodsac", 0.35f, 0.6f, 1f) };
 
             // Populate spawns by this same key, so the two must match.
-            const string name = "atropuseye";
+            const string id = "atropuseye";
 
             var def = new CustomBuildingEntityDefinition
             {
@@ -57,7 +57,7 @@ namespace NewDescents
                 Components = new[] { typeof(VisceraeEyeLatch) },
             };
 
-            BuildingEntityRegistry.Register(name, def);
+            BuildingEntityRegistry.Register(id, def);
         }
 
         internal static void Populate(WorldGeneration world)
