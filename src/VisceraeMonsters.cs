@@ -35,7 +35,6 @@ namespace NewDescents
             // The first frame is required because it supplies both the definition sprite and the
             // collider size.
             if (frames == null || frames.Length == 0 || frames[0] == null) return;
-            string key = id;
             CustomBuildingEntityDefinition definition = new CustomBuildingEntityDefinition
             {
                 Name = name,
@@ -74,7 +73,7 @@ namespace NewDescents
                     circle.offset = frames[0].bounds.center;
                 }
             };
-            BuildingEntityRegistry.Register(key, definition);
+            BuildingEntityRegistry.Register(id, definition);
         }
 
         internal static void Populate(WorldGeneration world)
