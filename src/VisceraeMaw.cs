@@ -99,7 +99,6 @@ namespace NewDescents
             {
                 return;
             }
-            const string id = BuildingId;
             CustomBuildingEntityDefinition def = new CustomBuildingEntityDefinition
             {
                 Name = "Maw",
@@ -115,7 +114,7 @@ namespace NewDescents
                 SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
                 SurfaceOffset = Viscerae.SurfaceOffset(sprite, BuildingPlacementType.Background),
                 RandomFlip = true,
-                Layer = new int?(LayerMask.NameToLayer("Descriptor")),
+                Layer = LayerMask.NameToLayer("Descriptor"),
                 Components = new Type[]
                 {
                     typeof(VisceraeMawTrap),
@@ -123,7 +122,7 @@ namespace NewDescents
                     typeof(VisceraeAnatomyMarker),
                 },
             };
-            BuildingEntityRegistry.Register(id, def);
+            BuildingEntityRegistry.Register(BuildingId, def);
         }
 
         // The tendril only ever exists mid-cast
@@ -134,7 +133,6 @@ namespace NewDescents
             {
                 return;
             }
-            const string id = TendrilId;
             CustomBuildingEntityDefinition def = new CustomBuildingEntityDefinition
             {
                 Name = "Tendril Hook",
@@ -150,13 +148,13 @@ namespace NewDescents
                 ColliderSize = new Vector2(1.25f, 1.5f),
                 ColliderOffset = new Vector2(0f, 0.25f),
                 SortingOrder = 45,
-                Layer = new int?(LayerMask.NameToLayer("Descriptor")),
+                Layer = LayerMask.NameToLayer("Descriptor"),
                 Components = new Type[]
                 {
                     typeof(VisceraeMawTendril),
                 },
             };
-            BuildingEntityRegistry.Register(id, def);
+            BuildingEntityRegistry.Register(TendrilId, def);
         }
 
         // Seat the layer
