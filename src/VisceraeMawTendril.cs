@@ -65,7 +65,7 @@ namespace NewDescents
             Vector2 from = transform.position;
             // The tip moves 100 units per second, and the cast covers exactly this frame's step,
             // so it can't pass through a collider between frames.
-            float range = 100 * Time.deltaTime;
+            float range = VisceraeMaw.HookSpeed * Time.deltaTime;
             int hits = Physics2D.RaycastNonAlloc(from, direction, Hits, range, CastMask);
             Collider2D touched = null;
             RaycastHit2D start = default;
@@ -81,11 +81,11 @@ namespace NewDescents
                 paid += range;
                 // Only missed frames add to paid, so the tendril gives up after 26 units of open
                 // flight (about 0.26 s).
-                if (paid >= 26) Return();
+                if (paid >= VisceraeMaw.RopeLength) Return();
                 return;
             }
             // The tip stops half a unit short of the surface along its flight line.
-            transform.position = start.point - direction * .5f;
+            transform.position = start.point - direction * VisceraeMaw.TipReach;
             Stick(touched, start.normal);
         }
         private void Stick(Collider2D touched, Vector2 normal)
@@ -102,11 +102,11 @@ namespace NewDescents
             var world = WorldGeneration.world;
             // Terrain holds the tip for one second. The block half a unit behind the surface
             // (against the normal) takes 50 damage; the surface is half a unit ahead of the tip.
-            mode = Mode.InRock; until = Time.time + 1f;
-            Sound.Play("hookhit", transform.position, false, true);
+            mode = Mode.InRock; until = Time.time + VisceraeMaw.RockReleaseSeconds;
+            Sound.Play(VisceraeMaw.RockClip, transform.position, false, true);
             Instantiate(Resources.Load<GameObject>("DustSmall"), transform.position, Quaternion.identity);
             if (world != null) world.DamageBlock(world.WorldToBlockPos(
-                (Vector2)transform.position + direction * .5f - normal * .5f), 50, true, false, false);
+                (Vector2)transform.position + direction * VisceraeMaw.TipReach - normal * .5f), VisceraeMaw.TileDamage, true, false, false);
         }
         private void Bite(Limb limb, Body victim)
         {
@@ -116,12 +116,12 @@ namespace NewDescents
             // The reduction is floored at 1, so the bite deals at most 30 pain and never divides
             // by zero. A reduction of 3 gives 10 pain.
             float armour = Mathf.Max(1, limb.GetArmorReduction());
-            limb.pain += 30 / armour;
+            limb.pain += VisceraeMaw.AttachPain / armour;
             host = limb;
             held = limb.transform;
             body = victim;
             mode = Mode.Drinking;
-            until = Time.time + 1.6f;
+            until = Time.time + VisceraeMaw.FeedSeconds;
             // This is the offset from the limb at bite time. Drink re-applies it every frame so
             // the tip rides along with the limb.
             seat = (Vector2)transform.position - (Vector2)held.position;
@@ -138,7 +138,7 @@ namespace NewDescents
             // fires at once. An undisturbed drink removes 5 × 1.6 = 8 blood.
             bool whole = building == null ||
                 CUCoreLib.Helpers.BuildingEntityHealth.GetHealth(building) >= healthWhenCast;
-            if (whole) body.bloodVolume -= 5 * Time.deltaTime;
+            if (whole) body.bloodVolume -= VisceraeMaw.BloodPerSecond * Time.deltaTime;
             if (Time.time >= until || !whole) Yank();
         }
         private void FixedUpdate()
@@ -152,8 +152,8 @@ namespace NewDescents
             // Force is only added while the approach speed toward the mouth is under 4, so the
             // pull caps speed rather than accelerating forever. The force is 35% of the body's own
             // moveForce.
-            if (Vector2.Dot(fed.rb.velocity, mouth) >= 4) return;
-            fed.rb.AddForce(mouth * fed.moveForce * .35f);
+            if (Vector2.Dot(fed.rb.velocity, mouth) >= VisceraeMaw.DragMaxSpeed) return;
+            fed.rb.AddForce(mouth * fed.moveForce * VisceraeMaw.DragShareOfWalkForce);
         }
         private void Yank()
         {
@@ -163,12 +163,12 @@ namespace NewDescents
             Vector2 mouth = maw != null ? maw.Mouth() : (Vector2)transform.position;
             if (body != null)
             {
-                body.SetVelocity((mouth - (Vector2)body.transform.position).normalized * 50);
+                body.SetVelocity((mouth - (Vector2)body.transform.position).normalized * VisceraeMaw.YankSpeed);
                 body.Ragdoll();
             }
-            Sound.Play("hookpull", mouth, false, true);
+            Sound.Play(VisceraeMaw.YankClip, mouth, false, true);
             PlayerCamera view = PlayerCamera.main;
-            if (view != null && view.body == body) view.shaker.Shake(50);
+            if (view != null && view.body == body) view.shaker.Shake(VisceraeMaw.YankShake);
             Return();
         }
         private void Return()
@@ -176,7 +176,7 @@ namespace NewDescents
             mode = Mode.Returning;
             // Retraction lasts at most 2.325 s. Home destroys the tendril when time runs out even
             // if it hasn't reached the mouth.
-            until = Time.time + .325f + 2f;
+            until = Time.time + .325f + VisceraeMaw.ReturnTimeout;
             host = null; held = null;
         }
         private void Home()
@@ -184,16 +184,16 @@ namespace NewDescents
             if (maw == null) { Destroy(gameObject); return; }
             Vector2 gap = maw.Mouth() - (Vector2)transform.position;
             float away = gap.magnitude;
-            if (away <= .6f || Time.time >= until)
+            if (away <= VisceraeMaw.DockDistance || Time.time >= until)
             {
-                Sound.Play("hookreturn", transform.position, false, true);
+                Sound.Play(VisceraeMaw.ReturnClip, transform.position, false, true);
                 Destroy(gameObject);
                 return;
             }
             direction = gap / away;
             // The tendril returns at 80 units per second, clamped so it never overshoots the
             // mouth.
-            float move = Mathf.Min(80 * Time.deltaTime, away);
+            float move = Mathf.Min(VisceraeMaw.ReturnSpeed * Time.deltaTime, away);
             transform.position = (Vector2)transform.position + direction * move;
             Aim();
         }
@@ -206,7 +206,7 @@ namespace NewDescents
         {
             if (rope != null || Viscerae.MawRopeSprite == null) return;
             var owner = GetComponent<SpriteRenderer>();
-            rope = new SpriteRenderer[14];
+            rope = new SpriteRenderer[VisceraeMaw.RopePieces];
             for (int i = 0; i < rope.Length; i++)
             {
                 var part = new GameObject("Tendril " + i);
@@ -225,7 +225,7 @@ namespace NewDescents
         private void DrawRope()
         {
             if (rope == null) return;
-            if (maw == null || !Viscerae.NearCamera(transform.position, 64))
+            if (maw == null || !Viscerae.NearCamera(transform.position, VisceraeMaw.RopeDrawRange))
             {
                 for (int i = 0; i < rope.Length; i++)
                     if (rope[i] != null && rope[i].enabled) rope[i].enabled = false;
@@ -238,7 +238,7 @@ namespace NewDescents
             Quaternion turn = Quaternion.FromToRotation(Vector2.down, line);
             // Each link spans 2 units, centred at (i + .5) × 2 from the mouth. A gap of 9 gives 4
             // links at 1, 3, 5 and 7. At most 14 links (28 units) are shown.
-            int links = Mathf.Min(rope.Length, Mathf.FloorToInt(away / 2));
+            int links = Mathf.Min(rope.Length, Mathf.FloorToInt(away / VisceraeMaw.PieceLength));
             for (int i = 0; i < rope.Length; i++)
             {
                 var part = rope[i];
@@ -246,7 +246,7 @@ namespace NewDescents
                 // enabled is only written when it actually changes.
                 if (part.enabled != (i < links)) part.enabled = i < links;
                 if (i >= links) continue;
-                part.transform.position = start + line * ((i + .5f) * 2);
+                part.transform.position = start + line * ((i + .5f) * VisceraeMaw.PieceLength);
                 part.transform.rotation = turn;
             }
         }
