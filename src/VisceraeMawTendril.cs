@@ -19,7 +19,7 @@ namespace NewDescents
         private BuildingEntity building; private VisceraeMawTrap maw; private Mode mode;
         private Vector2 direction, seat;
         private float paid, until, healthWhenCast;
-        private bool bit, hit;
+        private bool yanked, hit;
         private Limb host;
         private Transform held;
         private Body body;
@@ -66,14 +66,14 @@ namespace NewDescents
             // The tip moves 100 units per second, and the cast covers exactly this frame's step,
             // so it can't pass through a collider between frames.
             float range = VisceraeMaw.HookSpeed * Time.deltaTime;
-            int hits = Physics2D.RaycastNonAlloc(from, direction, Hits, range, CastMask);
+            int count = Physics2D.RaycastNonAlloc(from, direction, Hits, range, CastMask);
             Collider2D touched = null;
-            RaycastHit2D start = default;
-            float near = float.MaxValue;
-            for (int i = 0; i < hits; i++)
+            RaycastHit2D nearest = default;
+            float nearestDistance = float.MaxValue;
+            for (int i = 0; i < count; i++)
             {
-                if (Hits[i].collider != null && Hits[i].distance < near)
-                { near = Hits[i].distance; touched = Hits[i].collider; start = Hits[i]; }
+                if (Hits[i].collider != null && Hits[i].distance < nearestDistance)
+                { nearestDistance = Hits[i].distance; touched = Hits[i].collider; nearest = Hits[i]; }
             }
             if (touched == null)
             {
@@ -85,16 +85,16 @@ namespace NewDescents
                 return;
             }
             // The tip stops half a unit short of the surface along its flight line.
-            transform.position = start.point - direction * VisceraeMaw.TipReach;
-            Stick(touched, start.normal);
+            transform.position = nearest.point - direction * VisceraeMaw.TipReach;
+            Stick(touched, nearest.normal);
         }
         private void Stick(Collider2D touched, Vector2 normal)
         {
             Limb limb = Body.LimbFromObject(touched.gameObject, touched.transform.position);
-            Body body = limb != null ? limb.body : touched.GetComponent<Body>();
-            if (body != null)
+            Body victim = limb != null ? limb.body : touched.GetComponent<Body>();
+            if (victim != null)
             {
-                Bite(limb, body);
+                Bite(limb, victim);
                 return;
             }
             // Hitting another building entity retracts the tendril without damaging anything.
@@ -158,8 +158,8 @@ namespace NewDescents
         private void Yank()
         {
             // The yank happens at most once. hit is what OnDestroy passes to the maw.
-            if (bit) return;
-            bit = true; hit = true;
+            if (yanked) return;
+            yanked = true; hit = true;
             Vector2 mouth = maw != null ? maw.Mouth() : (Vector2)transform.position;
             if (body != null)
             {
