@@ -6,7 +6,7 @@ namespace NewDescents
     // The Maw is a grazing trap, and usually it just stands there. Comes to life when a body is within reach and in sight, winds up with a noise that tracks the wind-up, and throws a whip of flesh across the room. The whole thing is scheduled on Update rather than a coroutine, so it stops cleanly the instant the maw dies.
     internal sealed class VisceraeMawTrap : MonoBehaviour
     {
-        private static readonly int BodyLayer = LayerMask.GetMask("Body");
+        private static readonly int BodyMask = LayerMask.GetMask("Body");
         private static readonly int GroundMask = LayerMask.GetMask("Ground");
         /// <summary>
         /// One buffer is shared by all maws. A scan that fills all 64 slots is discarded in Seen.
@@ -245,7 +245,7 @@ namespace NewDescents
         private Body Seen()
         {
             Vector2 mouth = Mouth();
-            int found = Physics2D.OverlapCircleNonAlloc(mouth, VisceraeMaw.AttackRange, Bodies, BodyLayer);
+            int found = Physics2D.OverlapCircleNonAlloc(mouth, VisceraeMaw.AttackRange, Bodies, BodyMask);
             // A full buffer means the scan may be truncated, so it is discarded.
             if (found == Bodies.Length)
             {
@@ -270,13 +270,13 @@ namespace NewDescents
                 }
                 // Squared distances are enough to rank bodies. The nearest body with a clear line
                 // wins.
-                float d = ((Vector2)body.transform.position - mouth).sqrMagnitude;
-                if (d >= bestDistance || !Clear(body))
+                float distance = ((Vector2)body.transform.position - mouth).sqrMagnitude;
+                if (distance >= bestDistance || !Clear(body))
                 {
                     continue;
                 }
                 best = body;
-                bestDistance = d;
+                bestDistance = distance;
             }
             return best;
         }
