@@ -23,8 +23,8 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
     private const float Speed = 42f;
     private const float TouchRadius = 1.6f;
 
-    private static readonly int BodyLayer = LayerMask.GetMask("Body");
-    private static readonly int GroundLayer = LayerMask.GetMask("Ground");
+    private static readonly int BodyMask = LayerMask.GetMask("Body");
+    private static readonly int GroundMask = LayerMask.GetMask("Ground");
 
     /// <summary>Reused per overlap query so the touch test does not allocate.</summary>
     private static readonly Collider2D[] Bodies = new Collider2D[64];
@@ -149,7 +149,7 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
     private void Look()
     {
         // Holds at most 64 hits; colliders past that are ignored.
-        int hits = Physics2D.OverlapCircleNonAlloc(transform.position, TouchRadius, Bodies, BodyLayer);
+        int hits = Physics2D.OverlapCircleNonAlloc(transform.position, TouchRadius, Bodies, BodyMask);
         for (var i = 0; i < hits; i++)
         {
             Collider2D col = Bodies[i];
@@ -214,7 +214,7 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
         // spans one step of travel plus 0.4, e.g. 42 * 0.02 + 0.4 = 1.24 at a 0.02 s step.
         Vector2 size = col ? col.size * 0.8f : Vector2.one * 1.5f;
         return Physics2D.BoxCast(Anchor() + direction * 0.1f, size, 0f, direction,
-            Speed * Time.fixedDeltaTime + 0.4f, GroundLayer);
+            Speed * Time.fixedDeltaTime + 0.4f, GroundMask);
     }
 
     private bool OutsideWorld()
