@@ -36,7 +36,7 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
 
     private SpriteRenderer renderer;
     private BuildingEntity building;
-    private VisceraeBubbleBehaviour.Phase phase;
+    private Phase phase;
     private Body rider;
     private Vector2 direction;
     private float shockBeforeRide;
@@ -279,7 +279,7 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
             BuildingEntityHealth.SetHealth(building,
                 Mathf.Lerp(VisceraeGumtree.SproutHealth, VisceraeGumtree.FullHealth, progress));
 
-        if (!(progress >= 1f))
+        if (progress < 1f)
             return;
 
         ShowFinished();
@@ -298,12 +298,12 @@ internal sealed class VisceraeBubbleBehaviour : MonoBehaviour
             return;
         }
 
-        float readout = phase == Phase.Riding ? RideFrameTime : PopFrameTime;
+        float secondsPerFrame = phase == Phase.Riding ? RideFrameTime : PopFrameTime;
         frameTime += Time.deltaTime;
         // Catches up on several frames after a long update.
-        while (frameTime >= readout)
+        while (frameTime >= secondsPerFrame)
         {
-            frameTime -= readout;
+            frameTime -= secondsPerFrame;
             frame++;
             if (frame >= frames.Length)
             {
