@@ -71,9 +71,9 @@ internal static class VisceraeBubbleOverlay
         if (frames == null || frames.Length == 0 || frames[0] == null) return;
 
         var burst = new GameObject(BurstName, typeof(SpriteRenderer));
-        var sprite = burst.GetComponent<SpriteRenderer>();
-        sprite.sprite = frames[0];
-        Dress(sprite, body);
+        var renderer = burst.GetComponent<SpriteRenderer>();
+        renderer.sprite = frames[0];
+        Dress(renderer, body);
         burst.transform.position = Centre(body);
         burst.transform.localScale = Vector3.one * ScaleFor(body, frames[0]);
         burst.AddComponent<VisceraeBubbleBurstBehaviour>();
@@ -86,18 +86,18 @@ internal static class VisceraeBubbleOverlay
     }
 
     // The world's default material, drawn just above the body's own sprites.
-    private static void Dress(SpriteRenderer sprite, Body body)
+    private static void Dress(SpriteRenderer renderer, Body body)
     {
         var world = WorldGeneration.world;
         if (world != null && world.defaultMat != null)
-            sprite.sharedMaterial = world.defaultMat;
+            renderer.sharedMaterial = world.defaultMat;
 
-        var bodySprite = body.GetComponentInChildren<SpriteRenderer>();
-        if (bodySprite != null)
+        var bodyRenderer = body.GetComponentInChildren<SpriteRenderer>();
+        if (bodyRenderer != null)
         {
-            sprite.sortingLayerID = bodySprite.sortingLayerID;
+            renderer.sortingLayerID = bodyRenderer.sortingLayerID;
             // 100 orders above the first body sprite found, on the same sorting layer.
-            sprite.sortingOrder = bodySprite.sortingOrder + AboveBodyOrder;
+            renderer.sortingOrder = bodyRenderer.sortingOrder + AboveBodyOrder;
         }
     }
 
