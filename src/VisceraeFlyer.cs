@@ -71,8 +71,7 @@ namespace NewDescents
                 hasTarget = toward.sqrMagnitude > 0.0001f;
             }
 
-            Vector2 myDirection = isBat ? BatDirection(toward, hasTarget) : MothDirection(toward, hasTarget);
-            Steer(myDirection);
+            Steer(isBat ? BatDirection(toward, hasTarget) : MothDirection(toward, hasTarget));
         }
 
         private Vector2 BatDirection(Vector2 toward, bool hasTarget)
@@ -82,7 +81,7 @@ namespace NewDescents
             if (hasTarget && Time.time >= dashUntil)
             {
                 dashUntil = Time.time + .45f;
-                wanderTarget = hasTarget ? toward : wanderTarget;
+                wanderTarget = toward;
                 retargetTime = Time.time + UnityEngine.Random.Range(1.1f, 2.3f);
             }
             if (hasTarget && Time.time < dashUntil + .35f)
