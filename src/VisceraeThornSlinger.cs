@@ -61,8 +61,8 @@ namespace NewDescents
             [HarmonyPrefix]
             private static bool AdoptCaliber(GunScript __instance, AmmoScript ammo)
             {
-                VisceraeThornSlingerBehaviour spitter = __instance.GetComponent<VisceraeThornSlingerBehaviour>();
-                if (spitter != null) spitter.Adopt(ammo);
+                VisceraeThornSlingerBehaviour slinger = __instance.GetComponent<VisceraeThornSlingerBehaviour>();
+                if (slinger != null) slinger.Adopt(ammo);
                 return true;
             }
         }
@@ -77,10 +77,10 @@ namespace NewDescents
             [HarmonyPrefix]
             private static bool FireVolley(GunScript __instance, bool suicide)
             {
-                VisceraeThornSlingerBehaviour spitter = __instance.GetComponent<VisceraeThornSlingerBehaviour>();
-                if (spitter == null) return true;
+                VisceraeThornSlingerBehaviour slinger = __instance.GetComponent<VisceraeThornSlingerBehaviour>();
+                if (slinger == null) return true;
                 if (suicide) return false;
-                spitter.Fire();
+                slinger.Fire();
                 return false;
             }
         }
