@@ -624,7 +624,7 @@ namespace NewDescents
                     Rigidbody2D detachedBody = lower.GetComponent<Rigidbody2D>() ?? lower.gameObject.AddComponent<Rigidbody2D>();
                     detachedBody.bodyType = RigidbodyType2D.Dynamic;
                     detachedBody.gravityScale = 1f;
-                    detachedBody.mass = 200f;
+                    detachedBody.mass = DetachedTailMass;
                 }
                 SpawnGoreBurst(middle != null ? (Vector2)middle.position : (Vector2)transform.position);
             }
