@@ -465,9 +465,9 @@ namespace NewDescents
             // With max 9750 these are 4062.5 and 6093.75. Stage 2 is checked first, so one big hit
             // from stage 0 straight past both thresholds applies the stage-1 boosts and then the
             // stage-2 boosts, compounding the same as stepping through both. Stages only rise.
-            float twoThirds = motionMaxHealth * 0.41666666f;
-            float onePoint = motionMaxHealth * 0.625f;
-            if (BuildingEntityHealth.GetHealth(head) < twoThirds && motionStage < 2)
+            float stageTwoHealth = motionMaxHealth * 0.41666666f;
+            float stageOneHealth = motionMaxHealth * 0.625f;
+            if (BuildingEntityHealth.GetHealth(head) < stageTwoHealth && motionStage < 2)
             {
                 if (motionStage == 0)
                 {
@@ -483,7 +483,7 @@ namespace NewDescents
                 spider.retreatMoveTime = 4f;
                 motionStage = 2;
             }
-            else if (BuildingEntityHealth.GetHealth(head) < onePoint && motionStage < 1)
+            else if (BuildingEntityHealth.GetHealth(head) < stageOneHealth && motionStage < 1)
             {
                 spider.legSpeed += 1f;
                 spider.moveForce *= 1.35f;
