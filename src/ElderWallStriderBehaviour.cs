@@ -323,7 +323,7 @@ namespace NewDescents
                 // Outside threat range the countdown is held and capped at 30 s, so a returning
                 // player sees the first cave tick within 30 s rather than after any longer
                 // leftover wait.
-                caveTickTimer = Mathf.Min(caveTickTimer, TickKillBoostSeconds);
+                caveTickTimer = Mathf.Min(caveTickTimer, 30f);
                 return;
             }
             if (tailDefeated)
@@ -332,7 +332,7 @@ namespace NewDescents
             if (caveTickTimer > 0f)
                 return;
             // Cave ticks come every 10 s while engaged and every 30 s otherwise.
-            caveTickTimer = engagedUntil > Time.time ? 10f : TickKillBoostSeconds;
+            caveTickTimer = engagedUntil > Time.time ? 10f : 30f;
             GameObject caveTick = LoadCaveTick();
             if (caveTick == null)
                 return;
@@ -821,7 +821,7 @@ namespace NewDescents
             if (spider.IsForcefullyDeaggroed)
             {
                 direction = -toPlayer;
-                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-TickKillPassiveBoost, TickKillPassiveBoost)) * direction);
+                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-25f, 25f)) * direction);
             }
             else if (spider.IsPlayerAggroed)
             {
@@ -834,7 +834,7 @@ namespace NewDescents
             }
             else
             {
-                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-PassiveDistance, PassiveDistance)) * toPlayer);
+                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-65f, 65f)) * toPlayer);
             }
             spider.target = (Vector2)transform.position + direction.normalized * Random.Range(9f, 17f);
             spider.moveTime = Random.Range(2.5f, 4.5f);
