@@ -1070,9 +1070,9 @@ namespace NewDescents
 
         private static SpriteRenderer CreateLegSprite(Transform parent, string name, Sprite sprite, int sorting)
         {
-            GameObject obj = new GameObject(name + " Leg Sprite");
-            obj.transform.SetParent(parent, false);
-            SpriteRenderer renderer = obj.AddComponent<SpriteRenderer>();
+            GameObject legSprite = new GameObject(name + " Leg Sprite");
+            legSprite.transform.SetParent(parent, false);
+            SpriteRenderer renderer = legSprite.AddComponent<SpriteRenderer>();
             renderer.sprite = sprite;
             renderer.sortingOrder = sorting;
             SpriteRenderer root = parent.root.GetComponent<SpriteRenderer>();
@@ -1106,19 +1106,19 @@ namespace NewDescents
                 root.sharedMaterial = rootMaterial;
             for (int i = 0; i < upperLegs.Count; i++)
             {
-                SpriteRenderer upper = upperLegs[i];
-                SpriteRenderer lower = lowerLegs[i];
-                if (upper != null)
+                SpriteRenderer upperLeg = upperLegs[i];
+                SpriteRenderer lowerLeg = lowerLegs[i];
+                if (upperLeg != null)
                 {
-                    upper.sharedMaterial = rootMaterial;
-                    upper.sortingLayerID = root.sortingLayerID;
-                    upper.renderingLayerMask = root.renderingLayerMask;
+                    upperLeg.sharedMaterial = rootMaterial;
+                    upperLeg.sortingLayerID = root.sortingLayerID;
+                    upperLeg.renderingLayerMask = root.renderingLayerMask;
                 }
-                if (lower != null)
+                if (lowerLeg != null)
                 {
-                    lower.sharedMaterial = rootMaterial;
-                    lower.sortingLayerID = root.sortingLayerID;
-                    lower.renderingLayerMask = root.renderingLayerMask;
+                    lowerLeg.sharedMaterial = rootMaterial;
+                    lowerLeg.sortingLayerID = root.sortingLayerID;
+                    lowerLeg.renderingLayerMask = root.renderingLayerMask;
                 }
             }
         }
