@@ -323,7 +323,7 @@ namespace NewDescents
                 // Outside threat range the countdown is held and capped at 30 s, so a returning
                 // player sees the first cave tick within 30 s rather than after any longer
                 // leftover wait.
-                caveTickTimer = Mathf.Min(caveTickTimer, TickKillBoostSeconds);
+                caveTickTimer = Mathf.Min(caveTickTimer, 30f);
                 return;
             }
             if (tailDefeated)
@@ -332,7 +332,7 @@ namespace NewDescents
             if (caveTickTimer > 0f)
                 return;
             // Cave ticks come every 10 s while engaged and every 30 s otherwise.
-            caveTickTimer = engagedUntil > Time.time ? 10f : TickKillBoostSeconds;
+            caveTickTimer = engagedUntil > Time.time ? 10f : 30f;
             GameObject caveTick = LoadCaveTick();
             if (caveTick == null)
                 return;
@@ -465,9 +465,9 @@ namespace NewDescents
             // With max 9750 these are 4062.5 and 6093.75. Stage 2 is checked first, so one big hit
             // from stage 0 straight past both thresholds applies the stage-1 boosts and then the
             // stage-2 boosts, compounding the same as stepping through both. Stages only rise.
-            float twoThirds = motionMaxHealth * 0.41666666f;
-            float onePoint = motionMaxHealth * 0.625f;
-            if (BuildingEntityHealth.GetHealth(head) < twoThirds && motionStage < 2)
+            float stageTwoHealth = motionMaxHealth * 0.41666666f;
+            float stageOneHealth = motionMaxHealth * 0.625f;
+            if (BuildingEntityHealth.GetHealth(head) < stageTwoHealth && motionStage < 2)
             {
                 if (motionStage == 0)
                 {
@@ -483,7 +483,7 @@ namespace NewDescents
                 spider.retreatMoveTime = 4f;
                 motionStage = 2;
             }
-            else if (BuildingEntityHealth.GetHealth(head) < onePoint && motionStage < 1)
+            else if (BuildingEntityHealth.GetHealth(head) < stageOneHealth && motionStage < 1)
             {
                 spider.legSpeed += 1f;
                 spider.moveForce *= 1.35f;
@@ -624,7 +624,7 @@ namespace NewDescents
                     Rigidbody2D detachedBody = lower.GetComponent<Rigidbody2D>() ?? lower.gameObject.AddComponent<Rigidbody2D>();
                     detachedBody.bodyType = RigidbodyType2D.Dynamic;
                     detachedBody.gravityScale = 1f;
-                    detachedBody.mass = 200f;
+                    detachedBody.mass = DetachedTailMass;
                 }
                 SpawnGoreBurst(middle != null ? (Vector2)middle.position : (Vector2)transform.position);
             }
@@ -821,7 +821,7 @@ namespace NewDescents
             if (spider.IsForcefullyDeaggroed)
             {
                 direction = -toPlayer;
-                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-TickKillPassiveBoost, TickKillPassiveBoost)) * direction);
+                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-25f, 25f)) * direction);
             }
             else if (spider.IsPlayerAggroed)
             {
@@ -834,7 +834,7 @@ namespace NewDescents
             }
             else
             {
-                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-PassiveDistance, PassiveDistance)) * toPlayer);
+                direction = (Vector2)(Quaternion.Euler(0f, 0f, Random.Range(-65f, 65f)) * toPlayer);
             }
             spider.target = (Vector2)transform.position + direction.normalized * Random.Range(9f, 17f);
             spider.moveTime = Random.Range(2.5f, 4.5f);
@@ -1070,9 +1070,9 @@ namespace NewDescents
 
         private static SpriteRenderer CreateLegSprite(Transform parent, string name, Sprite sprite, int sorting)
         {
-            GameObject obj = new GameObject(name + " Leg Sprite");
-            obj.transform.SetParent(parent, false);
-            SpriteRenderer renderer = obj.AddComponent<SpriteRenderer>();
+            GameObject legSprite = new GameObject(name + " Leg Sprite");
+            legSprite.transform.SetParent(parent, false);
+            SpriteRenderer renderer = legSprite.AddComponent<SpriteRenderer>();
             renderer.sprite = sprite;
             renderer.sortingOrder = sorting;
             SpriteRenderer root = parent.root.GetComponent<SpriteRenderer>();
@@ -1106,19 +1106,19 @@ namespace NewDescents
                 root.sharedMaterial = rootMaterial;
             for (int i = 0; i < upperLegs.Count; i++)
             {
-                SpriteRenderer upper = upperLegs[i];
-                SpriteRenderer lower = lowerLegs[i];
-                if (upper != null)
+                SpriteRenderer upperLeg = upperLegs[i];
+                SpriteRenderer lowerLeg = lowerLegs[i];
+                if (upperLeg != null)
                 {
-                    upper.sharedMaterial = rootMaterial;
-                    upper.sortingLayerID = root.sortingLayerID;
-                    upper.renderingLayerMask = root.renderingLayerMask;
+                    upperLeg.sharedMaterial = rootMaterial;
+                    upperLeg.sortingLayerID = root.sortingLayerID;
+                    upperLeg.renderingLayerMask = root.renderingLayerMask;
                 }
-                if (lower != null)
+                if (lowerLeg != null)
                 {
-                    lower.sharedMaterial = rootMaterial;
-                    lower.sortingLayerID = root.sortingLayerID;
-                    lower.renderingLayerMask = root.renderingLayerMask;
+                    lowerLeg.sharedMaterial = rootMaterial;
+                    lowerLeg.sortingLayerID = root.sortingLayerID;
+                    lowerLeg.renderingLayerMask = root.renderingLayerMask;
                 }
             }
         }
