@@ -13,10 +13,10 @@ namespace NewDescents
     /// </summary>
     [BepInPlugin(ModGUID, ModName, ModVersion)]
     [BepInDependency("net.cucorelib", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("org.bepinex.plugins.qol_unknown", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.valnora.whatmodisthisfrom", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.valnora.morestructures", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("CasualtiesMP", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(QoLUnknownGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(WmitfGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(CustomStructuresGuid, BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(TogetherGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         /// <summary>
