@@ -64,9 +64,9 @@ internal class Patches
         // A null target, or one never patched, counts as zero.
         var info = target == null ? null : Harmony.GetPatchInfo(target);
         if (info == null) return 0;
-        return info.Prefixes.Count(patch => patch.owner == "net.valnora.newdescents")
-            + info.Postfixes.Count(patch => patch.owner == "net.valnora.newdescents")
-            + info.Transpilers.Count(patch => patch.owner == "net.valnora.newdescents");
+        return info.Prefixes.Count(patch => patch.owner == Plugin.ModGUID)
+            + info.Postfixes.Count(patch => patch.owner == Plugin.ModGUID)
+            + info.Transpilers.Count(patch => patch.owner == Plugin.ModGUID);
     }
 
     [HarmonyPatch]
@@ -804,9 +804,9 @@ internal class Patches
         internal static void LogPatchStatus()
         {
             var update = AccessTools.Method(typeof(Talker), nameof(Talker.Update));
-            var original = update != null ? Harmony.GetPatchInfo(update) : null;
-            if (original == null) return;
-            Plugin.Logger.LogInfo($"Talker markup reveal: {original.Postfixes.Count(postfix => postfix.owner == "net.valnora.newdescents")} postfix(es) on Talker.Update.");
+            var info = update != null ? Harmony.GetPatchInfo(update) : null;
+            if (info == null) return;
+            Plugin.Logger.LogInfo($"Talker markup reveal: {info.Postfixes.Count(postfix => postfix.owner == Plugin.ModGUID)} postfix(es) on Talker.Update.");
         }
 
     }
