@@ -87,7 +87,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.Clear))]
         [HarmonyPrefix]
-        private static void ClearGrassInstances()
+        private static void ClearWorldCaches()
         {
             // These hold objects of the world being cleared, so they are emptied with it.
             ToxicGrassCulling.Clear();
@@ -114,7 +114,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.WorldGenerateTerrain))]
         [HarmonyPostfix]
-        private static void GenerateToxicLayer(WorldGeneration __instance, ref IEnumerator __result)
+        private static void GenerateCustomTerrain(WorldGeneration __instance, ref IEnumerator __result)
         {
             if (!LayerRouting.IsCustom(__instance)) return;
             __instance.SetLoadingText("gencreatingterrain");
@@ -129,7 +129,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), "WorldPlaceEntities")]
         [HarmonyPostfix]
-        private static void PlaceToxicEntities(WorldGeneration __instance, ref IEnumerator __result)
+        private static void PlaceCustomEntities(WorldGeneration __instance, ref IEnumerator __result)
         {
             if (!LayerRouting.IsCustom(__instance)) return;
             __instance.SetLoadingText("genplacingentities");
@@ -145,7 +145,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.WorldPlacePlayer))]
         [HarmonyPostfix]
-        private static void PlaceToxicPlayer(WorldGeneration __instance, ref IEnumerator __result)
+        private static void PlaceCustomLayerPlayer(WorldGeneration __instance, ref IEnumerator __result)
         {
             // No layer check: these run after vanilla player placement on every layer.
             __result = Append(__instance, __result, () =>
@@ -158,7 +158,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.FinishWorldGeneration))]
         [HarmonyPostfix]
-        private static void ApplyToxicEnvironmentAfterGeneration(WorldGeneration __instance, ref IEnumerator __result)
+        private static void ApplyCustomEnvironmentAfterGeneration(WorldGeneration __instance, ref IEnumerator __result)
         {
             __result = Append(__instance, __result, () =>
             {
@@ -174,7 +174,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), nameof(WorldGeneration.UpdateAmbientLight))]
         [HarmonyPostfix]
-        private static void ApplyToxicAmbientLight(WorldGeneration __instance)
+        private static void ApplyCustomAmbientLight(WorldGeneration __instance)
         {
             // Runs after each vanilla light update so its values do not stand.
             ToxicCaverns.ApplyEnvironment(__instance);
@@ -183,7 +183,7 @@ internal class Patches
 
         [HarmonyPatch(typeof(WorldGeneration), "Update")]
         [HarmonyPostfix]
-        private static void ApplyToxicRain(WorldGeneration __instance)
+        private static void UpdateRouteAndRain(WorldGeneration __instance)
         {
             LayerRouting.Observe(__instance);
             LayerRoutePersistence.ApplyPendingRemote(__instance);
@@ -255,9 +255,9 @@ internal class Patches
         [HarmonyPostfix]
         private static void SlowSimWhileLayerLoads(WorldGeneration __instance)
         {
-            bool loadingPalette = __instance.generatingWorld && !waitsForPhysicsStep &&
+            bool customLayerLoading = __instance.generatingWorld && !waitsForPhysicsStep &&
                 (ToxicCaverns.IsLayer(__instance) || Viscerae.IsLayer(__instance));
-            if (loadingPalette)
+            if (customLayerLoading)
             {
                 // The pre-load scale is captured only once, so later frames do not store 0.01 as
                 // the value to restore.
