@@ -257,9 +257,9 @@ sealed class ElderWallStriderPincer : MonoBehaviour
             // block is the one struck rather than empty space in front of it.
             Vector2Int block = WorldGeneration.world.WorldToBlockPos(point - normal * 0.5f);
             WorldGeneration.world.DamageBlock(block, Damage, true, false, true);
-            BuildingEntity building = target.GetComponent<BuildingEntity>();
+            BuildingEntity hitBuilding = target.GetComponent<BuildingEntity>();
             // Buildings take half the block damage, and the creature's own parts are excluded.
-            if (building != null && building.transform.root != transform.root) BuildingEntityHealth.SetHealth(building, BuildingEntityHealth.GetHealth(building) - Damage * 0.5f);
+            if (hitBuilding != null && hitBuilding.transform.root != transform.root) BuildingEntityHealth.SetHealth(hitBuilding, BuildingEntityHealth.GetHealth(hitBuilding) - Damage * 0.5f);
             cooldown = 0.2f;
         }
     }
