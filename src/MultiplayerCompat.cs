@@ -50,7 +50,7 @@ namespace NewDescents
             // Guards against registering the handler twice.
             if (registered) return;
             registered = true;
-            MultiplayerApi.RegisterHandler(AssimilationChannel, (Action<JToken>)OnAssimilation);
+            MultiplayerApi.RegisterHandler(AssimilationChannel, OnAssimilation);
         }
 
         internal static void ShareAssimilation(float amount)
