@@ -92,9 +92,9 @@ namespace NewDescents
             // index is cast to Mode. Default 0 is Auto.
             ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(
                 SettingId,
-                "Layer routing <size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>",
+                "Layer routing " + Plugin.BrandTag,
                 "Auto inserts extra biomes on Normal/Desolate and offers replacements on Paradise/Relaxed. Changes apply to new runs; Custom/Endless default to Insert.",
-                "<size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>",
+                Plugin.BrandTag,
                 0,
                 new ModDropdownChoice[]
                 {
