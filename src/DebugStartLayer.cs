@@ -34,8 +34,6 @@ namespace NewDescents
         internal const int CharMilky = 1;
         internal const int CharDune = 2;
 
-        private const string Parenthesised = "<size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>";
-
         /// <summary>
         /// The field is static, because it is set with a null target. If it is not found, the field
         /// is null and Launch skips setting the character.
@@ -51,9 +49,9 @@ namespace NewDescents
             // The choice index is the layer number used later: 0 Off, 1–5 the first five layers, 6
             // Toxic, 7 Viscerae, 8–14 the rest. Inserting or reordering entries shifts
             // ApplyOnWorldAwake and the kit tiers.
-            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(LayerId, $"Start layer {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(LayerId, $"Start layer {Plugin.BrandTag}",
                 "Starts your run off at a chosen layer, with weighted random equipment and stats.",
-                Parenthesised, OffChoice,
+                Plugin.BrandTag, OffChoice,
                 new[]
                 {
                     new ModDropdownChoice("off", "Off"),
@@ -73,17 +71,17 @@ namespace NewDescents
                     new ModDropdownChoice("layer12", "Earth / A lab, somewhere…")
                 }, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Bool(AutoLaunchId, $"Debug start {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Bool(AutoLaunchId, $"Debug start {Plugin.BrandTag}",
                 "Skips the menu and launches straight into the chosen start layer when the game loads.",
-                Parenthesised, false, null));
+                Plugin.BrandTag, false, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Bool(ReplaceMenuStartId, $"Replace menu start {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Bool(ReplaceMenuStartId, $"Replace menu start {Plugin.BrandTag}",
                 "When enabled, starting a new run from the main menu uses the chosen start layer and character. Otherwise they only apply via the Play button below or auto-launch.",
-                Parenthesised, false, null));
+                Plugin.BrandTag, false, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(CharacterId, $"Character {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(CharacterId, $"Character {Plugin.BrandTag}",
                 "Select which character to play as when starting at a chosen layer. Locked characters are not offered.",
-                Parenthesised, CharExperiment,
+                Plugin.BrandTag, CharExperiment,
                 new[]
                 {
                     new ModDropdownChoice("experiment", "Experiment"),
