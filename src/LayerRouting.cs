@@ -618,8 +618,8 @@ namespace NewDescents
                 // The grain array is static and outlives a world: the slots a custom layer wrote
                 // go back to vanilla before the new snapshot is taken.
                 if (noise != null && profileNoise != null)
-                    foreach (int edition in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
-                        noise[edition] = profileNoise[edition];
+                    foreach (int customDepth in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
+                        noise[customDepth] = profileNoise[customDepth];
                 profileNoise = noise == null ? null : (float[])noise.Clone();
                 if (noise == null) Plugin.Logger.LogError("WorldGeneration.biomeProfileNoise is gone; a custom layer keeps the film grain of the vanilla layer it replaced.");
             }
@@ -628,16 +628,16 @@ namespace NewDescents
             if (presentedBiome == wanted) return;
 
             // Restore every slot a custom layer may have rewritten.
-            foreach (int edition in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
+            foreach (int customDepth in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
             {
                 // Outside the demo these two depths (4 and 5) are the only slots a custom layer
                 // writes.
-                world.biomeTitles[edition] = titles[edition];
-                world.temperatureCurves[edition] = temperatures[edition];
-                world.backgroundDrones[edition] = drones[edition];
-                world.biomeProfiles[edition] = profiles[edition];
-                if (layerImages != null) layerImages[edition] = loadingImages[edition];
-                if (noise != null) noise[edition] = profileNoise[edition];
+                world.biomeTitles[customDepth] = titles[customDepth];
+                world.temperatureCurves[customDepth] = temperatures[customDepth];
+                world.backgroundDrones[customDepth] = drones[customDepth];
+                world.biomeProfiles[customDepth] = profiles[customDepth];
+                if (layerImages != null) layerImages[customDepth] = loadingImages[customDepth];
+                if (noise != null) noise[customDepth] = profileNoise[customDepth];
             }
             presentedBiome = wanted;
             if (wanted == Biome.Vanilla) return;
