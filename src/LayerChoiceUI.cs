@@ -479,12 +479,12 @@ namespace NewDescents {
             // This is twice the shorter distance from the row's centre to the screen top or
             // bottom, less a gap, so a plate centred on the row cannot cross either edge.
             var below = Mathf.Min(screen.yMax - row.center.y, row.center.y - screen.yMin) * 2f - gap;
-            // wide is the plate height, the smallest of four limits. For a row 50 tall, a screen
+            // The plate height is the smallest of four limits. For a row 50 tall, a screen
             // 1080 tall, 400 free at the side and 900 below: min(80, 345.6, 900, 400 / 2.367 ≈
             // 169) = 80, so width = 80 × 2.367 ≈ 189.
-            var wide = Mathf.Min(Mathf.Min(row.height * RowShare, screen.height * ScreenShare),
+            var height = Mathf.Min(Mathf.Min(row.height * RowShare, screen.height * ScreenShare),
                                  Mathf.Min(below, side / aspect));
-            var width = wide * aspect;
+            var width = height * aspect;
             // When there is too little room beside the row, only this plate is hidden. The
             // SetActive below shows it again once it fits.
             if (width < unit * 1.1f) {
@@ -494,36 +494,36 @@ namespace NewDescents {
             // The slant's horizontal run as a share of the plate width. With these constants,
             // CutRun / DesignAspect = 1.5 / 2.367 ≈ 0.634, which is under CutMax 0.85, so the top
             // edge loses about 63% of its width.
-            var output = Mathf.Min(CutMax, CutRun / aspect);
+            var cutShare = Mathf.Min(CutMax, CutRun / aspect);
             var x = mirror ? row.xMax + gap : row.xMin - gap - width;
             SetActive(choice.button.gameObject, true);
             var changed = Place((RectTransform)choice.button.transform,
-                                new Vector2(x, row.center.y + wide * 0.5f), new Vector2(width, wide));
+                                new Vector2(x, row.center.y + height * 0.5f), new Vector2(width, height));
             // BannerShape builds its quad from the rect, so a moved or resized plate needs its
             // mesh rebuilt even when Shear is unchanged.
-            if (choice.cut != null && (changed || choice.cut.Shear != output)) {
-                choice.cut.Shear = output;
+            if (choice.cut != null && (changed || choice.cut.Shear != cutShare)) {
+                choice.cut.Shear = cutShare;
                 choice.face.SetVerticesDirty();
             }
 
             // Arms: two rotated strokes forming a chevron near the plate's outer end.
-            var span = Mathf.Min(wide * ChevronShare, width * 0.22f);
+            var span = Mathf.Min(height * ChevronShare, width * 0.22f);
             // This is the arm length whose horizontal and vertical extent is span at 45°: span /
             // cos 45°, about 1.414 × span.
-            var side2 = span / Diagonal;
-            var weight = Mathf.Max(2f, wide * StrokeShare);
+            var armLength = span / Diagonal;
+            var weight = Mathf.Max(2f, height * StrokeShare);
             var inset = width * InsetShare;
-            var arm = mirror ? width * 0.5f - inset : -width * 0.5f + inset;
+            var tipX = mirror ? width * 0.5f - inset : -width * 0.5f + inset;
             for (var edge = 0; edge < 2; ++edge) {
                 // The first plate's arms sit at ±45°, forming a chevron that points left from its
-                // tip at arm. The mirrored plate uses ±135° and points right.
+                // tip at tipX. The mirrored plate uses ±135° and points right.
                 var angle = (mirror ? 135f : 45f) * (edge == 0 ? 1f : -1f);
                 var chevron = choice.arms[edge];
                 // The stroke's centre sits half its length along its own direction from the tip.
                 var direction = new Vector2(Mathf.Cos(angle * Mathf.Deg2Rad),
                                             Mathf.Sin(angle * Mathf.Deg2Rad));
-                Centre(chevron, new Vector2(arm + direction.x * side2 * 0.5f,
-                                            direction.y * side2 * 0.5f), new Vector2(side2, weight));
+                Centre(chevron, new Vector2(tipX + direction.x * armLength * 0.5f,
+                                            direction.y * armLength * 0.5f), new Vector2(armLength, weight));
                 Spin(chevron, angle);
             }
 
@@ -532,37 +532,37 @@ namespace NewDescents {
             // (mirrored). All x values here are relative to the plate centre, because the children
             // are centre-anchored.
             var sign = mirror ? -1f : 1f;
-            var step = width * output;
-            var half = wide * 0.5f;
+            var step = width * cutShare;
+            var half = height * 0.5f;
             var innerX = -sign * width * 0.5f;
             var outerX = sign * width * 0.5f;
-            // intent is where the top edge meets the slant. It must match BannerShape's cut, which
-            // is width × Clamp01(Shear), and Shear is set to output, so step and the mesh cut are
+            // slantX is where the top edge meets the slant. It must match BannerShape's cut, which
+            // is width × Clamp01(Shear), and Shear is set to cutShare, so step and the mesh cut are
             // the same distance.
-            var intent = outerX - sign * step;
+            var slantX = outerX - sign * step;
             // The border strips trace the quad BannerShape draws: 0 is the straight side away from
             // the cut, 1 the bottom, 2 the top up to where the slant begins, and 3 the slant. Each
             // strip lies outside its edge and runs edgeWidth past the corners so the joints
             // overlap.
             Centre(choice.border[0], new Vector2(innerX - sign * edgeWidth * 0.5f, 0f),
-                   new Vector2(edgeWidth, wide + edgeWidth * 2f));
+                   new Vector2(edgeWidth, height + edgeWidth * 2f));
             Centre(choice.border[1], new Vector2(0f, -half - edgeWidth * 0.5f),
                    new Vector2(width + edgeWidth * 2f, edgeWidth));
             var topLeft = innerX - sign * edgeWidth;
-            Centre(choice.border[2], new Vector2((topLeft + intent) * 0.5f, half + edgeWidth * 0.5f),
-                   new Vector2(Mathf.Abs(intent - topLeft), edgeWidth));
-            var from = new Vector2(intent, half);
+            Centre(choice.border[2], new Vector2((topLeft + slantX) * 0.5f, half + edgeWidth * 0.5f),
+                   new Vector2(Mathf.Abs(slantX - topLeft), edgeWidth));
+            var from = new Vector2(slantX, half);
             var to = new Vector2(outerX, -half);
-            var edge2 = to - from;
-            var length = edge2.magnitude;
+            var slant = to - from;
+            var length = slant.magnitude;
             // Unit normal to the slanted edge, pointing out of the plate. The edge runs (sign ×
-            // step, −wide), and (sign × wide, step) is perpendicular to it with the same length,
+            // step, −height), and (sign × height, step) is perpendicular to it with the same length,
             // so dividing by length normalises it. Max(1, …) keeps a collapsed plate from dividing
             // by zero.
-            var normal = new Vector2(sign * wide, step) / Mathf.Max(1f, length);
+            var normal = new Vector2(sign * height, step) / Mathf.Max(1f, length);
             Centre(choice.border[3], (from + to) * 0.5f + normal * edgeWidth * 0.5f,
                    new Vector2(length + edgeWidth * 2f, edgeWidth));
-            Spin(choice.border[3], Mathf.Atan2(edge2.y, edge2.x) * Mathf.Rad2Deg);
+            Spin(choice.border[3], Mathf.Atan2(slant.y, slant.x) * Mathf.Rad2Deg);
 
             // The label keeps clear of the arms and of the slanted cut.
             var pad = width * PadShare;
@@ -570,11 +570,11 @@ namespace NewDescents {
             // the chevron to halfway into the slant on the right; mirrored, from halfway into the
             // slant on the left to just short of the chevron. Centre takes positions from the
             // plate centre, hence the − width × 0.5.
-            var from2 = mirror ? width * output * 0.5f : inset + span + pad;
-            var to2 = mirror ? width - inset - span - pad : width * (1f - output * 0.5f);
+            var labelFrom = mirror ? width * cutShare * 0.5f : inset + span + pad;
+            var labelTo = mirror ? width - inset - span - pad : width * (1f - cutShare * 0.5f);
             Centre(choice.label.rectTransform,
-                   new Vector2((from2 + to2) * 0.5f - width * 0.5f, 0f),
-                   new Vector2(Mathf.Max(unit * 0.5f, to2 - from2), wide * 0.7f));
+                   new Vector2((labelFrom + labelTo) * 0.5f - width * 0.5f, 0f),
+                   new Vector2(Mathf.Max(unit * 0.5f, labelTo - labelFrom), height * 0.7f));
         }
 
         /// <summary>
