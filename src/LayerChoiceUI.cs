@@ -464,12 +464,12 @@ namespace NewDescents {
             // The line is at least the row's width or five units wide, but never wider than the
             // screen less a gap on each side.
             var width = Mathf.Min(screen.width - gap * 2f, Mathf.Max(row.width, unit * 5f));
-            var blurb = Height(chosen, width);
+            var lineHeight = Height(chosen, width);
             // y is the line's top edge, half a gap below the row. It is raised when needed so the
             // bottom keeps a gap above the screen edge.
-            var y = Mathf.Max(row.yMin - gap * 0.5f, screen.yMin + blurb + gap);
+            var y = Mathf.Max(row.yMin - gap * 0.5f, screen.yMin + lineHeight + gap);
             Place(chosen.rectTransform,
-                  new Vector2(row.center.x - width * 0.5f, y), new Vector2(width, blurb));
+                  new Vector2(row.center.x - width * 0.5f, y), new Vector2(width, lineHeight));
         }
 
         private static void Seat(Choice choice, bool mirror, Rect row, Rect screen, float gap,
@@ -712,14 +712,14 @@ namespace NewDescents {
                 var texture = image != null && image.overrideSprite != null
                     ? image.overrideSprite.texture : null;
                 var uv = texture == null ? new Rect(0f, 0f, 1f, 1f) : image.overrideSprite.textureRect;
-                var rectWide = rect.width / rect.height;
-                var looksWide = uv.width / uv.height;
-                if (looksWide > rectWide) {
-                    var keep = uv.height * rectWide;
+                var rectAspect = rect.width / rect.height;
+                var uvAspect = uv.width / uv.height;
+                if (uvAspect > rectAspect) {
+                    var keep = uv.height * rectAspect;
                     uv.x += (uv.width - keep) * 0.5f;
                     uv.width = keep;
-                } else if (looksWide < rectWide) {
-                    var keep = uv.width / rectWide;
+                } else if (uvAspect < rectAspect) {
+                    var keep = uv.width / rectAspect;
                     uv.y += (uv.height - keep) * 0.5f;
                     uv.height = keep;
                 }
