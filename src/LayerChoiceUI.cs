@@ -422,7 +422,7 @@ namespace NewDescents {
             colors.normalColor = Plate(value);
             // Highlight never darkens. A dimmed plate (0.55) lifts to 0.85 on hover and a selected
             // one stays at 1; pressed goes to 0.75, or stays at 0.55.
-            colors.highlightedColor = Plate(Mathf.Max(value, CutMax));
+            colors.highlightedColor = Plate(Mathf.Max(value, 0.85f));
             colors.pressedColor = Plate(Mathf.Min(value, 0.75f));
             colors.selectedColor = colors.normalColor;
             colors.disabledColor = Plate(0.5f);
@@ -596,7 +596,7 @@ namespace NewDescents {
         /// Preferred height at `width`, never below one and a half times the text's own size.
         /// </summary>
         private static float Height(TMP_Text text, float width) =>
-            Mathf.Max(text.fontSize * CutRun, text.GetPreferredValues(text.text, width, 0).y);
+            Mathf.Max(text.fontSize * 1.5f, text.GetPreferredValues(text.text, width, 0).y);
 
         private static Rect Actions() {
             // With no visible action button, the whole save panel stands in as the row.
