@@ -280,8 +280,7 @@ namespace NewDescents {
             public JToken Capture() => LayerRoutePersistence.Capture(
                 LayerRoutePersistence.descentSave);
             public void Restore(JToken payload, int version, CUCoreLib.Saving.SaveRestoreContext context) {
-                JObject value;
-                if (version != 1 || !((value = payload as JObject) != null))
+                if (version != 1 || payload is not JObject value)
                     throw new InvalidOperationException("Unsupported New Descents route save version.");
                 LayerRoutePersistence.Restore(context.World, value);
                 // A descent save sets this flag, and AllowWorldRestore then skips CUCoreLib's
