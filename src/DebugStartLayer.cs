@@ -299,11 +299,11 @@ namespace NewDescents
             {
                 if (!Resolves(id)) return;
                 GameObject go = Utils.Create(id, body.transform.position);
-                WaterContainerItem w = go.GetComponent<WaterContainerItem>();
+                WaterContainerItem container = go.GetComponent<WaterContainerItem>();
                 // Drained first so the container holds only the given liquid, in exactly the given
                 // amount.
-                w.DrainAll();
-                w.AddLiquid(liquid, ml);
+                container.DrainAll();
+                container.AddLiquid(liquid, ml);
                 Stow(body, go.GetComponent<Item>());
                 kitItemCount++;
             }
@@ -337,10 +337,10 @@ namespace NewDescents
             {
                 // Scans from the last slot down, so the highest-numbered free slot that can pick
                 // up is used.
-                for (int t = body.slots.Length - 1; t >= 0; t--)
+                for (int slot = body.slots.Length - 1; slot >= 0; slot--)
                 {
-                    if (body.HoldingItem(t) || !body.slots[t].canPickUp) continue;
-                    body.PickUpItem(item, t, true);
+                    if (body.HoldingItem(slot) || !body.slots[slot].canPickUp) continue;
+                    body.PickUpItem(item, slot, true);
                     return true;
                 }
                 return false;
@@ -422,9 +422,9 @@ namespace NewDescents
         {
             // Reports the patches on PreRunScript.Start and Body.Awake. Methods that are
             // not found are skipped.
-            foreach ((Type t, string m) in new[] { (typeof(PreRunScript), "Start"), (typeof(Body), "Awake") })
+            foreach ((Type type, string name) in new[] { (typeof(PreRunScript), "Start"), (typeof(Body), "Awake") })
             {
-                MethodInfo? method = AccessTools.Method(t, m);
+                MethodInfo? method = AccessTools.Method(type, name);
                 if (method != null) Patches.LogStatus(method);
             }
         }
@@ -488,21 +488,21 @@ namespace NewDescents
 
                 RectTransform anchor = ___spawnedSettings[settingIndex].GetComponent<RectTransform>();
                 GameObject panel = Utils.Create("Special/GameSettingInput", __instance.content);
-                RectTransform rt = panel.GetComponent<RectTransform>();
-                float h = rt.sizeDelta.y;
+                RectTransform panelRect = panel.GetComponent<RectTransform>();
+                float panelHeight = panelRect.sizeDelta.y;
                 foreach (GameObject existing in ___spawnedSettings)
                 {
-                    RectTransform t = existing.GetComponent<RectTransform>();
+                    RectTransform row = existing.GetComponent<RectTransform>();
                     // Rows below the anchor, which have a lower y, move down by one panel height
                     // to make room.
-                    if (t.anchoredPosition.y < anchor.anchoredPosition.y)
-                        t.anchoredPosition -= new Vector2(0f, h);
+                    if (row.anchoredPosition.y < anchor.anchoredPosition.y)
+                        row.anchoredPosition -= new Vector2(0f, panelHeight);
                 }
                 // Places the panel directly under the anchor, assuming centred pivots. For
-                // example, anchor height 40 and h 30 put it 35 lower.
-                rt.anchoredPosition = anchor.anchoredPosition - new Vector2(0f, (anchor.sizeDelta.y + h) * 0.5f);
+                // example, anchor height 40 and panelHeight 30 put it 35 lower.
+                panelRect.anchoredPosition = anchor.anchoredPosition - new Vector2(0f, (anchor.sizeDelta.y + panelHeight) * 0.5f);
                 // The scroll content grows by the inserted height so the last row stays reachable.
-                __instance.content.sizeDelta += new Vector2(0f, h);
+                __instance.content.sizeDelta += new Vector2(0f, panelHeight);
 
                 panel.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text = "";
                 Button button = panel.transform.GetChild(1).GetComponent<Button>();
