@@ -286,10 +286,9 @@ namespace NewDescents
         {
             if (item == null)
                 return;
-            TooltipTheme theme;
             // A null id looks up an empty key, which Register never stores, so the item gets no
             // theme.
-            if (!ByItemId.TryGetValue(item.id ?? string.Empty, out theme))
+            if (!ByItemId.TryGetValue(item.id ?? string.Empty, out TooltipTheme theme))
                 return;
             // Do not leak a name through the hidden tooltips of unrecognised named items.
             if (!item.Stats.rec.recognizable)
@@ -352,12 +351,12 @@ namespace NewDescents
             var raw = dark.tooltipNameObj.text;
             // The tooltip may show a distorted copy of the name, so a staged name also matches its
             // DistortStr form when distortion is active.
-            bool raw2 = string.Equals(raw, pendingName, StringComparison.Ordinal);
-            if (!raw2 && dark.distortionAmount > 0f && pendingName != null)
-                raw2 = string.Equals(raw, dark.DistortStr(pendingName), StringComparison.Ordinal);
+            bool nameMatches = string.Equals(raw, pendingName, StringComparison.Ordinal);
+            if (!nameMatches && dark.distortionAmount > 0f && pendingName != null)
+                nameMatches = string.Equals(raw, dark.DistortStr(pendingName), StringComparison.Ordinal);
             // A theme staged this frame or last frame is accepted. Anything older, or a name that
             // no longer matches, drops the tint so another item's tooltip is never styled.
-            if (pendingTheme == null || pendingFrame < Time.frameCount - 1 || !raw2)
+            if (pendingTheme == null || pendingFrame < Time.frameCount - 1 || !nameMatches)
             {
                 if (skin != null) skin.Clear();
                 return;
@@ -376,10 +375,10 @@ namespace NewDescents
                 return text;
 
             int visible = VisibleLength(text);
-            int range = ConditionStart(text);
+            int conditionStart = ConditionStart(text);
             // Per-letter effects span only the name before a " (NN%)" suffix. The length is at
             // least 1, so the effects never divide by zero.
-            int rangeLength = range >= 0 ? Mathf.Max(1, VisibleLength(text, range)) : visible;
+            int nameLength = conditionStart >= 0 ? Mathf.Max(1, VisibleLength(text, conditionStart)) : visible;
             // The shine head runs from 5 letters before the start to 5 after the end. For 12
             // visible letters it runs from -5 to 17. A negative direction makes Repeat count down,
             // so the sweep runs right to left.
@@ -413,7 +412,7 @@ namespace NewDescents
                 }
                 // The condition suffix and line breaks stay uncoloured but still advance the
                 // index, so effect positions line up with what is displayed.
-                if (c == '\n' || c == '\r' || (range >= 0 && n >= range))
+                if (c == '\n' || c == '\r' || (conditionStart >= 0 && n >= conditionStart))
                 {
                     result.Append(c);
                     ++index;
@@ -427,7 +426,7 @@ namespace NewDescents
                 }
 
                 Color color = theme.NameColor != null
-                    ? theme.NameColor(index, rangeLength, time, condition)
+                    ? theme.NameColor(index, nameLength, time, condition)
                     : theme.Sample(index * theme.GradientStep + time * theme.GradientSpeed * Direction(theme.GradientDirection));
                 // The shine only applies to gradient themes. NameColor themes fully own each
                 // letter's colour.
@@ -548,13 +547,13 @@ namespace NewDescents
                 original = image.color;
             return image;
         }
-        internal void Apply(GlobalDark value, TooltipTheme valueTheme, string rawName, float condition)
+        internal void Apply(GlobalDark value, TooltipTheme newTheme, string rawName, float condition)
         {
             dark = value;
-            if (valueTheme == null) return;
+            if (newTheme == null) return;
             if (!built) Build();
             if (!built) return;
-            theme = valueTheme;
+            theme = newTheme;
 
             float time = Time.unscaledTime;
             // The pulse stays between 0.86 and 1, so the tint amount swings from about 0.533 to
