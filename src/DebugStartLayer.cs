@@ -34,8 +34,6 @@ namespace NewDescents
         internal const int CharMilky = 1;
         internal const int CharDune = 2;
 
-        private const string Parenthesised = "<size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>";
-
         /// <summary>
         /// The field is static, because it is set with a null target. If it is not found, the field
         /// is null and Launch skips setting the character.
@@ -51,9 +49,9 @@ namespace NewDescents
             // The choice index is the layer number used later: 0 Off, 1–5 the first five layers, 6
             // Toxic, 7 Viscerae, 8–14 the rest. Inserting or reordering entries shifts
             // ApplyOnWorldAwake and the kit tiers.
-            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(LayerId, $"Start layer {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(LayerId, $"Start layer {Plugin.BrandTag}",
                 "Starts your run off at a chosen layer, with weighted random equipment and stats.",
-                Parenthesised, OffChoice,
+                Plugin.BrandTag, OffChoice,
                 new[]
                 {
                     new ModDropdownChoice("off", "Off"),
@@ -73,17 +71,17 @@ namespace NewDescents
                     new ModDropdownChoice("layer12", "Earth / A lab, somewhere…")
                 }, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Bool(AutoLaunchId, $"Debug start {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Bool(AutoLaunchId, $"Debug start {Plugin.BrandTag}",
                 "Skips the menu and launches straight into the chosen start layer when the game loads.",
-                Parenthesised, false, null));
+                Plugin.BrandTag, false, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Bool(ReplaceMenuStartId, $"Replace menu start {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Bool(ReplaceMenuStartId, $"Replace menu start {Plugin.BrandTag}",
                 "When enabled, starting a new run from the main menu uses the chosen start layer and character. Otherwise they only apply via the Play button below or auto-launch.",
-                Parenthesised, false, null));
+                Plugin.BrandTag, false, null));
 
-            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(CharacterId, $"Character {Parenthesised}",
+            ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(CharacterId, $"Character {Plugin.BrandTag}",
                 "Select which character to play as when starting at a chosen layer. Locked characters are not offered.",
-                Parenthesised, CharExperiment,
+                Plugin.BrandTag, CharExperiment,
                 new[]
                 {
                     new ModDropdownChoice("experiment", "Experiment"),
@@ -301,11 +299,11 @@ namespace NewDescents
             {
                 if (!Resolves(id)) return;
                 GameObject go = Utils.Create(id, body.transform.position);
-                WaterContainerItem w = go.GetComponent<WaterContainerItem>();
+                WaterContainerItem container = go.GetComponent<WaterContainerItem>();
                 // Drained first so the container holds only the given liquid, in exactly the given
                 // amount.
-                w.DrainAll();
-                w.AddLiquid(liquid, ml);
+                container.DrainAll();
+                container.AddLiquid(liquid, ml);
                 Stow(body, go.GetComponent<Item>());
                 kitItemCount++;
             }
@@ -339,10 +337,10 @@ namespace NewDescents
             {
                 // Scans from the last slot down, so the highest-numbered free slot that can pick
                 // up is used.
-                for (int t = body.slots.Length - 1; t >= 0; t--)
+                for (int slot = body.slots.Length - 1; slot >= 0; slot--)
                 {
-                    if (body.HoldingItem(t) || !body.slots[t].canPickUp) continue;
-                    body.PickUpItem(item, t, true);
+                    if (body.HoldingItem(slot) || !body.slots[slot].canPickUp) continue;
+                    body.PickUpItem(item, slot, true);
                     return true;
                 }
                 return false;
@@ -424,9 +422,9 @@ namespace NewDescents
         {
             // Reports the patches on PreRunScript.Start and Body.Awake. Methods that are
             // not found are skipped.
-            foreach ((Type t, string m) in new[] { (typeof(PreRunScript), "Start"), (typeof(Body), "Awake") })
+            foreach ((Type type, string name) in new[] { (typeof(PreRunScript), "Start"), (typeof(Body), "Awake") })
             {
-                MethodInfo? method = AccessTools.Method(t, m);
+                MethodInfo? method = AccessTools.Method(type, name);
                 if (method != null) Patches.LogStatus(method);
             }
         }
@@ -490,21 +488,21 @@ namespace NewDescents
 
                 RectTransform anchor = ___spawnedSettings[settingIndex].GetComponent<RectTransform>();
                 GameObject panel = Utils.Create("Special/GameSettingInput", __instance.content);
-                RectTransform rt = panel.GetComponent<RectTransform>();
-                float h = rt.sizeDelta.y;
+                RectTransform panelRect = panel.GetComponent<RectTransform>();
+                float panelHeight = panelRect.sizeDelta.y;
                 foreach (GameObject existing in ___spawnedSettings)
                 {
-                    RectTransform t = existing.GetComponent<RectTransform>();
+                    RectTransform row = existing.GetComponent<RectTransform>();
                     // Rows below the anchor, which have a lower y, move down by one panel height
                     // to make room.
-                    if (t.anchoredPosition.y < anchor.anchoredPosition.y)
-                        t.anchoredPosition -= new Vector2(0f, h);
+                    if (row.anchoredPosition.y < anchor.anchoredPosition.y)
+                        row.anchoredPosition -= new Vector2(0f, panelHeight);
                 }
                 // Places the panel directly under the anchor, assuming centred pivots. For
-                // example, anchor height 40 and h 30 put it 35 lower.
-                rt.anchoredPosition = anchor.anchoredPosition - new Vector2(0f, (anchor.sizeDelta.y + h) * 0.5f);
+                // example, anchor height 40 and panelHeight 30 put it 35 lower.
+                panelRect.anchoredPosition = anchor.anchoredPosition - new Vector2(0f, (anchor.sizeDelta.y + panelHeight) * 0.5f);
                 // The scroll content grows by the inserted height so the last row stays reachable.
-                __instance.content.sizeDelta += new Vector2(0f, h);
+                __instance.content.sizeDelta += new Vector2(0f, panelHeight);
 
                 panel.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text = "";
                 Button button = panel.transform.GetChild(1).GetComponent<Button>();

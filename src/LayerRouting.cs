@@ -92,9 +92,9 @@ namespace NewDescents
             // index is cast to Mode. Default 0 is Auto.
             ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(
                 SettingId,
-                "Layer routing <size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>",
+                "Layer routing " + Plugin.BrandTag,
                 "Auto inserts extra biomes on Normal/Desolate and offers replacements on Paradise/Relaxed. Changes apply to new runs; Custom/Endless default to Insert.",
-                "<size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>",
+                Plugin.BrandTag,
                 0,
                 new ModDropdownChoice[]
                 {
@@ -618,8 +618,8 @@ namespace NewDescents
                 // The grain array is static and outlives a world: the slots a custom layer wrote
                 // go back to vanilla before the new snapshot is taken.
                 if (noise != null && profileNoise != null)
-                    foreach (int edition in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
-                        noise[edition] = profileNoise[edition];
+                    foreach (int customDepth in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
+                        noise[customDepth] = profileNoise[customDepth];
                 profileNoise = noise == null ? null : (float[])noise.Clone();
                 if (noise == null) Plugin.Logger.LogError("WorldGeneration.biomeProfileNoise is gone; a custom layer keeps the film grain of the vanilla layer it replaced.");
             }
@@ -628,16 +628,16 @@ namespace NewDescents
             if (presentedBiome == wanted) return;
 
             // Restore every slot a custom layer may have rewritten.
-            foreach (int edition in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
+            foreach (int customDepth in new[] { CustomDepth(Biome.Toxic), CustomDepth(Biome.Viscerae) })
             {
                 // Outside the demo these two depths (4 and 5) are the only slots a custom layer
                 // writes.
-                world.biomeTitles[edition] = titles[edition];
-                world.temperatureCurves[edition] = temperatures[edition];
-                world.backgroundDrones[edition] = drones[edition];
-                world.biomeProfiles[edition] = profiles[edition];
-                if (layerImages != null) layerImages[edition] = loadingImages[edition];
-                if (noise != null) noise[edition] = profileNoise[edition];
+                world.biomeTitles[customDepth] = titles[customDepth];
+                world.temperatureCurves[customDepth] = temperatures[customDepth];
+                world.backgroundDrones[customDepth] = drones[customDepth];
+                world.biomeProfiles[customDepth] = profiles[customDepth];
+                if (layerImages != null) layerImages[customDepth] = loadingImages[customDepth];
+                if (noise != null) noise[customDepth] = profileNoise[customDepth];
             }
             presentedBiome = wanted;
             if (wanted == Biome.Vanilla) return;
