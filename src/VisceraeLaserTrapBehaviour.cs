@@ -1,4 +1,3 @@
-#region --- IMPORTS ---
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +10,6 @@ using HarmonyLib;
 using Newtonsoft.Json;
 using CUCoreLib;
 using CUCoreLib.Helpers;
-#endregion
 
 namespace NewDescents
 {
@@ -21,7 +19,6 @@ namespace NewDescents
     /// </summary>
     internal sealed class VisceraeLaserTrapBehaviour : MonoBehaviour
     {
-        // --- State ---
         #region --- State ---
         private const int Points = 4;
         private static readonly int BodyMask = LayerMask.GetMask("Body", "Limb", "Ground", "Item");
@@ -59,7 +56,6 @@ namespace NewDescents
         private float explode;
         private bool counted;
 
-        // --- Stone ---
         #region --- Stone ---
         private const float GougeReach = 100f;
         private readonly List<Vector2Int> gouge = new List<Vector2Int>(9);
@@ -67,7 +63,6 @@ namespace NewDescents
         #endregion
         #endregion
 
-        // --- Lifecycle ---
         #region --- Lifecycle ---
         private void Start()
         {
@@ -204,7 +199,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Light ---
         #region --- Light ---
         private void Glow(float intensity, bool on)
         {
@@ -241,7 +235,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Trace ---
         #region --- Trace ---
         private void Dark()
         {
@@ -428,7 +421,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Work ---
         #region --- Work ---
         private void Work(float delta)
         {
@@ -569,7 +561,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Body ---
         #region --- Body ---
         private void Burn(Limb limb, float delta)
         {
@@ -631,7 +622,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Stone ---
         #region --- Stone ---
         private void Drill(Vector2Int cell, float delta, bool speak)
         {
@@ -716,7 +706,6 @@ namespace NewDescents
         #endregion
     }
 
-    // --- Sparks ---
     #region Sparks
 
     /// <summary>
@@ -725,7 +714,6 @@ namespace NewDescents
     /// </summary>
     internal sealed class VisceraeLaserSparks
     {
-        // --- State ---
         #region --- State ---
         private readonly Spark[] sparks = new Spark[24];
         private int cursor;
@@ -740,7 +728,6 @@ namespace NewDescents
         }
         #endregion
 
-        // --- Lifecycle ---
         #region --- Lifecycle ---
         internal void Burst(Vector2 at, Vector2 normal)
         {
