@@ -461,7 +461,7 @@ namespace NewDescents
             if (world == null) { return; }
             // Only gouge while a body is within a hundred tiles of where the beam lands.
             Body body = VisceraeEye.NearestBody(terminus);
-            if (body == null || ((Vector2)body.transform.position - terminus).sqrMagnitude > 100f * 100f) { return; }
+            if (body == null || ((Vector2)body.transform.position - terminus).sqrMagnitude > GougeReach * GougeReach) { return; }
 
             // Damage builds up and is applied every 0.1 s using the whole time elapsed, so the
             // wear per second does not depend on frame rate. At 150 per second a pass takes about
@@ -594,9 +594,9 @@ namespace NewDescents
             {
                 limb.muscleHealth = Mathf.Max(0f, limb.muscleHealth - skin);
             }
-            // Pain and radiation sickness are both capped at GougeReach, which is 100.
-            limb.pain = Mathf.Min(GougeReach, limb.pain + 450f * heat * delta / guard);
-            limb.body.radiationSickness = Mathf.Min(GougeReach,
+            // Pain and radiation sickness are both capped at 100.
+            limb.pain = Mathf.Min(100f, limb.pain + 450f * heat * delta / guard);
+            limb.body.radiationSickness = Mathf.Min(100f,
                 limb.body.radiationSickness + 0.4f * delta);
             if (PlayerCamera.main != null && PlayerCamera.main.body == limb.body)
             {
