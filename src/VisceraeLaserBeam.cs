@@ -71,7 +71,7 @@ namespace NewDescents
             }
             // When faded, the last 40 units use the fade sprite. A 100-unit beam gets a 60-unit
             // solid core and 40 units of fade; a beam under 40 units is all fade.
-            float coreLength = faded ? Mathf.Max(0f, beamLength - 40f) : beamLength;
+            float coreLength = faded ? Mathf.Max(0f, beamLength - VisceraeLaserTrap.TaperLength) : beamLength;
             float travelled = 0f;
             for (int leg = 1; leg < count; leg++)
             {
@@ -185,7 +185,7 @@ namespace NewDescents
             l.lightType = Light2D.LightType.Point;
             l.color = VisceraeLaserTrap.GlowColor;
             l.pointLightInnerRadius = 1.5f;
-            l.pointLightOuterRadius = 9f;
+            l.pointLightOuterRadius = VisceraeLaserTrap.ImpactGlowRadius;
             l.falloffIntensity = 0.55f;
             l.blendStyleIndex = 0;
             l.shadowsEnabled = false;

@@ -68,7 +68,7 @@ namespace NewDescents
         {
             building = GetComponent<BuildingEntity>();
             phase = VisceraeWorldgen.StableIndex(
-                building == null ? 0 : building.blockPlacedOn.x, building == null ? 0 : building.blockPlacedOn.y, 1000) * 0.001f * 6f;
+                building == null ? 0 : building.blockPlacedOn.x, building == null ? 0 : building.blockPlacedOn.y, 1000) * 0.001f * VisceraeLaserTrap.CycleSeconds;
 
             GameObject glow = new GameObject("Old Machine Glow");
             glow.transform.SetParent(transform, false);
@@ -78,11 +78,11 @@ namespace NewDescents
             muzzle.lightType = Light2D.LightType.Point;
             muzzle.color = VisceraeLaserTrap.GlowColor;
             muzzle.pointLightInnerRadius = 0.2f;
-            muzzle.pointLightOuterRadius = 3.2f;
+            muzzle.pointLightOuterRadius = VisceraeLaserTrap.MuzzleGlowRadius;
             muzzle.falloffIntensity = 0.65f;
             muzzle.blendStyleIndex = 0;
             muzzle.shadowsEnabled = false;
-            muzzle.intensity = 0.5f;
+            muzzle.intensity = VisceraeLaserTrap.GlowIdle;
             VisceraeVisuals.ApplyLightSortingLayers(muzzle);
 
             AudioClip clip = Resources.Load<AudioClip>("Sounds/capsule");
@@ -94,10 +94,10 @@ namespace NewDescents
                 hum.playOnAwake = false;
                 hum.spatialBlend = 1f;
                 hum.minDistance = 1f;
-                hum.maxDistance = 50f;
+                hum.maxDistance = VisceraeLaserTrap.HumRange;
                 hum.dopplerLevel = 0f;
-                hum.pitch = UnityEngine.Random.Range(0.9f, 1.1f);
-                hum.volume = 1.5f;
+                hum.pitch = UnityEngine.Random.Range(VisceraeLaserTrap.HumPitchMin, VisceraeLaserTrap.HumPitchMax);
+                hum.volume = VisceraeLaserTrap.HumVolume;
                 if (WorldGeneration.world != null)
                 {
                     hum.outputAudioMixerGroup = WorldGeneration.world.soundMixerGroup;
@@ -127,10 +127,10 @@ namespace NewDescents
             // Three seconds on, three seconds off. phase offsets the cycle by up to six seconds
             // per placed block: an index of 500 gives 500 × 0.001 × 6 = 3 s, which fires while an
             // unshifted trap rests.
-            if ((Time.time + phase) % 6f >= 3f)
+            if ((Time.time + phase) % VisceraeLaserTrap.CycleSeconds >= VisceraeLaserTrap.OnSeconds)
             {
                 Dark();
-                Glow(0.5f, false);
+                Glow(VisceraeLaserTrap.GlowIdle, false);
                 Hum(false);
                 Regenerate(delta);
                 return;
@@ -140,7 +140,7 @@ namespace NewDescents
             if (pointCount < 2)
             {
                 Dark();
-                Glow(0.5f, false);
+                Glow(VisceraeLaserTrap.GlowIdle, false);
                 Hum(false);
                 return;
             }
@@ -148,7 +148,7 @@ namespace NewDescents
             Work(delta);
             beam.Draw(path, pointCount, end == End.Exhausted, terminus, end != End.Exhausted);
             // Flickers between about 1.16 and 1.35.
-            Glow(1.35f * (0.86f + 0.14f * Mathf.PerlinNoise(Time.time * 5f, phase)), true);
+            Glow(VisceraeLaserTrap.GlowFiring * (0.86f + 0.14f * Mathf.PerlinNoise(Time.time * 5f, phase)), true);
             Hum(true);
         }
 
@@ -157,7 +157,7 @@ namespace NewDescents
             // The countdown starts below 325 health and keeps running through the dark half of the
             // cycle. After two seconds the health is set to 0, so Update returns early from then
             // on and the blast happens only once.
-            if (building == null || BuildingEntityHealth.GetHealth(building) >= 325f)
+            if (building == null || BuildingEntityHealth.GetHealth(building) >= VisceraeLaserTrap.FailHealth)
             {
                 return;
             }
@@ -169,7 +169,7 @@ namespace NewDescents
             }
 
             explode += delta;
-            if (explode < 2f)
+            if (explode < VisceraeLaserTrap.ExplodeAfterSeconds)
             {
                 return;
             }
@@ -207,7 +207,7 @@ namespace NewDescents
                 return;
             }
             // Off screen the light goes out; near the camera it follows the beam.
-            if (!Viscerae.NearCamera(transform.position, 70f))
+            if (!Viscerae.NearCamera(transform.position, VisceraeLaserBeam.DrawRange))
             {
                 if (muzzle.enabled) { muzzle.enabled = false; }
                 return;
@@ -224,7 +224,7 @@ namespace NewDescents
                 return;
             }
             // Heard within 50 units, while the light shows within 70.
-            bool ear = on && Viscerae.NearCamera(transform.position, 50f);
+            bool ear = on && Viscerae.NearCamera(transform.position, VisceraeLaserTrap.HumRange);
             if (ear == hum.isPlaying)
             {
                 return;
@@ -274,7 +274,7 @@ namespace NewDescents
             // These small nudges move each leg's start off the boundary it begins on, so that the
             // first cell stepped into is the next one along.
             Vector2 start = origin + dir * 0.05f;
-            float distance = 200f;
+            float distance = VisceraeLaserTrap.Range;
 
             // Up to three legs are traced: one straight shot and at most two reflections off
             // liquid (bounce 0, 1, 2). The origin plus three stops fills the four-slot path
@@ -294,7 +294,7 @@ namespace NewDescents
                 terminalNormal = normal;
                 // Only a liquid surface reflects. Rock, bodies, things and running out of range
                 // all end the beam.
-                if (why != End.Liquid || bounce >= 2) { return; }
+                if (why != End.Liquid || bounce >= VisceraeLaserTrap.MaxReflections) { return; }
                 dir = Vector2.Reflect(dir, normal).normalized;
                 start = stop + dir * 0.02f;
             }
@@ -449,7 +449,7 @@ namespace NewDescents
                 {
                     // Sparks come at most every 0.2 s, scaled by the effects quality. None at all
                     // at Low.
-                    spark = 0.2f * EffectsQuality.Pick(1f, 2f, 2f);
+                    spark = VisceraeLaserTrap.SparkInterval * EffectsQuality.Pick(1f, 2f, 2f);
                     Spark(terminus, terminalNormal);
                 }
             }
@@ -467,7 +467,7 @@ namespace NewDescents
             // wear per second does not depend on frame rate. At 150 per second a pass takes about
             // 15 from raw rock.
             splash += delta;
-            if (splash < 0.1f) { return; }
+            if (splash < VisceraeLaserTrap.SplashInterval) { return; }
             float step = splash;
             splash = 0f;
 
@@ -476,21 +476,21 @@ namespace NewDescents
             // CeilToInt(1.5) is 2, giving a 5×5 scan trimmed to a 1.5-unit radius. terminus lies
             // on the face between the last open cell and the rock, so centre may be either one;
             // the radius still reaches the rock.
-            int reach = Mathf.CeilToInt(1.5f);
+            int reach = Mathf.CeilToInt(VisceraeLaserTrap.SplashRadius);
             gouge.Clear();
             for (int gx = centre.x - reach; gx <= centre.x + reach; gx++)
             {
                 for (int gy = centre.y - reach; gy <= centre.y + reach; gy++)
                 {
                     Vector2Int cell = new Vector2Int(gx, gy);
-                    if ((world.BlockToWorldPos(cell) - terminus).sqrMagnitude > 1.5f * 1.5f) { continue; }
+                    if ((world.BlockToWorldPos(cell) - terminus).sqrMagnitude > VisceraeLaserTrap.SplashRadius * VisceraeLaserTrap.SplashRadius) { continue; }
                     if (world.GetBlock(cell) != 0) { gouge.Add(cell); }
                 }
             }
 
             sizzle -= step;
             bool voice = sizzle <= 0f;
-            if (voice) { sizzle = 0.5f; }
+            if (voice) { sizzle = VisceraeLaserTrap.SizzleInterval; }
 
             // Tile writes stay single-cell for the whole gouge; each charred chunk is notified once afterwards.
             charredChunks.Clear();
@@ -520,10 +520,10 @@ namespace NewDescents
         /// </summary>
         private void Cut(float delta)
         {
-            float damage = 600f * delta;
+            float damage = VisceraeLaserTrap.ThingDamagePerSecond * delta;
             if (cutItem != null)
             {
-                cutItem.condition -= damage * 0.005f;
+                cutItem.condition -= damage * VisceraeLaserTrap.ConditionPerDamage;
                 return;
             }
             if (cutEntity == null) { return; }
@@ -532,7 +532,7 @@ namespace NewDescents
             // half second.
             sizzle -= delta;
             if (sizzle > 0f) { return; }
-            sizzle = 0.5f;
+            sizzle = VisceraeLaserTrap.SizzleInterval;
             if (cutEntity.hitSound != null)
             {
                 Sound.Play(cutEntity.hitSound, terminus, false, true);
@@ -541,10 +541,10 @@ namespace NewDescents
 
         private void Spark(Vector2 at, Vector2 normal)
         {
-            if (!Viscerae.NearCamera(at, 70f)) { return; }
+            if (!Viscerae.NearCamera(at, VisceraeLaserBeam.DrawRange)) { return; }
 
             // Dust is puffed only at Low quality, which Work never calls this at.
-            Vector2 forward = normal.sqrMagnitude > 0.5f ? normal * 4f : Vector2.zero;
+            Vector2 forward = normal.sqrMagnitude > 0.5f ? normal * VisceraeLaserTrap.SparkEjection : Vector2.zero;
             if (EffectsQuality.Current == EffectsQuality.Level.Low) { PuffDust(at, forward); }
             if (sparks == null) { sparks = new VisceraeLaserSparks(); }
             sparks.Burst(at, normal);
@@ -583,9 +583,9 @@ namespace NewDescents
             }
             burnTime += delta;
             // The heat falls off over the first two seconds on the same limb.
-            float heat = Mathf.Lerp(1f, 0.2f, Mathf.Clamp01(burnTime / 2f));
+            float heat = Mathf.Lerp(1f, VisceraeLaserTrap.BurnWearFloor, Mathf.Clamp01(burnTime / VisceraeLaserTrap.BurnWearSeconds));
 
-            float skin = 375f * heat * delta / guard;
+            float skin = VisceraeLaserTrap.SkinDamagePerSecond * heat * delta / guard;
             if (limb.skinHealth > 0f)
             {
                 limb.skinHealth = Mathf.Max(0f, limb.skinHealth - skin);
@@ -595,21 +595,21 @@ namespace NewDescents
                 limb.muscleHealth = Mathf.Max(0f, limb.muscleHealth - skin);
             }
             // Pain and radiation sickness are both capped at 100.
-            limb.pain = Mathf.Min(100f, limb.pain + 450f * heat * delta / guard);
+            limb.pain = Mathf.Min(100f, limb.pain + VisceraeLaserTrap.PainPerSecond * heat * delta / guard);
             limb.body.radiationSickness = Mathf.Min(100f,
-                limb.body.radiationSickness + 0.4f * delta);
+                limb.body.radiationSickness + VisceraeLaserTrap.RadiationPerSecond * delta);
             if (PlayerCamera.main != null && PlayerCamera.main.body == limb.body)
             {
                 PlayerCamera.main.SetIrradiateIntensity(0.4f);
             }
             float warm = limb.body.temperature;
-            if (warm < 40.5f)
+            if (warm < VisceraeLaserTrap.HeatTarget)
             {
-                limb.body.temperature = Mathf.Min(40.5f, warm + 2.5f * delta);
+                limb.body.temperature = Mathf.Min(VisceraeLaserTrap.HeatTarget, warm + VisceraeLaserTrap.HeatPerSecond * delta);
             }
             if (limb.bleedAmount > 0f)
             {
-                limb.bleedAmount = Mathf.Max(0f, limb.bleedAmount - 7.5f * delta);
+                limb.bleedAmount = Mathf.Max(0f, limb.bleedAmount - VisceraeLaserTrap.CauterisePerSecond * delta);
             }
 
             scald -= delta;
@@ -617,7 +617,7 @@ namespace NewDescents
             {
                 return;
             }
-            scald = 1f;
+            scald = VisceraeLaserTrap.ScaldInterval;
             Sound.Play("Scald", limb.transform.position, false, true);
         }
         #endregion
@@ -643,12 +643,12 @@ namespace NewDescents
             bool charred = Viscerae.IsCharred(id);
             // Tissue that is nearly worn through (20 health or less) is swapped for a charred tile
             // rather than broken. Charred tiles then wear at 24 per second instead of 150.
-            if (!charred && Viscerae.IsTissue(id) && RemainingHealth(world, cell, info.health) <= 20f)
+            if (!charred && Viscerae.IsTissue(id) && RemainingHealth(world, cell, info.health) <= VisceraeLaserTrap.CharAtRemainingHealth)
             {
                 Char(world, cell, speak);
                 return;
             }
-            world.DamageBlock(cell, (charred ? 24f : 150f) * delta, false, false, false);
+            world.DamageBlock(cell, (charred ? VisceraeLaserTrap.CharredDamagePerSecond : VisceraeLaserTrap.BlockDamagePerSecond) * delta, false, false, false);
             if (speak)
             {
                 Sound.Play(info.hitsound, world.BlockToWorldPos(cell), false, true);
@@ -715,7 +715,7 @@ namespace NewDescents
     internal sealed class VisceraeLaserSparks
     {
         #region --- State ---
-        private readonly Spark[] sparks = new Spark[24];
+        private readonly Spark[] sparks = new Spark[VisceraeLaserTrap.SparkPool];
         private int cursor;
 
         private sealed class Spark
@@ -741,16 +741,16 @@ namespace NewDescents
             }
             // Sparks start 0.2 units off the surface and fly out within ±55° of the normal at 2 to
             // 9 units per second.
-            Vector2 start = at + normal * 0.2f;
+            Vector2 start = at + normal * VisceraeLaserTrap.SparkInset;
             float facing = Mathf.Atan2(normal.y, normal.x) * Mathf.Rad2Deg;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < VisceraeLaserTrap.SparksPerBurst; i++)
             {
                 Spark spark = Claim();
                 spark.position = start;
                 spark.velocity = (Vector2)(Quaternion.Euler(0f, 0f, facing
-                    + UnityEngine.Random.Range(-55f, 55f))
-                    * Vector3.right) * UnityEngine.Random.Range(2f, 9f);
-                spark.maxLife = UnityEngine.Random.Range(0.35f, 0.8f);
+                    + UnityEngine.Random.Range(-VisceraeLaserTrap.SparkSpread, VisceraeLaserTrap.SparkSpread))
+                    * Vector3.right) * UnityEngine.Random.Range(VisceraeLaserTrap.SparkSpeedMin, VisceraeLaserTrap.SparkSpeedMax);
+                spark.maxLife = UnityEngine.Random.Range(VisceraeLaserTrap.SparkLifeMin, VisceraeLaserTrap.SparkLifeMax);
                 spark.life = spark.maxLife;
             }
         }
@@ -777,7 +777,7 @@ namespace NewDescents
                     continue;
                 }
                 // Sub-step at a fixed pace so long frames do not tear the spray.
-                int steps = Mathf.Max(1, Mathf.CeilToInt(delta / 0.04f));
+                int steps = Mathf.Max(1, Mathf.CeilToInt(delta / VisceraeLaserTrap.SparkMaxStep));
                 float pace = delta / steps;
                 for (int step = 0; step < steps && spark.life > 0f; step++)
                 {
@@ -813,9 +813,9 @@ namespace NewDescents
 
         private static void Advance(Spark spark, WorldGeneration world, FluidManager fluid, float delta)
         {
-            spark.velocity += Physics2D.gravity * (0.17f * delta);
+            spark.velocity += Physics2D.gravity * (VisceraeLaserTrap.SparkGravityShare * delta);
             // Gravity is scaled to 0.17, and drag removes 1.5 × delta of the speed each step.
-            spark.velocity *= 1f - Mathf.Clamp01(1.5f * delta);
+            spark.velocity *= 1f - Mathf.Clamp01(VisceraeLaserTrap.SparkDrag * delta);
 
             Vector2 next = spark.position + spark.velocity * delta;
             // Each axis is tested on its own, so a spark slides along a wall. Blocked on both
@@ -830,12 +830,12 @@ namespace NewDescents
             if (hitX)
             {
                 next.x = spark.position.x;
-                spark.velocity.x = -spark.velocity.x * 0.35f;
+                spark.velocity.x = -spark.velocity.x * VisceraeLaserTrap.SparkBounce;
             }
             if (hitY)
             {
                 next.y = spark.position.y;
-                spark.velocity.y = -spark.velocity.y * 0.35f;
+                spark.velocity.y = -spark.velocity.y * VisceraeLaserTrap.SparkBounce;
             }
             spark.position = next;
         }
@@ -872,7 +872,7 @@ namespace NewDescents
             SpriteRenderer quad = new GameObject("Viscerae Laser Spark").AddComponent<SpriteRenderer>();
             quad.sprite = VisceraeThornSlinger.Pixel;
             quad.enabled = false;
-            quad.transform.localScale = new Vector3(0.25f, 0.25f, 1f);
+            quad.transform.localScale = new Vector3(VisceraeLaserTrap.SparkSize, VisceraeLaserTrap.SparkSize, 1f);
             VisceraeThornSlinger.ApplyShotSorting(quad);
             return quad;
         }
