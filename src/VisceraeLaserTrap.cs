@@ -35,20 +35,14 @@ internal static class VisceraeLaserTrap
     internal const float MaxHealth = 650f;
     internal const float ExplodeAfterSeconds = 2f;
 
-    /// <summary>
-    /// 0.5 × 1200 gives 600 per second.
-    /// </summary>
-    internal const float ThingDamagePerSecond = SizzleInterval * 1200f;
+    internal const float ThingDamagePerSecond = 600f;
 
     internal const float ConditionPerDamage = 0.005f;
 
     internal const float SplashRadius = 1.5f;
     internal const float SplashInterval = 0.1f;
-    /// <summary>
-    /// 0.1 × 3750 gives 375 per second, and pain below comes to 0.1 × 4500 = 450.
-    /// </summary>
-    internal const float SkinDamagePerSecond = SplashInterval * 3750f;
-    internal const float PainPerSecond = SplashInterval * 4500f;
+    internal const float SkinDamagePerSecond = 375f;
+    internal const float PainPerSecond = 450f;
     internal const float RadiationPerSecond = 0.4f;
 
     internal const float BurnWearSeconds = 2f;
@@ -140,7 +134,7 @@ internal static class VisceraeLaserTrap
                 BuildingEntityRegistry.AddDrop("titaniumsheet", 0.1f),
                 BuildingEntityRegistry.AddDrop("titaniumrod", 0.1f),
                 BuildingEntityRegistry.AddDrop("titaniumslab", 0.1f),
-                BuildingEntityRegistry.AddDrop("pulsecore", 0.1f, 0.1f, HumPitchMin),
+                BuildingEntityRegistry.AddDrop("pulsecore", 0.1f, 0.1f, 0.9f),
             },
 
             GuaranteedDropAmount = 2,
