@@ -282,9 +282,7 @@ namespace NewDescents
             // by all legs.
             for (int bounce = 0; ; bounce++)
             {
-                Vector2 normal;
-                Limb hit;
-                End why = TraceLeg(world, start, dir, distance, out Vector2 stop, out normal, out hit);
+                End why = TraceLeg(world, start, dir, distance, out Vector2 stop, out Vector2 normal, out Limb hit);
                 distance -= Vector2.Distance(start, stop);
                 if (pointCount < Points) { path[pointCount++] = stop; }
                 start = stop;
@@ -304,8 +302,7 @@ namespace NewDescents
             out Vector2 stop, out Vector2 normal, out Limb limb)
         {
             // March the grid first, then look for bodies and things short of where it stopped.
-            End end = MarchGrid(world, origin, dir, maxDistance, out float halt, out normal);
-            float reach = halt;
+            End end = MarchGrid(world, origin, dir, maxDistance, out float reach, out normal);
 
             limb = null;
             // Cleared on every leg, so only a target on the last leg is worked.
