@@ -181,16 +181,16 @@ namespace NewDescents
         private static Light2D CreateImpactLight()
         {
             GameObject go = new GameObject("Old Machine Impact");
-            Light2D l = go.AddComponent<Light2D>();
-            l.lightType = Light2D.LightType.Point;
-            l.color = VisceraeLaserTrap.GlowColor;
-            l.pointLightInnerRadius = 1.5f;
-            l.pointLightOuterRadius = VisceraeLaserTrap.ImpactGlowRadius;
-            l.falloffIntensity = 0.55f;
-            l.blendStyleIndex = 0;
-            l.shadowsEnabled = false;
-            VisceraeVisuals.ApplyLightSortingLayers(l);
-            return l;
+            Light2D light = go.AddComponent<Light2D>();
+            light.lightType = Light2D.LightType.Point;
+            light.color = VisceraeLaserTrap.GlowColor;
+            light.pointLightInnerRadius = 1.5f;
+            light.pointLightOuterRadius = VisceraeLaserTrap.ImpactGlowRadius;
+            light.falloffIntensity = 0.55f;
+            light.blendStyleIndex = 0;
+            light.shadowsEnabled = false;
+            VisceraeVisuals.ApplyLightSortingLayers(light);
+            return light;
         }
 
         // Distance from the camera to the segment's nearest point, squared rather than rooted. A long beam has few segments, so the comparison is cheap and exact rather than sampled
