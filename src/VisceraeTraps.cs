@@ -20,7 +20,7 @@ namespace NewDescents
         private Transform[] claws;
         private float cooldown;
         private float strikeUntil;
-        private float struck;
+        private float nextStrike;
 
         private void Start()
         {
@@ -80,11 +80,11 @@ namespace NewDescents
 
             if (surging)
             {
-                // struck is reset to 0 on trigger, so the first bite lands on the next frame.
+                // nextStrike is reset to 0 on trigger, so the first bite lands on the next frame.
                 // After that it bites every 0.25 s, about five times in the 1.1 s surge.
-                if (Time.time >= struck)
+                if (Time.time >= nextStrike)
                 {
-                    struck = Time.time + 0.25f;
+                    nextStrike = Time.time + 0.25f;
                     Strike();
                 }
                 return;
@@ -105,7 +105,7 @@ namespace NewDescents
             }
             cooldown = 7.0f;
             strikeUntil = Time.time + 1.1f;
-            struck = 0f;
+            nextStrike = 0f;
             Sound.Play("gore", transform.position, false, true, null);
         }
 
