@@ -346,7 +346,7 @@ namespace NewDescents
 
         private BuildingEntity building;
         private SpriteRenderer renderer;
-        private float note;
+        private float phase;
         private bool watched;
 
         private void Start()
@@ -354,7 +354,7 @@ namespace NewDescents
             building = GetComponent<BuildingEntity>();
             renderer = GetComponent<SpriteRenderer>();
             // A random phase from 0 to 2π keeps stalks from swaying and flickering in unison.
-            note = UnityEngine.Random.Range(0f, 6.28f);
+            phase = UnityEngine.Random.Range(0f, 6.28f);
         }
 
         private void Update()
@@ -390,10 +390,10 @@ namespace NewDescents
             // The lean grows by 0.05 per unit of x offset and caps at ±0.12 from 2.4 units away.
             // That is about ±2.75° after the 0.4 factor, plus a ±2.5° sway.
             float lean = seen ? Mathf.Clamp((body.transform.position.x - transform.position.x) * 0.05f, -0.12f, 0.12f) : 0f;
-            transform.rotation = Quaternion.Euler(0f, 0f, lean * Mathf.Rad2Deg * 0.4f + Mathf.Sin(Time.time * 1.6f + note) * 2.5f);
+            transform.rotation = Quaternion.Euler(0f, 0f, lean * Mathf.Rad2Deg * 0.4f + Mathf.Sin(Time.time * 1.6f + phase) * 2.5f);
             Color color = renderer.color;
             // Alpha flickers between 0.70 and 1.0.
-            color.a = 0.85f + Mathf.Sin(Time.time * 4f + note) * 0.15f;
+            color.a = 0.85f + Mathf.Sin(Time.time * 4f + phase) * 0.15f;
             renderer.color = color;
         }
 
