@@ -32,13 +32,11 @@ namespace NewDescents
         internal const float WatchedMinutes = 10f;
 
         // Per-second rates that fill the meter in the given number of minutes.
-        internal static readonly float LayerRate   = PerSecond(80f);
+        internal static readonly float LayerRate   = PerSecond(LayerMinutes);
         /// <summary>
-        /// LayerRate above and WatchedRate pass literal minutes, not LayerMinutes or
-        /// WatchedMinutes, so editing those constants leaves the rates unchanged. 80 minutes gives
-        /// 100 / 4800, about 0.0208 per second. 10 minutes gives about 0.167.
+        /// 80 minutes gives 100 / 4800, about 0.0208 per second. 10 minutes gives about 0.167.
         /// </summary>
-        internal static readonly float WatchedRate = PerSecond(10f);
+        internal static readonly float WatchedRate = PerSecond(WatchedMinutes);
         /// <summary>
         /// BloodMinutes is a const, so it is already known here even though it is declared below. A
         /// static readonly in its place would still be 0 when this runs. 30 minutes gives about
@@ -446,10 +444,8 @@ namespace NewDescents
         internal static void CommentOnFlesh(Body body)
         {
             float progress = Progress(body);
-            // 10 and 25 match TasteBadBelow and TasteMediocreBelow but are written out, so those
-            // constants do not feed this.
-            if (progress < 10f) { body.talker.EatBad(); return; }
-            if (progress < 25f) { body.talker.EatMediocre(); return; }
+            if (progress < TasteBadBelow) { body.talker.EatBad(); return; }
+            if (progress < TasteMediocreBelow) { body.talker.EatMediocre(); return; }
             body.talker.EatGood();
         }
 
