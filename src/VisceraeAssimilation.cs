@@ -260,8 +260,8 @@ namespace NewDescents
             // Ramps from 1.25 at 50 to 1.5 at 75, so the multiplier jumps from 1 to 1.25 at 50.
             // 62.5 gives 1.375. The span is MoodleStep, which equals Rung3 minus CriticalFrom.
             if (progress < CriticalFrom) return 1f;
-            if (progress >= VisceraeAssimilation.Rung3) return 1f + LootBonusRung3;
-            float t = (progress - VisceraeAssimilation.CriticalFrom) / VisceraeAssimilation.MoodleStep;
+            if (progress >= Rung3) return 1f + LootBonusRung3;
+            float t = (progress - CriticalFrom) / MoodleStep;
             return 1f + Mathf.Lerp(LootBonusRung2, LootBonusRung3, t);
         }
 
@@ -269,49 +269,49 @@ namespace NewDescents
         {
             // Jumps to 1.15 at 50, then climbs to HeartbeatSpeedCap at 75 and stays there. 62.5
             // gives 1.325.
-            if (progress < VisceraeAssimilation.CriticalFrom) return 1f;
-            if (progress >= VisceraeAssimilation.Rung3) return VisceraeAssimilation.HeartbeatSpeedCap;
-            float t = (progress - VisceraeAssimilation.CriticalFrom) / VisceraeAssimilation.MoodleStep;
-            return Mathf.Lerp(VisceraeAssimilation.HeartbeatSpeedRung2, VisceraeAssimilation.HeartbeatSpeedCap, t);
+            if (progress < CriticalFrom) return 1f;
+            if (progress >= Rung3) return HeartbeatSpeedCap;
+            float t = (progress - CriticalFrom) / MoodleStep;
+            return Mathf.Lerp(HeartbeatSpeedRung2, HeartbeatSpeedCap, t);
         }
 
         internal static float AudioDistortion(float progress)
         {
             // Continuous: 0 at 25, 0.75 at 37.5, 1.5 at 50, 2.25 at 62.5, and 3 from 75 on.
-            if (progress < VisceraeAssimilation.OverlayFrom) return 0f;
-            if (progress >= VisceraeAssimilation.Rung3) return AudioDistortRung3;
-            if (progress >= VisceraeAssimilation.CriticalFrom)
+            if (progress < OverlayFrom) return 0f;
+            if (progress >= Rung3) return AudioDistortRung3;
+            if (progress >= CriticalFrom)
             {
-                float t = (progress - CriticalFrom) / VisceraeAssimilation.MoodleStep;
+                float t = (progress - CriticalFrom) / MoodleStep;
                 return Mathf.Lerp(AudioDistortRung2, AudioDistortRung3, t);
             }
-            float s = (progress - VisceraeAssimilation.OverlayFrom) / VisceraeAssimilation.MoodleStep;
+            float s = (progress - OverlayFrom) / MoodleStep;
             return Mathf.Lerp(0f, AudioDistortRung2, s);
         }
 
         internal static float LightingDistortion(float progress)
         {
             // 0.2 at 87.5 and 0.4 at the cap.
-            if (progress < VisceraeAssimilation.Rung3) return 0f;
-            float t = (progress - VisceraeAssimilation.Rung3) / VisceraeAssimilation.MoodleStep;
-            return VisceraeAssimilation.LightDistortRung3 * Mathf.Clamp01(t);
+            if (progress < Rung3) return 0f;
+            float t = (progress - Rung3) / MoodleStep;
+            return LightDistortRung3 * Mathf.Clamp01(t);
         }
 
         internal static float FoodSicknessMultiplier(float progress)
         {
             // Sickness is halved from 50 upward.
-            return progress >= VisceraeAssimilation.CriticalFrom
-                ? VisceraeAssimilation.FoodSicknessReduction
+            return progress >= CriticalFrom
+                ? FoodSicknessReduction
                 : 1f;
         }
 
         internal static float MaterialRegenRate(float progress)
         {
             // Spans 50 points, not 25: 1 at 25, 2 at 50, and 3 from 75 on. Nothing below 25.
-            if (progress < VisceraeAssimilation.OverlayFrom) return 0f;
-            if (progress >= VisceraeAssimilation.Rung3) return VisceraeAssimilation.MaterialRegenRung3;
-            float t = (progress - OverlayFrom) / (Rung3 - VisceraeAssimilation.OverlayFrom);
-            return Mathf.Lerp(VisceraeAssimilation.MaterialRegenRung1, VisceraeAssimilation.MaterialRegenRung3, t);
+            if (progress < OverlayFrom) return 0f;
+            if (progress >= Rung3) return MaterialRegenRung3;
+            float t = (progress - OverlayFrom) / (Rung3 - OverlayFrom);
+            return Mathf.Lerp(MaterialRegenRung1, MaterialRegenRung3, t);
         }
 
         internal static int MoodleIntensity(float progress)
@@ -368,11 +368,11 @@ namespace NewDescents
         internal static void Wrecked(BuildingEntity building)
         {
             if (building == null) return;
-            if (CUCoreLib.Helpers.BuildingEntityHealth.GetHealth(building) >= 0.5f) return;
+            if (BuildingEntityHealth.GetHealth(building) >= 0.5f) return;
 
             // lastClaw is one shared stamp. The payee below is chosen by distance, not by who
             // struck.
-            if (UnityEngine.Time.time - lastClaw > ClawWindow) return;
+            if (Time.time - lastClaw > ClawWindow) return;
 
             Body wrecker = null;
             if (MultiplayerApi.IsServer)
