@@ -632,8 +632,7 @@ namespace NewDescents
             // Random.value below 0.25 bleeds, about one broken tile in four.
             if (UnityEngine.Random.value >= VisceraeAssimilation.BleedChance) return;
 
-            var tornPos = pos;
-            FluidManager.main.SetLiquid(tornPos.x, tornPos.y, Viscerae.BloodByte);
+            FluidManager.main.SetLiquid(pos.x, pos.y, Viscerae.BloodByte);
         }
     }
 
