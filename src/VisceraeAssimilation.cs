@@ -451,16 +451,16 @@ namespace NewDescents
 
         internal static void LogPatchStatus()
         {
-            MethodInfo preArrival = AccessTools.Method(typeof(Body), "Attack");
-            if (preArrival != null)
+            MethodInfo attack = AccessTools.Method(typeof(Body), "Attack");
+            if (attack != null)
             {
-                Patches.LogStatus(preArrival);
+                Patches.LogStatus(attack);
             }
 
-            MethodInfo hungerTick = AccessTools.PropertyGetter(typeof(Body), nameof(Body.BaseHungerRate));
-            if (hungerTick != null)
+            MethodInfo hungerRate = AccessTools.PropertyGetter(typeof(Body), nameof(Body.BaseHungerRate));
+            if (hungerRate != null)
             {
-                Patches.LogStatus(hungerTick);
+                Patches.LogStatus(hungerRate);
             }
             MethodInfo worldTick = AccessTools.Method(typeof(WorldGeneration), "Update");
             if (worldTick != null)
