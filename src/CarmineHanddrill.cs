@@ -65,11 +65,11 @@ namespace NewDescents
             if (bloodMl <= 0f)
                 return;
 
-            // 0.31746 is TankMl × TileCostFraction (222 × 0.00143), the red-blood price of one
+            // TankMl × TileCostFraction (222 × 0.00143 = 0.31746) is the red-blood price of one
             // terrain hit, scaled by the mix. Pure red costs 0.317 ml and pure alien 0.635 ml. 100
             // ml red with 100 ml alien scales by 1.5, about 0.476 ml. A full tank of red gives
             // about 699 hits.
-            float tileCostMl = 0.31746f * CarmineHanddrillBehaviour.MixCostScale(tank);
+            float tileCostMl = TankMl * TileCostFraction * CarmineHanddrillBehaviour.MixCostScale(tank);
 
             Vector2 origin = body.transform.position;
             Vector2 aim = (Vector2)body.targetLookPos - origin;
