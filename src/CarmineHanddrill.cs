@@ -85,7 +85,7 @@ namespace NewDescents
             Vector2 impact = Vector2.zero;
 
             // the nearest hit that isn't the firing body decides what the shot is
-            RaycastHit2D[] hits = Physics2D.RaycastAll(origin, dir, CarmineHanddrill.Reach,
+            RaycastHit2D[] hits = Physics2D.RaycastAll(origin, dir, Reach,
                 LayerMask.GetMask(new[] { "Ground", "Body", "Limb" }));
             // Sorted by ascending distance so that the first hit the loop accepts is the nearest
             // one.
@@ -135,10 +135,10 @@ namespace NewDescents
                 // dearer fuel.
                 if (body.Attack(new AttackInfo
                 {
-                    damage = CarmineHanddrill.AnimalDamage,
-                    structuralDamage = CarmineHanddrill.AnimalDamage,
+                    damage = AnimalDamage,
+                    structuralDamage = AnimalDamage,
                     attackCooldownMult = 0.5f,
-                    distance = CarmineHanddrill.Reach,
+                    distance = Reach,
                     knockBack = 0f,
                     cooldown = 0.28f,        // a sweep's beat, so the hits spread rather than arriving together
                     attackAnim = null,
@@ -151,7 +151,7 @@ namespace NewDescents
                     doAttackAnim = false
                 }, 0))
                 {
-                    CarmineHanddrillBehaviour.AddMl(item, CarmineHanddrillBehaviour.YellowBloodId, CarmineHanddrill.EnemyGainMl);
+                    CarmineHanddrillBehaviour.AddMl(item, CarmineHanddrillBehaviour.YellowBloodId, EnemyGainMl);
                     VisceraeThornSlinger.SpawnPuff(impact);
                 }
 
@@ -162,10 +162,10 @@ namespace NewDescents
             // a blocked swing burns nothing - only a landed one drains the tank
             if (body.Attack(new AttackInfo
             {
-                damage = CarmineHanddrill.AnimalDamage,
-                structuralDamage = CarmineHanddrill.TileDamage,
+                damage = AnimalDamage,
+                structuralDamage = TileDamage,
                 attackCooldownMult = 0.5f,
-                distance = CarmineHanddrill.Reach,
+                distance = Reach,
                 knockBack = 0f,
                 cooldown = 0.15f,
                 attackAnim = null,
@@ -220,7 +220,7 @@ namespace NewDescents
             float bloodMl = CarmineHanddrillBehaviour.BloodMl(tank);
             // Priced by the mix like terrain hits: 75 ml of pure red, about 57.7 ml of pure amber,
             // or 150 ml of pure alien, which is more than half a full tank.
-            float costMl = CarmineHanddrill.CauterizeCostMl * CarmineHanddrillBehaviour.MixCostScale(tank);
+            float costMl = CauterizeCostMl * CarmineHanddrillBehaviour.MixCostScale(tank);
             // MixCostScale returns 0 for a tank with no blood, which makes the cost 0, so the
             // blood test is needed as well.
             if (bloodMl <= 0f || bloodMl < costMl)
@@ -244,8 +244,8 @@ namespace NewDescents
             if (seared == null)
                 seared = limb.gameObject.AddComponent<CauterizedLimb>();
 
-            seared.maxTime = CarmineHanddrill.CauterizeHoldSeconds;
-            seared.timeLeft = CarmineHanddrill.CauterizeHoldSeconds;
+            seared.maxTime = CauterizeHoldSeconds;
+            seared.timeLeft = CauterizeHoldSeconds;
         }
 
         /// <summary>
