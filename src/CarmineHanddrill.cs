@@ -98,12 +98,10 @@ namespace NewDescents
                     continue;
 
                 // the body that fired isn't something it aims at
-                Limb limb;
-                if (collider.TryGetComponent(out limb) && limb.body == body)
+                if (collider.TryGetComponent(out Limb limb) && limb.body == body)
                     continue;
 
-                Body hitBody;
-                if (collider.TryGetComponent(out hitBody) && hitBody == body)
+                if (collider.TryGetComponent(out Body hitBody) && hitBody == body)
                     continue;
 
                 BuildingEntity building = collider.GetComponent<BuildingEntity>();
@@ -486,8 +484,7 @@ namespace NewDescents
             if (limb.hasShrapnel)
                 count++;
 
-            ChilledLimb chilled;
-            if (limb.TryGetComponent(out chilled))
+            if (limb.TryGetComponent(out ChilledLimb _))
                 count++;
 
             return count;
