@@ -158,7 +158,7 @@ namespace NewDescents
             // Scales with frame time: at 60 updates a second it is about 0.017, so only loss
             // faster than 1 per second on a single measure counts.
             float churn = CarmineSymbiosis.ChurnPerSecond * seconds;
-            float furySum = 0f;
+            float damageTaken = 0f;
 
             for (int index = 0; index < limbs.Length; index++)
             {
@@ -172,9 +172,9 @@ namespace NewDescents
 
                 // Skin and muscle count when they fall and bleeding when it rises, and each has to
                 // beat churn on its own.
-                furySum += skinLost > churn ? skinLost : 0f;
-                furySum += muscleLost > churn ? muscleLost : 0f;
-                furySum += bled > churn ? bled : 0f;
+                damageTaken += skinLost > churn ? skinLost : 0f;
+                damageTaken += muscleLost > churn ? muscleLost : 0f;
+                damageTaken += bled > churn ? bled : 0f;
 
                 // Baselines move every update whether or not the loss counted, so a loss is only
                 // ever fed once.
@@ -185,11 +185,11 @@ namespace NewDescents
 
             // internal bleeding counts as well
             float internalLost = __instance.internalBleeding - tracking.InternalBleeding;
-            furySum += internalLost > churn ? internalLost : 0f;
+            damageTaken += internalLost > churn ? internalLost : 0f;
             tracking.InternalBleeding = __instance.internalBleeding;
 
-            if (furySum < CarmineSymbiosis.MinDamagePerFrame) // a slow trickle of loss isn't the body taking a hit
-                furySum = 0f;
+            if (damageTaken < CarmineSymbiosis.MinDamagePerFrame) // a slow trickle of loss isn't the body taking a hit
+                damageTaken = 0f;
 
             int worn = 0; // carmine items on the body that are starving
 
@@ -209,8 +209,8 @@ namespace NewDescents
 
                     // Every carmine item on the body gets the whole sum. A 12-point hit adds 12 ×
                     // 0.0018 = 0.0216, and going from empty to full takes about 556 points.
-                    if (furySum > 0f)
-                        item.condition = Mathf.Clamp01(item.condition + furySum * CarmineSymbiosis.ConditionPerDamage);
+                    if (damageTaken > 0f)
+                        item.condition = Mathf.Clamp01(item.condition + damageTaken * CarmineSymbiosis.ConditionPerDamage);
 
                     // a nearly starved item shows its bite on the wound view of the body being looked at
                     if (item.condition < 0.05f && WoundView.view != null && WoundView.view.body == __instance)
