@@ -191,7 +191,7 @@ namespace NewDescents
             if (damageTaken < CarmineSymbiosis.MinDamagePerFrame) // a slow trickle of loss isn't the body taking a hit
                 damageTaken = 0f;
 
-            int worn = 0; // carmine items on the body that are starving
+            int starving = 0; // carmine items on the body that are starving
 
             for (int index = 0; index < limbs.Length; index++)
             {
@@ -223,7 +223,7 @@ namespace NewDescents
                     // Pinned here so it never drops below the floor; an item fed above the floor
                     // this update isn't starving.
                     item.condition = CarmineSymbiosis.StarveFloor;
-                    worn++;
+                    starving++;
 
                     // and while it's there the limb holding it is taken apart - skin and muscle torn down
                     limb.skinHealth = Mathf.Max(0f, limb.skinHealth - CarmineSymbiosis.StarveSkinPerSecond * seconds);
@@ -235,16 +235,16 @@ namespace NewDescents
                 }
             }
 
-            if (worn > 0)
+            if (starving > 0)
             {
                 // the body pays while being churned - blood leaking to service it, and hunger coming on faster
-                __instance.bloodVolume -= CarmineSymbiosis.StarveBloodPerSecond * worn * seconds;
-                __instance.hunger -= __instance.BaseHungerRate * CarmineSymbiosis.StarveHungerMultiple * worn;
+                __instance.bloodVolume -= CarmineSymbiosis.StarveBloodPerSecond * starving * seconds;
+                __instance.hunger -= __instance.BaseHungerRate * CarmineSymbiosis.StarveHungerMultiple * starving;
             }
 
             // Bodies this instance never feeds keep no tracking, so IsStarved is false for them
             // and their regen is untouched.
-            tracking.Starving = worn > 0;
+            tracking.Starving = starving > 0;
         }
     }
 
