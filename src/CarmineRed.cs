@@ -213,7 +213,7 @@ namespace NewDescents
                         item.condition = Mathf.Clamp01(item.condition + damageTaken * CarmineSymbiosis.ConditionPerDamage);
 
                     // a nearly starved item shows its bite on the wound view of the body being looked at
-                    if (item.condition < 0.05f && WoundView.view != null && WoundView.view.body == __instance)
+                    if (item.condition < CarmineBiteLimb.BiteCondition && WoundView.view != null && WoundView.view.body == __instance)
                         CarmineBiteLimb.Ensure(limb);
 
                     // at the floor it's starving
