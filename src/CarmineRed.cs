@@ -138,7 +138,7 @@ namespace NewDescents
         private static void Feed(Body __instance)
         {
             // a client only feeds the body its camera follows; the server feeds every player's body
-            if (!CUCoreLib.Networking.MultiplayerApi.IsServer)
+            if (!MultiplayerApi.IsServer)
             {
                 Body followed = PlayerCamera.main != null ? PlayerCamera.main.body : null;
                 if (__instance == null || __instance != followed)
