@@ -61,7 +61,7 @@ namespace NewDescents
 
                 Sound.Play("batteryinsert", __instance.transform.position, false, true);
                 __instance.batteryType = battery.id;
-                __instance.maxCharge = PulseCoreBattery.MaxCharge;
+                __instance.maxCharge = MaxCharge;
                 // Charge is read as condition times MaxCharge. For example, condition 0.4 gives 80
                 // of 200.
                 holder.condition = battery.condition;
@@ -175,7 +175,7 @@ namespace NewDescents
             {
                 if (__instance == null || __instance.id != ActivatedItemId) return;
                 // Only the server tracks overcharge and triggers the explosion.
-                if (CUCoreLib.Networking.MultiplayerApi.IsRunning && !CUCoreLib.Networking.MultiplayerApi.IsServer) return;
+                if (MultiplayerApi.IsRunning && !MultiplayerApi.IsServer) return;
                 // Only once the battery has built full charge.
                 if (__instance.condition < 0.999f) return;
                 float rotSpeed = __instance.Stats?.rotSpeed ?? 0f;
