@@ -255,9 +255,9 @@ namespace NewDescents
                 boneBreakChance = 0f,
                 dislocationChance = 0f,
                 velocity = 30f,
-                bleedChance = OverchargeMargin,
+                bleedChance = 0.1f,
                 skinDamageChance = 0.5f,
-                structuralDamage = MaxCharge
+                structuralDamage = 200f
             });
             // The whole item passed in is destroyed, whether that is the holder or the activated
             // battery itself.
