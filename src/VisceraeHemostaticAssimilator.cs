@@ -51,7 +51,7 @@ internal static class HemostaticAssimilator
             CCLBody.Immunity = ImmunityBonus;
 
         // Raises brain health by up to 10 and never above 100. For example, 95 becomes 100.
-        body.brainHealth += Mathf.Min(ImmunityBonus, 100f - body.brainHealth);
+        body.brainHealth += Mathf.Min(10f, 100f - body.brainHealth);
         body.bloodVolume = 100f;
         body.GetStatus<HemostaticAssimilatorStatus>().BloodGainBonus = BloodGainBonus;
         item.condition--;
