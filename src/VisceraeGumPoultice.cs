@@ -35,7 +35,7 @@ internal static class VisceraeGumPoultice
 
 		// The audible tell of a "spit it out".
 		Sound.Play("goo",
-			(Vector2) limb.body.transform.position, false, true, null, 1, 1, false,
+			limb.body.transform.position, false, true, null, 1, 1, false,
 			false);
 	}
 }
