@@ -22,7 +22,7 @@ namespace NewDescents
             if (body == null || item == null || world == null || item.condition <= 0f)
                 return;
 
-            Vector2 aim = (Vector2)body.targetLookPos;
+            Vector2 aim = body.targetLookPos;
             if (Vector2.Distance(body.transform.position, aim) > Reach)
                 return;
 
