@@ -168,13 +168,12 @@ namespace NewDescents
                     }
 
                     // The injected limb is captured, so this tick only ever touches that limb.
-                    Limb targetLimb = limb;
                     CoUtils.instance.DoTimedOp(InjectOpId, () =>
                     {
-                        if (body == null || targetLimb == null) return;
+                        if (body == null || limb == null) return;
 
-                        targetLimb.boneHealTimer -= InjectBoneHealPerTick;
-                        targetLimb.dislocationTimer -= InjectBoneHealPerTick;
+                        limb.boneHealTimer -= InjectBoneHealPerTick;
+                        limb.dislocationTimer -= InjectBoneHealPerTick;
 
                         body.happiness -= MoodCostPerSecond;
 
