@@ -65,11 +65,11 @@ namespace NewDescents
             if (bloodMl <= 0f)
                 return;
 
-            // 0.31746 is TankMl × TileCostFraction (222 × 0.00143), the red-blood price of one
+            // TankMl × TileCostFraction (222 × 0.00143 = 0.31746) is the red-blood price of one
             // terrain hit, scaled by the mix. Pure red costs 0.317 ml and pure alien 0.635 ml. 100
             // ml red with 100 ml alien scales by 1.5, about 0.476 ml. A full tank of red gives
             // about 699 hits.
-            float tileCostMl = 0.31746f * CarmineHanddrillBehaviour.MixCostScale(tank);
+            float tileCostMl = TankMl * TileCostFraction * CarmineHanddrillBehaviour.MixCostScale(tank);
 
             Vector2 origin = body.transform.position;
             Vector2 aim = (Vector2)body.targetLookPos - origin;
@@ -85,7 +85,7 @@ namespace NewDescents
             Vector2 impact = Vector2.zero;
 
             // the nearest hit that isn't the firing body decides what the shot is
-            RaycastHit2D[] hits = Physics2D.RaycastAll(origin, dir, CarmineHanddrill.Reach,
+            RaycastHit2D[] hits = Physics2D.RaycastAll(origin, dir, Reach,
                 LayerMask.GetMask(new[] { "Ground", "Body", "Limb" }));
             // Sorted by ascending distance so that the first hit the loop accepts is the nearest
             // one.
@@ -98,12 +98,10 @@ namespace NewDescents
                     continue;
 
                 // the body that fired isn't something it aims at
-                Limb limb;
-                if (collider.TryGetComponent(out limb) && limb.body == body)
+                if (collider.TryGetComponent(out Limb limb) && limb.body == body)
                     continue;
 
-                Body hitBody;
-                if (collider.TryGetComponent(out hitBody) && hitBody == body)
+                if (collider.TryGetComponent(out Body hitBody) && hitBody == body)
                     continue;
 
                 BuildingEntity building = collider.GetComponent<BuildingEntity>();
@@ -135,10 +133,10 @@ namespace NewDescents
                 // dearer fuel.
                 if (body.Attack(new AttackInfo
                 {
-                    damage = CarmineHanddrill.AnimalDamage,
-                    structuralDamage = CarmineHanddrill.AnimalDamage,
+                    damage = AnimalDamage,
+                    structuralDamage = AnimalDamage,
                     attackCooldownMult = 0.5f,
-                    distance = CarmineHanddrill.Reach,
+                    distance = Reach,
                     knockBack = 0f,
                     cooldown = 0.28f,        // a sweep's beat, so the hits spread rather than arriving together
                     attackAnim = null,
@@ -151,7 +149,7 @@ namespace NewDescents
                     doAttackAnim = false
                 }, 0))
                 {
-                    CarmineHanddrillBehaviour.AddMl(item, CarmineHanddrillBehaviour.YellowBloodId, CarmineHanddrill.EnemyGainMl);
+                    CarmineHanddrillBehaviour.AddMl(item, CarmineHanddrillBehaviour.YellowBloodId, EnemyGainMl);
                     VisceraeThornSlinger.SpawnPuff(impact);
                 }
 
@@ -162,10 +160,10 @@ namespace NewDescents
             // a blocked swing burns nothing - only a landed one drains the tank
             if (body.Attack(new AttackInfo
             {
-                damage = CarmineHanddrill.AnimalDamage,
-                structuralDamage = CarmineHanddrill.TileDamage,
+                damage = AnimalDamage,
+                structuralDamage = TileDamage,
                 attackCooldownMult = 0.5f,
-                distance = CarmineHanddrill.Reach,
+                distance = Reach,
                 knockBack = 0f,
                 cooldown = 0.15f,
                 attackAnim = null,
@@ -220,7 +218,7 @@ namespace NewDescents
             float bloodMl = CarmineHanddrillBehaviour.BloodMl(tank);
             // Priced by the mix like terrain hits: 75 ml of pure red, about 57.7 ml of pure amber,
             // or 150 ml of pure alien, which is more than half a full tank.
-            float costMl = CarmineHanddrill.CauterizeCostMl * CarmineHanddrillBehaviour.MixCostScale(tank);
+            float costMl = CauterizeCostMl * CarmineHanddrillBehaviour.MixCostScale(tank);
             // MixCostScale returns 0 for a tank with no blood, which makes the cost 0, so the
             // blood test is needed as well.
             if (bloodMl <= 0f || bloodMl < costMl)
@@ -244,8 +242,8 @@ namespace NewDescents
             if (seared == null)
                 seared = limb.gameObject.AddComponent<CauterizedLimb>();
 
-            seared.maxTime = CarmineHanddrill.CauterizeHoldSeconds;
-            seared.timeLeft = CarmineHanddrill.CauterizeHoldSeconds;
+            seared.maxTime = CauterizeHoldSeconds;
+            seared.timeLeft = CauterizeHoldSeconds;
         }
 
         /// <summary>
@@ -486,8 +484,7 @@ namespace NewDescents
             if (limb.hasShrapnel)
                 count++;
 
-            ChilledLimb chilled;
-            if (limb.TryGetComponent(out chilled))
+            if (limb.TryGetComponent(out ChilledLimb _))
                 count++;
 
             return count;

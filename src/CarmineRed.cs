@@ -138,7 +138,7 @@ namespace NewDescents
         private static void Feed(Body __instance)
         {
             // a client only feeds the body its camera follows; the server feeds every player's body
-            if (!CUCoreLib.Networking.MultiplayerApi.IsServer)
+            if (!MultiplayerApi.IsServer)
             {
                 Body followed = PlayerCamera.main != null ? PlayerCamera.main.body : null;
                 if (__instance == null || __instance != followed)
@@ -158,7 +158,7 @@ namespace NewDescents
             // Scales with frame time: at 60 updates a second it is about 0.017, so only loss
             // faster than 1 per second on a single measure counts.
             float churn = CarmineSymbiosis.ChurnPerSecond * seconds;
-            float furySum = 0f;
+            float damageTaken = 0f;
 
             for (int index = 0; index < limbs.Length; index++)
             {
@@ -172,9 +172,9 @@ namespace NewDescents
 
                 // Skin and muscle count when they fall and bleeding when it rises, and each has to
                 // beat churn on its own.
-                furySum += skinLost > churn ? skinLost : 0f;
-                furySum += muscleLost > churn ? muscleLost : 0f;
-                furySum += bled > churn ? bled : 0f;
+                damageTaken += skinLost > churn ? skinLost : 0f;
+                damageTaken += muscleLost > churn ? muscleLost : 0f;
+                damageTaken += bled > churn ? bled : 0f;
 
                 // Baselines move every update whether or not the loss counted, so a loss is only
                 // ever fed once.
@@ -185,13 +185,13 @@ namespace NewDescents
 
             // internal bleeding counts as well
             float internalLost = __instance.internalBleeding - tracking.InternalBleeding;
-            furySum += internalLost > churn ? internalLost : 0f;
+            damageTaken += internalLost > churn ? internalLost : 0f;
             tracking.InternalBleeding = __instance.internalBleeding;
 
-            if (furySum < CarmineSymbiosis.MinDamagePerFrame) // a slow trickle of loss isn't the body taking a hit
-                furySum = 0f;
+            if (damageTaken < CarmineSymbiosis.MinDamagePerFrame) // a slow trickle of loss isn't the body taking a hit
+                damageTaken = 0f;
 
-            int worn = 0; // carmine items on the body that are starving
+            int starving = 0; // carmine items on the body that are starving
 
             for (int index = 0; index < limbs.Length; index++)
             {
@@ -209,11 +209,11 @@ namespace NewDescents
 
                     // Every carmine item on the body gets the whole sum. A 12-point hit adds 12 ×
                     // 0.0018 = 0.0216, and going from empty to full takes about 556 points.
-                    if (furySum > 0f)
-                        item.condition = Mathf.Clamp01(item.condition + furySum * CarmineSymbiosis.ConditionPerDamage);
+                    if (damageTaken > 0f)
+                        item.condition = Mathf.Clamp01(item.condition + damageTaken * CarmineSymbiosis.ConditionPerDamage);
 
                     // a nearly starved item shows its bite on the wound view of the body being looked at
-                    if (item.condition < 0.05f && WoundView.view != null && WoundView.view.body == __instance)
+                    if (item.condition < CarmineBiteLimb.BiteCondition && WoundView.view != null && WoundView.view.body == __instance)
                         CarmineBiteLimb.Ensure(limb);
 
                     // at the floor it's starving
@@ -223,7 +223,7 @@ namespace NewDescents
                     // Pinned here so it never drops below the floor; an item fed above the floor
                     // this update isn't starving.
                     item.condition = CarmineSymbiosis.StarveFloor;
-                    worn++;
+                    starving++;
 
                     // and while it's there the limb holding it is taken apart - skin and muscle torn down
                     limb.skinHealth = Mathf.Max(0f, limb.skinHealth - CarmineSymbiosis.StarveSkinPerSecond * seconds);
@@ -235,16 +235,16 @@ namespace NewDescents
                 }
             }
 
-            if (worn > 0)
+            if (starving > 0)
             {
                 // the body pays while being churned - blood leaking to service it, and hunger coming on faster
-                __instance.bloodVolume -= CarmineSymbiosis.StarveBloodPerSecond * worn * seconds;
-                __instance.hunger -= __instance.BaseHungerRate * CarmineSymbiosis.StarveHungerMultiple * worn;
+                __instance.bloodVolume -= CarmineSymbiosis.StarveBloodPerSecond * starving * seconds;
+                __instance.hunger -= __instance.BaseHungerRate * CarmineSymbiosis.StarveHungerMultiple * starving;
             }
 
             // Bodies this instance never feeds keep no tracking, so IsStarved is false for them
             // and their regen is untouched.
-            tracking.Starving = worn > 0;
+            tracking.Starving = starving > 0;
         }
     }
 
