@@ -49,7 +49,7 @@ namespace NewDescents
                 Placement = BuildingPlacementType.Ground,
                 GenerationStyle = BuildingGenerationStyle.Individual,
                 RandomFlip = false,
-                SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
+                SpawnLayers = BuildingEntityRegistry.LayerToMask(Viscerae.LayerNumber),
                 SpawnMinPerChunk = 0.11f,
                 SpawnMaxPerChunk = 0.14f,
                 ItemsDropOnDestroy = meat,

@@ -118,7 +118,7 @@ internal static class VisceraeLaserTrap
             Placement = BuildingPlacementType.Floor,
             GenerationStyle = BuildingGenerationStyle.Prefer,
 
-            SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
+            SpawnLayers = BuildingEntityRegistry.LayerToMask(Viscerae.LayerNumber),
             SurfaceOffset = Viscerae.SurfaceOffset(sprite, BuildingPlacementType.Wall),
             RandomFlip = false,
 

@@ -111,7 +111,7 @@ namespace NewDescents
                 Placement = BuildingPlacementType.Background,
                 GenerationStyle = BuildingGenerationStyle.Placed,
                 RequireGround = true,
-                SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
+                SpawnLayers = BuildingEntityRegistry.LayerToMask(Viscerae.LayerNumber),
                 SurfaceOffset = Viscerae.SurfaceOffset(sprite, BuildingPlacementType.Background),
                 RandomFlip = true,
                 Layer = LayerMask.NameToLayer("Descriptor"),
@@ -143,7 +143,7 @@ namespace NewDescents
                 // The rope is part of this object and has to hang wherever it came to grief rather than snapping back to a wall.
                 GenerationStyle = BuildingGenerationStyle.Placed,
                 RequireGround = false,
-                SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
+                SpawnLayers = BuildingEntityRegistry.LayerToMask(Viscerae.LayerNumber),
                 RandomFlip = false,
                 ColliderSize = new Vector2(1.25f, 1.5f),
                 ColliderOffset = new Vector2(0f, 0.25f),

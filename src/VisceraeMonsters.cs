@@ -54,7 +54,7 @@ namespace NewDescents
                 Placement = BuildingPlacementType.Floor,
                 GenerationStyle = BuildingGenerationStyle.Random,
                 RandomFlip = false,
-                SpawnLayers = BuildingEntityRegistry.LayerToMask(7),
+                SpawnLayers = BuildingEntityRegistry.LayerToMask(Viscerae.LayerNumber),
                 SpawnMinPerChunk = perChunk,
                 SpawnMaxPerChunk = perChunk * 1.3f,
                 ItemsDropOnDestroy = drops,
