@@ -10,8 +10,6 @@ namespace NewDescents
     {
         internal const string SettingId = "newdescents.effectsquality";
 
-        private const string Parenthesised = "<size=70%><color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color></size>";
-
         /// <summary>
         /// The order matches the dropdown choices, because the callback casts the choice index
         /// straight to Level.
@@ -27,9 +25,9 @@ namespace NewDescents
         internal static void RegisterSetting()
         {
             ModOptionsRegistry.Register(ModOptionDefinition.Dropdown(SettingId,
-                $"Effects quality {Parenthesised}",
+                $"Effects quality {Plugin.BrandTag}",
                 "God rays, fog, floating motes and Old Machinery sparks. Lowering this may help GPU performance.",
-                Parenthesised, (int)Level.High,
+                Plugin.BrandTag, (int)Level.High,
                 new[]
                 {
                     new ModDropdownChoice("high", "High"),

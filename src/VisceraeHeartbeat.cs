@@ -42,13 +42,11 @@ namespace NewDescents
         /// </summary>
         internal static void RegisterSetting()
         {
-            // White-to-blue gradient over the mod's name.
-            const string tag = "<color=#FFFFFF>(</color><color=#F7FAFC>N</color><color=#F0F5FA>e</color><color=#E8F0F7>w</color><color=#E1EBF5> </color><color=#D9E6F2>D</color><color=#D1E1EF>e</color><color=#CADDED>s</color><color=#C2D8EA>c</color><color=#BAD3E7>e</color><color=#B3CEE5>n</color><color=#ABC9E2>t</color><color=#A4C4E0>s</color><color=#9CBFDD>)</color>";
             CUCoreLib.Registries.ModOptionsRegistry.Register(CUCoreLib.Data.ModOptionDefinition.Bool(
                 SettingId,
-                "Viscerae heartbeat <size=70%>" + tag + "</size>",
+                "Viscerae heartbeat " + Plugin.BrandTag,
                 "...",
-                "<size=70%>" + tag + "</size>",
+                Plugin.BrandTag,
                 true,
                 enabled => Enabled = enabled));
         }
