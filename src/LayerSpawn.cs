@@ -20,7 +20,7 @@ internal static class LayerSpawn
     /// Columns searched on each side of the centre before the search widens to the whole world.
     /// </summary>
     const int Band = 96;
-    const int Footing = 2;     // a row the player could stand on, over air.
+    const int Footing = 2;     // solid ground this many cells either side of the feet.
     /// <summary>
     /// Every column within this many cells of the feet must have ground no more than MaxStep cells
     /// below the feet row, or the floor is refused.

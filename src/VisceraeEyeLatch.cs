@@ -185,7 +185,7 @@ internal sealed class VisceraeEyeLatch : MonoBehaviour
 
 	private void Update()
 	{
-		// Below half health the eye does nothing at all. The same gate guards FixedUpdate and Hit.
+		// Below half a health point the eye does nothing at all. The same gate guards FixedUpdate and Hit.
 		if (building != null && BuildingEntityHealth.GetHealth(building) < 0.5f)
 			return;
 
